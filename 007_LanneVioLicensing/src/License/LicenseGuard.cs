@@ -1,0 +1,3 @@
+using LanneVio.Application.Abstractions.Licensing;
+
+namespace LanneVio.Licensing.License;

@@ -1,0 +1,7 @@
+namespace LanneVio;
+
+/// <summary>Result of validating an imported resume draft.</summary>
+internal readonly record struct ImportedResumeDraftValidationResult(
+    bool IsValid,
+    ImportedResumeDraftValidationError Error,
+    string? Detail = null);
