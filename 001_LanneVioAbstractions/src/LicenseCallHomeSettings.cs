@@ -1,5 +1,3 @@
-using LanneVio.Abstractions.Enums;
-
 namespace LanneVio.Abstractions
 {
     /// <summary>
@@ -31,6 +29,6 @@ namespace LanneVio.Abstractions
         public string InstallationIdFileName { get; set; } = "installation-id.json";
 
         /// <summary>Helper: call-home aktif mi (state-independent).</summary>
-        public bool IsEnabled() => Enabled && Mode != LicenseCallHomeMode.Off && !string.IsNullOrWhiteSpace(BaseUrl);
+        public bool IsEnabled() => Enabled && Mode != LicenseCallHomeMode.Disabled && !string.IsNullOrWhiteSpace(BaseUrl);
     }
 }

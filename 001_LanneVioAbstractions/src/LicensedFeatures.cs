@@ -1,5 +1,3 @@
-using LanneVio.Abstractions.Enums;
-
 namespace LanneVio.Abstractions;
 
 public static class LicensedFeatures

@@ -38,3 +38,21 @@ public sealed class MapRule
     /// </summary>
     public JsonObject Item { get; init; } = new();
 }
+
+/// <summary>
+/// One field of a mapping: the value from Path or Expr, optionally mapped, set at Target.
+/// </summary>
+public sealed class FieldRule
+{
+    /// <summary>Target path of the value.</summary>
+    public string Target { get; init; } = string.Empty;
+
+    /// <summary>Source path of the value.</summary>
+    public string? Path { get; init; }
+
+    /// <summary>Expression that computes the value (SimpleExprEngine).</summary>
+    public string? Expr { get; init; }
+
+    /// <summary>Optional mapping of the value.</summary>
+    public MapRule? Map { get; init; }
+}

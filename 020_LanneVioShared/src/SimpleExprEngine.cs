@@ -255,7 +255,7 @@ public sealed class SimpleExprEngine : IExprEngine
 
         // Empty and blank segments are dropped, so "a..b" walks the same as "a.b". Inside an
         // array, a segment must be a whole in-range integer index.
-        var bits = dotPath.Split('.', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        var bits = dotPath.Split('.').Select(b => b.Trim()).Where(b => b.Length > 0);
         var cur = node;
         foreach (var b in bits)
         {

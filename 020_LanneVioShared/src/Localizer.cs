@@ -7,13 +7,13 @@ using System.Reflection;
 using System.Resources;
 using LanneVio.SharedResources;
 
-namespace LanneVio.Modules.Validator;
+namespace LanneVio.Shared;
 
 /// <summary>
 /// Resolves localized strings, checking satellite assemblies on disk before the ResourceManager,
 /// and never throws for a missing key.
 /// </summary>
-internal static class Localizer
+public static class Localizer
 {
     private static readonly ResourceManager _rm = Resource1.ResourceManager;
     private static readonly Assembly _resourceAssembly = typeof(Resource1).Assembly;
