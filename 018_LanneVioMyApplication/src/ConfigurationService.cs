@@ -43,21 +43,23 @@ public class ConfigurationService
     /// Save the provided application config into the JSON settings file.
     /// </summary>
     /// <param name="config">Config object to save</param>
-    public void Save(AppConfig config)
+    /// <returns>Whether the settings were written.</returns>
+    public bool Save(AppConfig config)
     {
         // Only Settings is persisted, to the per-user file; Database, AiProviderModels and the
         // other sections are never written back.
-        if (config is null) return;
+        if (config is null) return false;
 
         try
         {
             if (config.Settings is not null)
-                _userSettingsManager.Save(config.Settings);
+                return _userSettingsManager.Save(config.Settings);
         }
         catch (Exception ex)
         {
             _logger.LogError(ex, "Failed to save configuration.");
         }
+        return false;
     }
 
     /// <summary>

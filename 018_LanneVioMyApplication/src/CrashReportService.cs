@@ -45,7 +45,7 @@ public sealed class CrashReportService
         _utcNow = utcNow ?? (() => DateTime.UtcNow);
         // Blank or whitespace overrides fall back to the identifier of the running process.
         _runtimeIdentifier = string.IsNullOrWhiteSpace(runtimeIdentifier)
-            ? RuntimeInformation.RuntimeIdentifier
+            ? $"{(RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? "win" : RuntimeInformation.IsOSPlatform(OSPlatform.OSX) ? "osx" : "linux")}-{RuntimeInformation.ProcessArchitecture.ToString().ToLowerInvariant()}"
             : runtimeIdentifier;
     }
 

@@ -40,12 +40,12 @@ internal sealed class UserSettingsManager
         }
     }
 
-    public void Save(AppSettings settings)
+    public bool Save(AppSettings settings)
     {
-        // Failures are logged as warnings and never thrown, so a failed save is visible only in
-        // the log.
+        // Failures are logged as warnings and never thrown; the caller learns of them only from
+        // the false result.
         if (settings is null)
-            return;
+            return false;
 
         try
         {
@@ -57,10 +57,12 @@ internal sealed class UserSettingsManager
 
             var json = JsonSerializer.Serialize(settings, _jsonSerializerOptions);
             File.WriteAllText(_settingsPath, json);
+            return true;
         }
         catch (Exception ex)
         {
             _logger.LogWarning("Failed to save user settings to '{Path}': {Msg}", _settingsPath, ex.Message);
+            return false;
         }
     }
 

@@ -147,7 +147,7 @@ public sealed class MultiUserAccessBootstrapper
 
         var profile = _config.Database.ResolveEffectiveProfile(
             _config.Settings?.ActiveDatabaseProfile,
-            legacyDatabasePath: _config.Settings?.DatabasePath);
+            databasePathOverride: _config.Settings?.DatabasePath);
 
         if (!profile.Enabled ||
             !string.Equals(profile.Provider, "Sqlite", StringComparison.OrdinalIgnoreCase) ||
