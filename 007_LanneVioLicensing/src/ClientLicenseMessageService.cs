@@ -61,7 +61,7 @@ public sealed class ClientLicenseMessageService
                 cancellationToken).ConfigureAwait(false);
             response.EnsureSuccessStatusCode();
 
-            await using var stream = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false);
+            using var stream = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false);
             var messages = await ParseMessagesAsync(stream, installationId, cancellationToken).ConfigureAwait(false);
             var suppressedKeys = _suppressionStore.Load();
 
@@ -179,8 +179,7 @@ public sealed class ClientLicenseMessageService
         }
 
         // For example, title "Hi" with no body or severity gives the payload "Hi\n\n".
-        var payload = string.Create(
-            CultureInfo.InvariantCulture,
+        var payload = FormattableString.Invariant(
             $"{title?.Trim()}\n{body?.Trim()}\n{severity?.Trim()}");
         var hash = SHA256.HashData(Encoding.UTF8.GetBytes(payload));
         return "sha256:" + Convert.ToHexString(hash);
@@ -188,8 +187,7 @@ public sealed class ClientLicenseMessageService
 
     private static string BuildMessagesRequestUri(string licenseKey, string installationId)
     {
-        return "v1/licenses/messages?" + string.Create(
-            CultureInfo.InvariantCulture,
+        return "v1/licenses/messages?" + FormattableString.Invariant(
             $"licenseKey={Uri.EscapeDataString(licenseKey)}&productCode={Uri.EscapeDataString("LanneVio")}&installationId={Uri.EscapeDataString(installationId)}");
     }
 

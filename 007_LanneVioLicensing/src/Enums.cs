@@ -63,52 +63,6 @@ public enum UsageContext
 }
 
 /// <summary>
-/// Represents the effective licensing status.
-/// </summary>
-public enum LicenseStatus
-{
-    /// <summary>
-    /// Paid license is valid.
-    /// </summary>
-    PaidValid,
-
-    /// <summary>
-    /// Paid license is missing.
-    /// </summary>
-    PaidMissing,
-
-    /// <summary>
-    /// Paid license is invalid.
-    /// </summary>
-    PaidInvalid,
-
-    /// <summary>
-    /// Call-home revalidation rejected the license.
-    /// </summary>
-    PaidCallHomeRejected,
-
-    /// <summary>
-    /// Call-home revalidation is unavailable.
-    /// </summary>
-    PaidCallHomeUnavailable,
-
-    /// <summary>
-    /// Trial mode is active.
-    /// </summary>
-    TrialActive,
-
-    /// <summary>
-    /// Trial mode is expired.
-    /// </summary>
-    TrialExpired,
-
-    /// <summary>
-    /// Trial state is corrupted.
-    /// </summary>
-    TrialCorrupt
-}
-
-/// <summary>
 /// Indicates where the effective license state came from.
 /// </summary>
 public enum LicenseSource
