@@ -602,7 +602,7 @@ public partial class MainForm
         }
 
         var repository = new LocalAccessRepository(profile);
-        var users = repository.ListUsers(includeDeleted: false);
+        var users = repository.ListUsers(activeOnly: false);
         // Opening the dialog is audited before it is shown, with the count of users that are not
         // deleted.
         WriteMultiUserManagementOpenedAuditEvent(users.Count);
@@ -613,7 +613,8 @@ public partial class MainForm
             user.IdentityKey,
             user.DisplayName,
             user.IsActive,
-            repository.GetRolesForUser(user.Id))));
+            repository.GetRoleNames(user.IdentityProvider, user.IdentityKey),
+            user.Revision)));
 
         var roleItems = new List<MultiUserManagementDialog.MultiUserManagementRoleItem>();
         roleItems.AddRange(repository
@@ -631,7 +632,8 @@ public partial class MainForm
                     request.IdentityKey,
                     request.DisplayName,
                     request.IsActive,
-                    request.RoleNames);
+                    request.RoleNames,
+                    _currentUserContextHolder.Context?.UserId);
 
                 return new MultiUserManagementDialog.MultiUserManagementUserItem(
                     created.Id,
@@ -639,23 +641,35 @@ public partial class MainForm
                     created.IdentityKey,
                     created.DisplayName,
                     created.IsActive,
-                    request.RoleNames);
+                    request.RoleNames,
+                    created.Revision);
             },
             request =>
             {
-                var updated = repository.UpdateUserAccess(
-                    request.UserId,
-                    request.DisplayName,
-                    request.IsActive,
-                    request.RoleNames,
-                    request.ExpectedVersionRowVersion);
+                UserRecord updated;
+                try
+                {
+                    updated = repository.UpdateUserAccess(
+                        request.UserId,
+                        request.DisplayName,
+                        request.IsActive,
+                        request.RoleNames,
+                        request.ExpectedVersionRowVersion,
+                        _currentUserContextHolder.Context?.UserId);
+                }
+                catch (LocalConcurrencyConflictException)
+                {
+                    WriteMultiUserManagementConflictAuditEvent(request.UserId);
+                    throw new MultiUserManagementConflictException();
+                }
                 var updatedItem = new MultiUserManagementDialog.MultiUserManagementUserItem(
                     updated.Id,
                     updated.IdentityProvider,
                     updated.IdentityKey,
                     updated.DisplayName,
                     updated.IsActive,
-                    repository.GetRolesForUser(updated.Id));
+                    repository.GetRoleNames(updated.IdentityProvider, updated.IdentityKey),
+                    updated.Revision);
 
                 WriteMultiUserUserAccessUpdatedAuditEvent(
                     updatedItem.UserId,
@@ -668,7 +682,7 @@ public partial class MainForm
             },
             request =>
             {
-                repository.SoftDeleteUser(request.UserId, request.ExpectedVersionRowVersion, DateTimeOffset.UtcNow);
+                repository.DeleteUser(request.UserId, request.ExpectedVersionRowVersion);
             });
 
         dialog.ShowDialog(this);
@@ -757,7 +771,7 @@ public partial class MainForm
         }
 
         var repository = new LocalAccessRepository(profile);
-        var users = repository.ListUsers(includeDeleted: true);
+        var users = repository.ListUsers(activeOnly: false);
         var selectedUser = PromptForUserSelection(users);
         if (selectedUser is null)
         {

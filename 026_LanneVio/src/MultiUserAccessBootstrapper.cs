@@ -52,7 +52,7 @@ public sealed class MultiUserAccessBootstrapper
         {
             // Only active users are counted. If every existing user is inactive, the new user
             // still becomes Administrator.
-            var isFirstUser = repository.ListUsers(includeInactive: false).Count == 0;
+            var isFirstUser = repository.ListUsers(activeOnly: true).Count == 0;
             var roleName = isFirstUser ? "Administrator" : "StandardUser";
 
             _logger.LogInformation(
