@@ -57,10 +57,10 @@ internal sealed class MultiUserManagementDialog : Form
             HideSelection = false,
             MultiSelect = false
         };
-        _userListView.Columns.Add(Localizer.Get("Label_MultiUserDisplayName"), 160);
-        _userListView.Columns.Add(Localizer.Get("Label_MultiUserIdentityKey"), 160);
-        _userListView.Columns.Add(Localizer.Get("Label_MultiUserActive"), 60);
-        _userListView.Columns.Add(Localizer.Get("Label_MultiUserRoles"), 160);
+        _userListView.Columns.Add(Localizer.Get("Label_MultiUserDisplayName"), 120);
+        _userListView.Columns.Add(Localizer.Get("Label_MultiUserIdentityKey"), 120);
+        _userListView.Columns.Add(Localizer.Get("Label_MultiUserActive"), 50);
+        _userListView.Columns.Add(Localizer.Get("Label_MultiUserRoles"), 130);
         _userListView.SelectedIndexChanged += (_, _) => ShowSelectedUser();
 
         _identityProviderTextBox = new TextBox { Dock = DockStyle.Fill };
@@ -81,7 +81,7 @@ internal sealed class MultiUserManagementDialog : Form
         saveButton.Click += (_, _) => SaveUser();
         _deleteButton.Click += (_, _) => DeleteSelectedUser();
 
-        var editLayout = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 6, Padding = new Padding(8) };
+        var editLayout = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 5 };
         editLayout.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
         editLayout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
         for (var row = 0; row < 4; row++)
@@ -90,7 +90,6 @@ internal sealed class MultiUserManagementDialog : Form
         }
 
         editLayout.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
-        editLayout.RowStyles.Add(new RowStyle());
         editLayout.Controls.Add(CreateLabel("Label_MultiUserIdentityProvider"), 0, 0);
         editLayout.Controls.Add(_identityProviderTextBox, 1, 0);
         editLayout.Controls.Add(CreateLabel("Label_MultiUserIdentityKey"), 0, 1);
@@ -106,13 +105,17 @@ internal sealed class MultiUserManagementDialog : Form
         buttonsPanel.Controls.Add(_deleteButton);
         buttonsPanel.Controls.Add(saveButton);
         buttonsPanel.Controls.Add(newButton);
-        editLayout.Controls.Add(buttonsPanel, 0, 5);
-        editLayout.SetColumnSpan(buttonsPanel, 2);
 
-        var splitContainer = new SplitContainer { Dock = DockStyle.Fill, SplitterDistance = 420 };
-        splitContainer.Panel1.Controls.Add(_userListView);
-        splitContainer.Panel2.Controls.Add(editLayout);
-        Controls.Add(splitContainer);
+        var layout = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 2, Padding = new Padding(8) };
+        layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 55));
+        layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 45));
+        layout.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
+        layout.RowStyles.Add(new RowStyle());
+        layout.Controls.Add(_userListView, 0, 0);
+        layout.Controls.Add(editLayout, 1, 0);
+        layout.Controls.Add(buttonsPanel, 0, 1);
+        layout.SetColumnSpan(buttonsPanel, 2);
+        Controls.Add(layout);
         CancelButton = closeButton;
 
         FillUserList(null);
