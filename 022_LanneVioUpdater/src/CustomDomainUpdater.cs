@@ -34,7 +34,7 @@ namespace LanneVio.Updater
                 Trace.TraceInformation($"Downloading from {url}...");
 
                 // This single call downloads the file and verifies the hash simultaneously.
-                string result = await DownloadWithHashAsync(_httpClient, url, expectedSha256, destPath);
+                string result = await CustomUpdateChecker.DownloadWithSha256Async(_httpClient, url, expectedSha256, destPath);
 
                 Trace.TraceInformation($"File downloaded and verified: {result}");
             }
@@ -42,48 +42,6 @@ namespace LanneVio.Updater
             {
                 Trace.TraceInformation($"Error: {ex.Message}");
             }
-        }
-
-        /// <summary>
-        /// Hashes the bytes as they are written, so the file is read only once. A file whose hash
-        /// does not match is deleted before the exception is raised.
-        /// </summary>
-        private static async Task<string> DownloadWithHashAsync(HttpClient http, string url, string expectedSha256, string destPath)
-        {
-            // ResponseHeadersRead returns once the headers arrive, so the body is streamed rather
-            // than buffered whole in memory.
-            using var res = await http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead);
-            res.EnsureSuccessStatusCode();
-
-            using var fs = File.Create(destPath);
-            using var stream = await res.Content.ReadAsStreamAsync();
-
-            // Calculate SHA256 while writing to disk
-            using var sha = SHA256.Create();
-            var buffer = new byte[81920];
-            int read;
-            while ((read = await stream.ReadAsync(buffer)) > 0)
-            {
-                await fs.WriteAsync(buffer.AsMemory(0, read));
-                // The hash is fed the same slice that was written, so the digest matches the bytes
-                // on disk.
-                sha.TransformBlock(buffer, 0, read, null, 0);
-            }
-            sha.TransformFinalBlock(Array.Empty<byte>(), 0, 0);
-
-            var actualHash = Convert.ToHexString(sha.Hash!);
-            // The expected value may contain dashes and any letter case. For example, "AB-cd" is
-            // compared as "ABcd" with case ignored, matching ToHexString's uppercase output.
-            if (!actualHash.Equals(expectedSha256.Replace("-", string.Empty, StringComparison.OrdinalIgnoreCase), StringComparison.OrdinalIgnoreCase))
-            {
-                // The stream is closed first so the file is no longer held open when it is
-                // deleted.
-                fs.Dispose();
-                File.Delete(destPath);
-                throw new InvalidOperationException($"SHA256 mismatch. Expected {expectedSha256}, got {actualHash}");
-            }
-
-            return destPath;
         }
 
         private static bool IsHttpsUrl(string url)
