@@ -26,6 +26,7 @@ public class AppSettings
 	public bool? AutoBasics { get; set; }
 	public string? GitHubAuthMode { get; set; }
 	public string? GitHubUsername { get; set; }
+	public string? GitHubApiBaseUrl { get; set; }
 	public string? JsonResumeSchemaPath { get; set; }
 	public bool? TelemetryEnabled { get; set; }
 	public string? TelemetryStoragePath { get; set; }

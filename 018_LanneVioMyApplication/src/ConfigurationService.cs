@@ -111,6 +111,7 @@ public class ConfigurationService
 			AutoBasics = overrides.AutoBasics ?? defaults.AutoBasics,
 			GitHubAuthMode = overrides.GitHubAuthMode ?? defaults.GitHubAuthMode,
 			GitHubUsername = overrides.GitHubUsername ?? defaults.GitHubUsername,
+			GitHubApiBaseUrl = overrides.GitHubApiBaseUrl ?? defaults.GitHubApiBaseUrl,
 			JsonResumeSchemaPath = overrides.JsonResumeSchemaPath ?? defaults.JsonResumeSchemaPath,
 			TelemetryEnabled = overrides.TelemetryEnabled ?? defaults.TelemetryEnabled,
 			TelemetryStoragePath = overrides.TelemetryStoragePath ?? defaults.TelemetryStoragePath,
