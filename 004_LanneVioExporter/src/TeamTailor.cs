@@ -14,11 +14,11 @@ public class TeamTailor
 {
     /// <summary>
     /// Maps JSON Resume to the intermediate CAP schema, then CAP to the TeamTailor format; both
-    /// mapping files are read relative to the working directory.
+    /// mapping files are read from the mappings folder beside the application.
     /// </summary>
     public static async Task<JsonNode?> Export(JsonNode? json, CancellationToken ct = default)
     {
-        var spec = MappingLoader.LoadMapping(Path.Combine("mappings", "jsonresume-to-cap.yml"));
+        var spec = MappingLoader.LoadMapping(Path.Combine(AppContext.BaseDirectory, "mappings", "jsonresume-to-cap.yml"));
         Trace.TraceInformation($"[MAP] Loaded: {spec.MappingId} v{spec.MappingVersion} from={spec.Source} to={spec.Target}");
 
         // Traces every field rule for diagnosis; this runs even when json is null.
@@ -50,7 +50,7 @@ public class TeamTailor
         var cap = await transformer.TransformAsync(json, spec, CancellationToken.None);
         TryWriteDebugCap(cap);
 
-        var outSpec = MappingLoader.LoadMapping(Path.Combine("mappings", "cap-to-teamtailor-json.yml"));
+        var outSpec = MappingLoader.LoadMapping(Path.Combine(AppContext.BaseDirectory, "mappings", "cap-to-teamtailor-json.yml"));
         return await transformer.TransformAsync(cap, outSpec, ct);
     }
 
