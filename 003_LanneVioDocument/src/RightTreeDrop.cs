@@ -6,10 +6,10 @@ public enum DropOutcome
     Replaced,
     SectionPlaced,
     ItemInserted,
-    ItemAlreadyPresent
+    ItemAlreadyPresent,
+    PromotedToRoot = Replaced,
+    AddedOneDeeper = ItemInserted
 }
-
-public readonly record struct DropResult<TNode>(DropOutcome Outcome, TNode? Node) where TNode : class;
 
 public static class RightTreeDrop
 {

@@ -1,16 +1,16 @@
 using LanneVio.Abstractions;
-using LanneVio.Modules.Customizer;
+using LanneVio.Modules.AiCustomizer;
 using LanneVio.SharedResources;
 using System.ComponentModel;
 
-namespace LanneVio.Modules.AiCustomizer
+namespace LanneVio.Modules.Customizer
 {
     /// <summary>
     /// Job-ad driven variant of the customize panel: an AI service picks entries from the left
     /// (master) tree, they are copied into the right tree, and each AI-added right node is tinted
     /// and given a hover tip from its confidence.
     /// </summary>
-    public sealed class AICustomizePanel : BaseCustomizePanel
+    public sealed class CustomizePanel : BaseCustomizePanel
     {
         private const int _defaultMaxAiSelections = 5;
         private const int _rerankCandidateMultiplier = 3;
@@ -51,11 +51,13 @@ namespace LanneVio.Modules.AiCustomizer
         /// selection engine, but colour banding uses fixed thresholds.
         /// </summary>
         private int _minAiConfidencePercent = _defaultMinAiConfidencePercent;
+        private const int _jobAdRowHeight = 180;
+        private bool _aiControlsVisible = true;
         private static readonly Color _confidenceHighBackColor = Color.FromArgb(226, 246, 234);
         private static readonly Color _confidenceMediumBackColor = Color.FromArgb(255, 246, 214);
         private static readonly Color _confidenceLowBackColor = Color.FromArgb(255, 229, 229);
 
-        public AICustomizePanel(
+        public CustomizePanel(
             IAiRewriteAssistant aiAssistant,
             IAiPromptService aiPromptService,
             IAppLogger logger)
@@ -91,7 +93,7 @@ namespace LanneVio.Modules.AiCustomizer
                 AllowDrop = true
             };
 
-            _rightTree = new TreeView
+            _rightTree = new DropHighlightTreeView
             {
                 Dock = DockStyle.Fill,
                 AllowDrop = true
@@ -207,6 +209,49 @@ namespace LanneVio.Modules.AiCustomizer
             set => _minAiConfidencePercent = NormalizeMinConfidencePercent(value);
         }
 
+        /// <summary>Shows or hides the job-ad row.</summary>
+        [DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
+        public bool AiControlsVisible
+        {
+            get => _aiControlsVisible;
+            set
+            {
+                _aiControlsVisible = value;
+                _jobAdTextBox.Parent!.Visible = value;
+                _table.RowStyles[2].Height = value ? _jobAdRowHeight : 0;
+            }
+        }
+
+        /// <summary>True while the right tree holds a node added by the AI extraction.</summary>
+        public bool HasAiGeneratedContent => _aiMetadataByRightNode.Keys.Any(IsInRightTree);
+
+        public bool IsJobAdFocused => _jobAdTextBox.Focused;
+
+        /// <summary>
+        /// Called by the host after RightTreeChanged: drops the AI metadata of nodes that have left
+        /// the right tree and repaints it. Raises no event.
+        /// </summary>
+        public void HandleRightTreeChanged()
+        {
+            foreach (TreeNode key in _aiMetadataByRightNode.Keys.Where(key => !IsInRightTree(key)).ToArray())
+            {
+                _aiMetadataByRightNode.Remove(key);
+            }
+
+            _rightTree.Invalidate();
+        }
+
+        private bool IsInRightTree(TreeNode node)
+        {
+            TreeNode root = node;
+            while (root.Parent is not null)
+            {
+                root = root.Parent;
+            }
+
+            return _rightTree.Nodes.Contains(root);
+        }
+
         /// <summary>
         /// Kopierer trestrukturen fra den vanlige CustomizePanel.
         /// </summary>
@@ -244,14 +289,14 @@ namespace LanneVio.Modules.AiCustomizer
         /// <summary>
         /// Runs one or two AI passes. A wide first pass is used, then a rerank when it returns more
         /// than MaxAiSelections. The surviving picks are inserted into the right tree and tagged
-        /// with their confidence.
+        /// with their confidence. Returns true when the picks were added.
         /// </summary>
-        public async Task RunAiExtractionAsync()
+        public async Task<bool> RunAiExtractionAsync()
         {
             if (_leftTree.Nodes.Count == 0)
             {
                 MessageBox.Show(this, Resource1.AICustomizer_Error_NoMasterData, Resource1.AICustomizer_Caption, MessageBoxButtons.OK, MessageBoxIcon.Information);
-                return;
+                return false;
             }
 
             // The text is trimmed before it is checked and sent, so an ad made only of whitespace
@@ -260,7 +305,7 @@ namespace LanneVio.Modules.AiCustomizer
             if (string.IsNullOrWhiteSpace(jdText))
             {
                 MessageBox.Show(this, Resource1.AICustomizer_Error_NoJobAd, Resource1.AICustomizer_Caption, MessageBoxButtons.OK, MessageBoxIcon.Information);
-                return;
+                return false;
             }
 
             IReadOnlyList<AICustomizerNodeCatalog.NodeCatalogItem> nodeCatalog =
@@ -301,7 +346,7 @@ namespace LanneVio.Modules.AiCustomizer
                         Resource1.AICustomizer_Caption,
                         MessageBoxButtons.OK,
                         MessageBoxIcon.Warning);
-                    return;
+                    return false;
                 }
 
                 IReadOnlyDictionary<string, TreeNode> firstPassNodeById =
@@ -413,6 +458,7 @@ namespace LanneVio.Modules.AiCustomizer
                     Resource1.AICustomizer_Caption,
                     MessageBoxButtons.OK,
                     MessageBoxIcon.Warning);
+                return true;
             }
             catch (Exception ex)
             {
@@ -430,6 +476,8 @@ namespace LanneVio.Modules.AiCustomizer
             {
                 SetWaitCursor(false);
             }
+
+            return false;
         }
 
         private void AttachJobAdControlsUnderMasterdata()
@@ -885,7 +933,7 @@ namespace LanneVio.Modules.AiCustomizer
             TreeNode? node = LeftTree.SelectedNode;
             // The keyboard add follows the same rule as dragging, so only nodes that may be copied
             // can be added.
-            if (node is null || GetDragEffect(node, copy: true) != DragDropEffects.Copy)
+            if (node is null || GetDragEffect(node, allowRoot: true) != DragDropEffects.Copy)
             {
                 return;
             }
@@ -1021,7 +1069,7 @@ namespace LanneVio.Modules.AiCustomizer
             // same copy rule as dragging.
             if ((ModifierKeys & Keys.Shift) == Keys.Shift && ReferenceEquals(tree, LeftTree))
             {
-                if (GetDragEffect(hit.Node, copy: true) == DragDropEffects.Copy)
+                if (GetDragEffect(hit.Node, allowRoot: true) == DragDropEffects.Copy)
                 {
                     AddToRightTree(hit.Node);
                 }

@@ -333,7 +333,7 @@ public static class AICustomizerSelectionEngine
         // Accepts "$.a[0].b" style only: dotted names with optional numeric indexes. Other text is
         // ignored.
         var regex = Regex.Matches(aiResponseText, @"\$\.[A-Za-z0-9_]+(?:\[\d+\])?(?:\.[A-Za-z0-9_]+(?:\[\d+\])?)*");
-        return regex
+        return regex.Cast<Match>()
             .Select(match => match.Value)
             .Where(path => !string.IsNullOrWhiteSpace(path))
             .Distinct(StringComparer.OrdinalIgnoreCase)
@@ -423,7 +423,7 @@ public static class AICustomizerSelectionEngine
         }
 
         var tokens = path[2..]
-            .Split('.', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+            .Split('.', StringSplitOptions.RemoveEmptyEntries).Select(token => token.Trim()).Where(token => token.Length > 0).ToArray();
 
         if (tokens.Length == 0)
         {
@@ -558,7 +558,7 @@ public static class AICustomizerSelectionEngine
         // Last resort: bare node-/id- tokens carry no confidence, so the threshold is not applied
         // to them.
         var values2 = Regex.Matches(aiResponseText, @"\b(?:node|id)-\d+\b", RegexOptions.IgnoreCase);
-        return values2
+        return values2.Cast<Match>()
             .Select(match => match.Value)
             .Where(id => !string.IsNullOrWhiteSpace(id))
             .Distinct(StringComparer.OrdinalIgnoreCase)

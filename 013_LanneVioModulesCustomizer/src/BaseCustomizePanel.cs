@@ -151,6 +151,7 @@ namespace LanneVio.Modules.Customizer
             LeftTree.Nodes.Add(rootNode);
             LeftTree.EndUpdate();
             LeftTree.CollapseAll();
+            LeftTreeChanged?.Invoke(this, EventArgs.Empty);
         }
 
         protected void TreeViewLeft_NodeMouseHover(object sender, TreeNodeMouseHoverEventArgs e)
@@ -700,14 +701,20 @@ namespace LanneVio.Modules.Customizer
             }
 
             // If the level 1 parent is missing from the right tree, it is created by text before
-            // the level 2 node is inserted.
+            // the level 2 node is inserted; in trial mode only while the limit allows a new section.
+            var level1Target = TreeViewHelper.FindNodeByText(l0m.Nodes, l1Target);
+            if (IsTrialMode && level1Target == null && CountLevel1Nodes(RightTree) >= MaxLevel1NodesInTrial)
+            {
+                OnTrialLimitReached();
+                return;
+            }
             var level2Node = TreeViewHelper.InsertLevel2Node(
-                TreeViewHelper.FindNodeByText(l0m.Nodes, l1Target) ?? l0m.Nodes.Add(l1Target),
+                level1Target ?? l0m.Nodes.Add(l1Target),
                 draggedNode);
             RightTreeChanged?.Invoke(this, EventArgs.Empty);
         }
 
-        protected static void AddNodesRecursively(TreeView tv, TreeNode parent, JsonElement el)
+        protected internal static void AddNodesRecursively(TreeView tv, TreeNode parent, JsonElement el)
         {
             switch (el.ValueKind)
             {
