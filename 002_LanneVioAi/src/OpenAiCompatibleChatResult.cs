@@ -4,11 +4,14 @@ namespace LanneVio.Ai;
 /// Compared by value; the optional fields default to null when omitted.
 /// </summary>
 public sealed record OpenAiCompatibleChatResult(
-    bool IsSuccessStatusCode,
+    bool Success,
     int StatusCode,
-    string Content,
+    string? Content,
     string? FinishReason = null,
     int? PromptTokens = null,
     int? CompletionTokens = null,
     int? TotalTokens = null,
-    string? RawResponseBody = null);
+    string? RawResponseBody = null)
+{
+    public bool IsSuccessStatusCode => Success;
+}

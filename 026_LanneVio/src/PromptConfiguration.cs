@@ -156,7 +156,8 @@ internal sealed class PromptConfiguration
         SystemInstructionByTone =
         {
             ["HeuristicAnalyzer"] = DefaultHeuristicAnalyzerSystemInstruction,
-            ["ValidationAssistant"] = DefaultValidationAssistantSystemInstruction
+            ["ValidationAssistant"] = DefaultValidationAssistantSystemInstruction,
+            ["AiAssistedCvManipulator"] = DefaultAiCvManipulatorSystemInstruction
         }
     };
     /// <summary>
