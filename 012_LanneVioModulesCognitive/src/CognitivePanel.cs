@@ -6,15 +6,16 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using LanneVio.Abstractions;
 using LanneVio.Modules.Matcher.Core;
+using LanneVio.Modules.Matcher.UI;
 using LanneVio.SharedResources;
 
-namespace LanneVio.Modules.Matcher.UI;
+namespace LanneVio.Modules.Cognitive;
 
 /// <summary>
 /// Panel for comparing a résumé with a job posting. It holds the résumé JSON, shows it as a tree,
 /// and fills the score label, the advice box and the requirement grid when a match runs.
 /// </summary>
-public sealed class MatchPanel : UserControl
+public sealed class CognitivePanel : UserControl
 {
     public event EventHandler<AddToCustomCvEventArgs>? AddToCustomCvRequested;
 
@@ -29,14 +30,17 @@ public sealed class MatchPanel : UserControl
     private readonly ToolStripMenuItem _miLoadCv;
     private readonly ToolStripMenuItem _miLoadCvFromGithub;
     private readonly ToolStripMenuItem _miLoadJobDescription;
+    private readonly ToolStripMenuItem _miLoadJobDescriptionFromUrl;
     private readonly ToolStripMenuItem _menuExit;
     private readonly ToolStripSeparator _menuSeparator;
     private readonly ToolStripSeparator _menuSeparatorLoad;
 
-    public event EventHandler? LoadCvRequested;
     public event EventHandler? LoadCvFromGithubRequested;
     public event EventHandler? LoadJobDescriptionRequested;
-    public event EventHandler? MatchCompleted;
+    public event EventHandler? LoadJobDescriptionFromUrlRequested;
+    public event EventHandler? ResumeLoaded;
+    public event EventHandler? JobDescriptionLoaded;
+    public event EventHandler? AnalysisCompleted;
 
     private ToolStripMenuItem? _menuRoot;
     private ToolStripMenuItem? _menuRun;
@@ -46,7 +50,7 @@ public sealed class MatchPanel : UserControl
     private string? _currentResumeJson;
     private readonly ILicenseContext _license;
 
-    public MatchPanel(ILicenseContext license)
+    public CognitivePanel(ILicenseContext license)
     {
         _tvResume = new TreeView { Dock = DockStyle.Fill, HideSelection = false };
         _tbJobFull = new TextBox
@@ -81,6 +85,7 @@ public sealed class MatchPanel : UserControl
         _miLoadCv = new ToolStripMenuItem(Resource1.CognitivePanel_MenuOpenCv);
         _miLoadCvFromGithub = new ToolStripMenuItem(Resource1.Menu_ReadFromGithub);
         _miLoadJobDescription = new ToolStripMenuItem(Resource1.CognitivePanel_MenuOpenJd);
+        _miLoadJobDescriptionFromUrl = new ToolStripMenuItem(Resource1.Menu_ReadJobAdFromUrl);
         _menuExit = new ToolStripMenuItem(Resource1.Menu_Exit);
         _menuSeparator = new ToolStripSeparator();
         _menuSeparatorLoad = new ToolStripSeparator();
@@ -143,16 +148,25 @@ public sealed class MatchPanel : UserControl
 
     public TreeView ResumeTree => _tvResume;
 
+    public bool IsJobDescriptionFocused => _tbJobFull.Focused;
+
+    public void SetGitHubReadEnabled(bool enabled)
+    {
+        _miLoadCvFromGithub.Enabled = enabled;
+    }
+
 
     public void SetResumeJson(string? json)
     {
         _currentResumeJson = json;
         PopulateResumeTree(json);
+        ResumeLoaded?.Invoke(this, EventArgs.Empty);
     }
 
     public void SetJobDescription(string? jobDescription)
     {
         _tbJobFull.Text = jobDescription ?? string.Empty;
+        JobDescriptionLoaded?.Invoke(this, EventArgs.Empty);
     }
 
     public void AttachMenu(
@@ -184,9 +198,10 @@ public sealed class MatchPanel : UserControl
         // This is an async void handler. RunAsync catches its own exceptions, which keeps failures
         // out of the message loop.
         _menuRun.Click += async (_, __) => await RunAsync();
-        _miLoadCv.Click += (_, __) => LoadCvRequested?.Invoke(this, EventArgs.Empty);
+        _miLoadCv.Click += (_, __) => LoadCvFromFile();
         _miLoadCvFromGithub.Click += (_, __) => LoadCvFromGithubRequested?.Invoke(this, EventArgs.Empty);
         _miLoadJobDescription.Click += (_, __) => LoadJobDescriptionRequested?.Invoke(this, EventArgs.Empty);
+        _miLoadJobDescriptionFromUrl.Click += (_, __) => LoadJobDescriptionFromUrlRequested?.Invoke(this, EventArgs.Empty);
 
         _menuExit.Click += (_, __) => menuStrip.FindForm()?.Close();
 
@@ -202,6 +217,7 @@ public sealed class MatchPanel : UserControl
         _menuRoot.DropDownItems.Add(_miLoadCv);
         _menuRoot.DropDownItems.Add(_miLoadCvFromGithub);
         _menuRoot.DropDownItems.Add(_miLoadJobDescription);
+        _menuRoot.DropDownItems.Add(_miLoadJobDescriptionFromUrl);
         _menuRoot.DropDownItems.Add(_menuSeparator);
         _menuRoot.DropDownItems.Add(_menuExit);
 
@@ -238,6 +254,29 @@ public sealed class MatchPanel : UserControl
             _menuRun?.Dispose();
             _menuRoot?.Dispose();
         };
+    }
+
+    /// <summary>
+    /// Opens a résumé JSON file into the panel.
+    /// </summary>
+    private void LoadCvFromFile()
+    {
+        using var dialog = new OpenFileDialog
+        {
+            Title = Resource1.CognitivePanel_MenuOpenCv,
+            Filter = Resource1.CognitivePanel_CvFilter,
+            CheckFileExists = true
+        };
+        if (dialog.ShowDialog(this) != DialogResult.OK) return;
+
+        try
+        {
+            SetResumeJson(File.ReadAllText(dialog.FileName));
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
+            _lblScores.Text = exception.Message;
+        }
     }
 
     private void InitGrid()
@@ -382,7 +421,7 @@ public sealed class MatchPanel : UserControl
     {
         // The license check comes before the résumé check, so a disabled module reports that state
         // even when no résumé is loaded.
-        if (!_license.IsModuleIncluded(EnumAppModules.Matcher.ToString()))
+        if (!_license.IsModuleIncluded(EnumAppModules.CognitiveAssistant.ToString()))
         {
             _lblScores.Text = Resource1.MatchPanel_ModuleDisabled;
             _tbRecommendations.Text = string.Empty;
@@ -396,6 +435,13 @@ public sealed class MatchPanel : UserControl
             return;
         }
 
+        if (string.IsNullOrWhiteSpace(_tbJobFull.Text))
+        {
+            _lblScores.Text = Resource1.MatchPanel_NoJobDescription;
+            _tbRecommendations.Text = string.Empty;
+            return;
+        }
+
         try
         {
             _lblScores.Text = Resource1.MatchPanel_Running;
@@ -404,7 +450,7 @@ public sealed class MatchPanel : UserControl
             // resumes on the UI thread, so the control updates that follow run on the UI thread.
             var resumeModel = await Task.Run(() => ResumeModel.FromJson(_currentResumeJson));
 
-            var postingSecCfg = JobParseConfigLoader.Load("job_sections.json");
+            var postingSecCfg = JobParseConfigLoader.Load(System.IO.Path.Combine(AppContext.BaseDirectory, "job_sections.json"));
             // The posting is read from the text box at run time, so edits made after
             // SetJobDescription are included.
             var posting = JobParser.Parse(_tbJobFull.Text, postingSecCfg);
@@ -419,9 +465,9 @@ public sealed class MatchPanel : UserControl
             _lblScores.Text = string.Format(System.Globalization.CultureInfo.CurrentCulture, Resource1.MatchPanel_ScoreSummaryFormat, summary.Ansvarsomrader.Score, summary.Hovedoppgaver.Score, summary.Kvalifikasjoner.Score, summary.OverallScore);
             _tbRecommendations.Text = FormatRecommendations(
                 MatchRecommendationBuilder.Build(summary, requirementLinks, 3));
-            // MatchCompleted is raised after the scores and advice are shown, but before the grid
+            // AnalysisCompleted is raised after the scores and advice are shown, but before the grid
             // rows are rebuilt.
-            MatchCompleted?.Invoke(this, EventArgs.Empty);
+            AnalysisCompleted?.Invoke(this, EventArgs.Empty);
 
             // Old rows are cleared only on success. If matching fails, the catch block leaves the
             // previous grid in place.
