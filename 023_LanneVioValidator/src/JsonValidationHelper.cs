@@ -866,8 +866,8 @@ public class JsonValidationHelper
     private static string EscapeJsonPointer(string segment)
     {
         return segment
-            .Replace("~", "~0", StringComparison.Ordinal)
-            .Replace("/", "~1", StringComparison.Ordinal);
+            .Replace("~", "~0")
+            .Replace("/", "~1");
     }
 
     /// <summary>

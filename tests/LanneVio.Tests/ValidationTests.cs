@@ -1,0 +1,48 @@
+using LanneVio.Validator;
+using Xunit;
+
+namespace LanneVio.Tests;
+
+public class ValidationTests
+{
+    [Theory]
+    [InlineData("sampleresume_en.json")]
+    [InlineData("sampleresume_nb_NO.json")]
+    public void Sample_resume_passes_the_schema(string fileName)
+    {
+        var json = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "sampledata", fileName));
+
+        var result = new JsonValidationHelper().ValidateSchema(JsonValidationHelper.NormalizeJson(json));
+
+        Assert.True(result.IsValid, string.Join("; ", result.Errors.Select(e => e.Message + " at " + e.Path)));
+    }
+
+    [Fact]
+    public void Bad_date_and_wrong_shape_are_reported_with_paths_and_suggestions()
+    {
+        const string json = """{"basics":{"name":"Kari","phone":12345678},"work":[{"name":"Fjord AS","startDate":"2019/05"}],"skills":{"name":"C#"}}""";
+
+        var result = new JsonValidationHelper().ValidateSchema(JsonValidationHelper.NormalizeJson(json));
+
+        Assert.False(result.IsValid);
+        var date = Assert.Single(result.Errors, e => e.Path == "/work/0/startDate");
+        Assert.Contains("yyyy-MM-dd", date.Suggestion);
+        Assert.Contains(result.Errors, e => e.Path == "/basics/phone" && e.Message.StartsWith("type") && e.Suggestion != null);
+        Assert.Contains(result.Errors, e => e.Path == "/skills" && e.Message.Contains("array") && e.Suggestion != null);
+        Assert.Equal(3, result.Errors.Count);
+    }
+
+    [Fact]
+    public void Unparsable_json_gives_one_error_without_path()
+    {
+        var helper = new JsonValidationHelper();
+
+        var result = helper.ValidateSchema("{\"basics\": {\"name\": \"Kari\",}");
+
+        var error = Assert.Single(result.Errors);
+        Assert.False(result.IsValid);
+        Assert.Null(error.Path);
+        Assert.NotNull(error.Suggestion);
+        Assert.False(helper.ValidateAndReportJson("{", out _));
+    }
+}
