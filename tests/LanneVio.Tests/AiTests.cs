@@ -9,6 +9,8 @@ using Xunit;
 
 namespace LanneVio.Tests;
 
+// Windows Forms controls under Mono must not be built on two threads at once.
+[Collection("WinForms")]
 public class AiTests
 {
     /// <summary>Records the request and answers with a fixed status and body.</summary>

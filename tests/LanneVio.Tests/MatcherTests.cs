@@ -7,6 +7,7 @@ using Xunit;
 
 namespace LanneVio.Tests;
 
+[Collection("WinForms")]
 public class MatcherTests
 {
     private const string Posting =
