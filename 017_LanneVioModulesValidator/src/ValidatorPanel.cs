@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
+using LanneVio.Shared;
 using LanneVio.Validator;
 
 namespace LanneVio.Modules.Validator;
@@ -9,7 +10,9 @@ namespace LanneVio.Modules.Validator;
 public enum ValidatorTarget
 {
     Right,
-    Left
+    Left,
+    MasterData = Left,
+    AICustomizedCV = Right
 }
 
 /// <summary>
@@ -83,10 +86,13 @@ public sealed class ValidatorPanel : UserControl
         Controls.Add(root);
     }
 
-    public static ValidatorTarget SelectedTarget => ValidatorTarget.Left;
+    private static ValidatorTarget _selectedTarget = ValidatorTarget.Left;
+
+    public static ValidatorTarget SelectedTarget => _selectedTarget;
 
     public static void SetTarget(ValidatorTarget target)
     {
+        _selectedTarget = target;
     }
 
     public void SetPendingState(bool hasPending, bool isValid, string? path)

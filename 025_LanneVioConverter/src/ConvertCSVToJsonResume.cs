@@ -22,8 +22,17 @@ namespace LanneVio.Converter
         public sealed record SocialProfiles(Profile[] Profiles);
 
 
-        public static Aliases AliasesCfg { get; }
-        public static SocialProfiles SocialCfg { get; }
+        public static Aliases AliasesCfg { get; } = Load<Aliases>("linkedin-aliases.json");
+        public static SocialProfiles SocialCfg { get; } = Load<SocialProfiles>("linkedin-social-profiles.json");
+
+        /// <summary>
+        /// Reads a configuration file shipped beside the application; null when the file is missing.
+        /// </summary>
+        private static T Load<T>(string fileName) where T : class
+        {
+            var path = Path.Combine(AppContext.BaseDirectory, fileName);
+            return File.Exists(path) ? JsonSerializer.Deserialize<T>(File.ReadAllText(path)) : null;
+        }
     }
 
     /// <summary>

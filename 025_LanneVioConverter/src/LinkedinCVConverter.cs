@@ -806,8 +806,9 @@ namespace LanneVio.Converter
 
                 if (t.IsEnum)
                 {
-                    // Matching ignores case, and Enum.TryParse also accepts numeric strings.
-                    if (Enum.TryParse(t, s, true, out var ev))
+                    // Matching ignores case, and Enum.Parse also accepts numeric strings; net48 has
+                    // no non-generic TryParse, so a failure throws into the catch below.
+                    if (Enum.Parse(t, s, true) is { } ev)
                     {
                         return ev;
                     }

@@ -570,7 +570,7 @@ public partial class MainForm : Form
 			"Teamtailor",
 			StringComparison.OrdinalIgnoreCase))
 		{
-			return ExportKind.TeamTailor;
+			return ExportKind.Teamtailor;
 		}
 		return ExportKind.JsonResume;
 	}
