@@ -1,3 +1,5 @@
+using System.Windows.Forms;
+using LanneVio.Modules.Validator;
 using LanneVio.Validator;
 using Xunit;
 
@@ -30,6 +32,21 @@ public class ValidationTests
         Assert.Contains(result.Errors, e => e.Path == "/basics/phone" && e.Message.StartsWith("type") && e.Suggestion != null);
         Assert.Contains(result.Errors, e => e.Path == "/skills" && e.Message.Contains("array") && e.Suggestion != null);
         Assert.Equal(3, result.Errors.Count);
+    }
+
+    [Fact]
+    public void Validation_tab_lists_each_error_with_line_path_and_suggestion()
+    {
+        var result = new JsonValidationHelper().ValidateSchema("""{"work":[{"name":"Fjord AS","startDate":"2019/05"}]}""");
+        using var panel = new ValidatorPanel();
+
+        panel.ShowResult(result, path => path == "/work/0/startDate" ? 4 : null);
+
+        var list = panel.Controls.OfType<ListView>().Single();
+        var row = Assert.Single(list.Items.Cast<ListViewItem>());
+        Assert.Equal(new[] { "4", "/work/0/startDate", result.Errors[0].Message, result.Errors[0].Suggestion },
+            row.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text));
+        Assert.Contains("Suggestion 1: " + result.Errors[0].Suggestion, panel.Controls.OfType<TableLayoutPanel>().Single().Controls[0].Text);
     }
 
     [Fact]
