@@ -42,6 +42,7 @@ public static class Import
             ".xml" => ImportFormat.EuropassCv,
             ".pdf" => ImportFormat.PdfResume,
             ".docx" => ImportFormat.WordResume,
+            ".zip" => ImportFormat.LinkedinCV,
             _ => ImportFormat.JsonResume
         };
     }

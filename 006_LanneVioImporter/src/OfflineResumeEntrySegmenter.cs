@@ -40,7 +40,7 @@ internal sealed partial class OfflineResumeEntrySegmenter
             // Header lines for an entry come only from lines since the previous date line,
             // skipping bullets and other dated lines, so one entry's details never become the next
             // entry's headers.
-            var previousLines = sectionLines[(previousDateLine + 1)..index]
+            var previousLines = sectionLines.Skip(previousDateLine + 1).Take(index - previousDateLine - 1)
                 .Where(line => !line.IsBullet)
                 .Where(line => !DateRangeRegex().IsMatch(line.Text))
                 .Select(line => new ResumeEntryValue(line.Text, line.SourceBlockId))
@@ -76,7 +76,7 @@ internal sealed partial class OfflineResumeEntrySegmenter
                 ? markers[markerIndex + 1].HeaderStart
                 : sectionLines.Length;
             // Bullet marks and spaces are trimmed first, and lines left empty are dropped.
-            var detailLines = sectionLines[(marker.DateLineIndex + 1)..end]
+            var detailLines = sectionLines.Skip(marker.DateLineIndex + 1).Take(end - marker.DateLineIndex - 1)
                 .Select(line => new ResumeEntryValue(
                     line.Text.TrimStart('•', '-', '–', '*', ' '),
                     line.SourceBlockId))
@@ -92,7 +92,7 @@ internal sealed partial class OfflineResumeEntrySegmenter
     private static List<ResumeEntryValue> SplitColumns(string value, string sourceBlockId)
     {
         return value
-            .Split('|', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+            .Split('|', StringSplitOptions.RemoveEmptyEntries).Select(part => part.Trim())
             .Where(part => !string.IsNullOrWhiteSpace(part))
             .Select(part => new ResumeEntryValue(part, sourceBlockId))
             .ToList();

@@ -233,7 +233,7 @@ internal sealed partial class OfflineResumeFieldMapper
             // The text is split at most once, on the first ':' or '|'. For example, "Engelsk:
             // flytende | muntlig" gives the language "Engelsk" and the fluency "flytende |
             // muntlig". A line with no separator gets no fluency.
-            string[] parts = line.Text.Split([':', '|'], 2, StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries);
+            string[] parts = line.Text.Split([':', '|'], 2).Select(part => part.Trim()).Where(part => part.Length > 0).ToArray();
             if (parts.Length == 0)
             {
                 continue;
@@ -361,7 +361,7 @@ internal sealed partial class OfflineResumeFieldMapper
             _educationInstitutionTerms);
 
     private IEnumerable<string> SplitList(string value) =>
-        value.Split(_listSeparators, StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries)
+        value.Split(_listSeparators, StringSplitOptions.RemoveEmptyEntries).Select(item => item.Trim())
             .Select(item => item.TrimStart('-', '–', '*', ' '))
             .Where(item => !string.IsNullOrWhiteSpace(item));
 

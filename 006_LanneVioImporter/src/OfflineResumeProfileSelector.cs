@@ -17,5 +17,5 @@ internal sealed record ClassifiedResumeHeading(
 /// </summary>
 internal sealed record OfflineResumeSectionClassification(
     IReadOnlyList<ClassifiedResumeLine> Lines,
-    IReadOnlySet<string> HeadingBlockIds,
+    IReadOnlyCollection<string> HeadingBlockIds,
     IReadOnlyList<ClassifiedResumeHeading> Headings);

@@ -23,7 +23,7 @@ internal sealed class OfflineResumeSectionClassifier
         // choice. An unknown target makes ParseSection throw, so a bad rule fails construction.
         SectionRuleChoice[] sectionRuleChoices = [
             .. configuration.EffectiveRuleSet.EnabledRules
-                .Where(static rule => rule.RuleType == OfflineResumeImportRuleType.Section &&
+                .Where(static rule => rule.RuleType == OfflineResumeImportRuleType.SectionHeading &&
                     !string.IsNullOrWhiteSpace(rule.Target))
                 .SelectMany(static rule => rule.Values.Select(alias => new SectionRuleChoice(
                     OfflineResumeText.NormalizeKey(alias),

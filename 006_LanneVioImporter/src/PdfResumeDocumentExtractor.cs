@@ -19,7 +19,7 @@ internal sealed class PdfResumeDocumentExtractor : IResumeDocumentExtractor
             AddWords(words, page);
             // Blank and whitespace-only lines are dropped. The id is 1-based and the order
             // 0-based, and both run on across pages.
-            foreach (var text in ContentOrderTextExtractor.GetText(page, true).Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+            foreach (var text in ContentOrderTextExtractor.GetText(page, true).Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries).Select(text => text.Trim())
                 .Where(text => !string.IsNullOrWhiteSpace(text)))
                 lines.Add(new ExtractedResumeLine(
                     text,
@@ -66,7 +66,7 @@ internal sealed class PdfResumeDocumentExtractor : IResumeDocumentExtractor
     {
         // Non-finite sizes are ignored, and if none remain the result is null. Sizes 9, 10, 14
         // give 10, and 10, 12 give 11.
-        var ordered = values.Where(double.IsFinite).Order().ToArray();
+        var ordered = values.Where(value => !double.IsNaN(value) && !double.IsInfinity(value)).Order().ToArray();
         return ordered.Length == 0
             ? null
             : ordered.Length % 2 == 0 ? (ordered[ordered.Length / 2 - 1] + ordered[ordered.Length / 2]) / 2 : ordered[ordered.Length / 2];

@@ -11,4 +11,10 @@ public sealed class ResumeImportException : Exception
     /// Typed code kept so hosts can act on the cause without parsing the message.
     /// </summary>
     public ResumeImportError Error { get; }
+
+    public ResumeImportException(ResumeImportError error, string? message = null)
+        : base(message ?? $"The resume could not be imported: {error}.")
+    {
+        Error = error;
+    }
 }
