@@ -41,10 +41,11 @@ public sealed class ViewerServer
             probe.Stop();
 
             _baseUri = new Uri($"http://127.0.0.1:{port}/");
-            _listener = new HttpListener();
-            _listener.Prefixes.Add(_baseUri.ToString());
-            _listener.Start();
-            _ = Task.Run(() => ListenAsync(_listener));
+            var listener = new HttpListener();
+            listener.Prefixes.Add(_baseUri.ToString());
+            listener.Start();
+            _listener = listener;
+            _ = Task.Run(() => ListenAsync(listener));
         }
 
         return Task.FromResult(_baseUri!);
