@@ -199,8 +199,8 @@ static IResult OpenAiReply(JsonNode body)
 //  - it asks to select catalog ids for a job ad ("selected"/"matchedIds" and objects with an id and
 //    text): the ids whose text shares the most words with the rest of the prompt, best first, each with
 //    a confidence relative to the best;
-//  - it lists validation issues ("- message [path]" lines): one suggestion per issue;
 //  - it holds an instruction and CV data: the CV with the instruction applied in the plainest way;
+//  - it lists validation issues ("- message [path]" lines): one suggestion per issue;
 //  - otherwise: a short account of what the prompt holds.
 static string Answer(string prompt)
 {
@@ -239,17 +239,17 @@ static string Answer(string prompt)
         return reply.ToJsonString();
     }
 
+    var task = Regex.Match(prompt, @"(?is)(?:Instruksjon|Instruction):\s*(?<instruction>.*?)\s*(?:CV-data|CV data):\s*(?<cv>.*)$");
+    if (task.Success)
+    {
+        return ApplyInstruction(task.Groups["instruction"].Value, task.Groups["cv"].Value.Trim());
+    }
+
     var issues = Regex.Matches(prompt, @"(?m)^- (?<message>.+?) \[(?<path>[^\]\r\n]*)\]\s*$");
     if (issues.Count > 0)
     {
         return $"{issues.Count} validation issue(s) found.\n" + string.Join("\n", issues.Select(issue =>
             $"- {issue.Groups["path"].Value}: {issue.Groups["message"].Value}. Correct this value in the JSON and validate again."));
-    }
-
-    var task = Regex.Match(prompt, @"(?is)(?:Instruksjon|Instruction):\s*(?<instruction>.*?)\s*(?:CV-data|CV data):\s*(?<cv>.*)$");
-    if (task.Success)
-    {
-        return ApplyInstruction(task.Groups["instruction"].Value, task.Groups["cv"].Value.Trim());
     }
 
     var words = Words(prompt).ToList();
