@@ -9,7 +9,9 @@ namespace LanneVio.Modules.Validator;
 public enum ValidatorTarget
 {
     Right,
-    Left
+    Left,
+    MasterData = Left,
+    AICustomizedCV = Right
 }
 
 /// <summary>

@@ -5,3 +5,12 @@ internal readonly record struct ImportedResumeDraftValidationResult(
     bool IsValid,
     ImportedResumeDraftValidationError Error,
     string? Detail = null);
+
+/// <summary>Why an imported resume draft was rejected.</summary>
+internal enum ImportedResumeDraftValidationError
+{
+    None,
+    Empty,
+    RootNotObject,
+    InvalidJson
+}

@@ -73,8 +73,8 @@ internal static class ImportedResumeReviewAnalyzer
                     differences.Add(new ImportedResumeDifference(
                         path,
                         ImportedResumeDifferenceKind.Added,
-                        Before: null,
-                        After: draftValue));
+                        PreviousValue: null,
+                        CurrentValue: draftValue));
                     continue;
                 }
 
@@ -84,7 +84,7 @@ internal static class ImportedResumeReviewAnalyzer
                         path,
                         ImportedResumeDifferenceKind.Missing,
                         baselineValue,
-                        After: null));
+                        CurrentValue: null));
                     continue;
                 }
 

@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Net.NetworkInformation;
 using System.Net.Http;
-using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
@@ -11,7 +10,6 @@ using System.Security.AccessControl;
 using System.Security.Principal;
 using LanneVio.Abstractions;
 using LanneVio.Modules.Customizer;
-using LanneVio.Modules.Customizer.Controls;
 using LanneVio.Modules.Cognitive;
 using LanneVio.SharedResources;
 using LanneVio.Persistence;
@@ -19,7 +17,6 @@ using LanneVio.Licensing;
 using LanneVio.MyApplication;
 using LanneVio.Platform;
 using LanneVio.Shared;
-using SimpleConfig;
 using LanneVio.Updater;
 using Microsoft.Extensions.Logging;
 using LanneVio.Importer;
@@ -97,7 +94,7 @@ public partial class MainForm : Form
             // the comparison ignores case as Windows paths do. A true result means the conflict
             // was handled and nothing is written here.
             if (string.Equals(dialog.FileName, _leftSourcePath, StringComparison.OrdinalIgnoreCase)
-                && TryHandleLeftSourceConcurrencyConflict(dialog.FileName, overwriseOnUserAction: true))
+                && TryHandleLeftSourceConcurrencyConflict(dialog.FileName, showDialog: true))
             {
                 return;
             }
@@ -335,7 +332,7 @@ public partial class MainForm : Form
     {
         // Per JSON Pointer rules "~1" is replaced before "~0", so "~01" becomes "~1" and never
         // "/".
-        return segment.Replace("~1", "/", StringComparison.Ordinal).Replace("~0", "~", StringComparison.Ordinal);
+        return segment.Replace("~1", "/").Replace("~0", "~");
     }
 
     /// <summary>
@@ -564,7 +561,7 @@ public partial class MainForm : Form
         }
         catch (Exception)
         {
-            _validationPanel.ShowAiInsight(AiOperationMessageFormatter.FormatFallbackNotice());
+            _validationPanel.ShowAiInsight(AiOperationMessageFormatter.FormatFallbackNotice(null));
         }
     }
 
@@ -626,7 +623,7 @@ public partial class MainForm : Form
             return;
         }
 
-        SavePendingLeftJson(forceReplace: true);
+        SavePendingLeftJson(showMessage: true);
     }
 
     private void validationSaveAsMenuItem_Click(object? sender, EventArgs e)
@@ -827,7 +824,7 @@ public partial class MainForm : Form
                 return;
             }
 
-            RemoveSelectedNodeWithConfirmation(_customizePanel.RightTree, requestModuleActivation: true);
+            RemoveSelectedNodeWithConfirmation(_customizePanel.RightTree, indicateNotSaved: true);
             UpdateRightSideDerivedUi();
         };
 

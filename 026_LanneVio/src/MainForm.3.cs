@@ -248,6 +248,12 @@ namespace LanneVio
             }
         }
 
+        /// <summary>Errors and alerts stay in the status bar until the next message.</summary>
+        private void SetGeneralStatus(string message, ToastType toastType) => SetGeneralStatus(message, 0);
+
+        /// <summary>Warnings stay in the status bar until the next message.</summary>
+        private void SetGeneralStatus(string message, StatusKind statusKind) => SetGeneralStatus(message, 0);
+
         private void OnStatusResetTimerTick(object? sender, EventArgs e)
         {
             // Stopping here makes the reset fire once per message instead of repeating.

@@ -5,9 +5,7 @@ using System.Runtime.InteropServices;
 using System.Security.Principal;
 using System.Windows.Forms;
 using LanneVio.Abstractions;
-using LanneVio.Ai.Contracts;
 using LanneVio.Converter;
-using LanneVio.Importer.ImporterUtilities;
 using LanneVio.Modules.AiCvManipulator;
 using LanneVio.Modules.Customizer;
 using LanneVio.MyApplication;
@@ -804,6 +802,13 @@ public partial class MainForm : Form
                 MessageBox.Show(Localizer.Get("Msg_ExportFailedOrIsEmpty"), Localizer.Get("Caption_Error"), MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         });
+    }
+
+    /// <summary>Exports through the export handler of the chosen modules.json format; null when none serves it.</summary>
+    private async Task<string?> TryExportWithPluginAsync(string json, ModuleFormatInfo format, CancellationToken cancellationToken)
+    {
+        var handler = _availableReadFormats.FindExportHandler(format.Format.Id);
+        return handler is null ? null : await ResumeFileWorkflow.ExportAsync(handler, json, cancellationToken);
     }
 
     private bool TryValidateJsonResumeExport(string json)

@@ -7,7 +7,6 @@ using LanneVio.GitHub;
 using LanneVio.Modules.AiCvManipulator;
 using LanneVio.Modules.Customizer;
 using LanneVio.Modules.Validator;
-using LanneVio.Modules.Validator.Services;
 using LanneVio.Platform;
 using LanneVio.Importer;
 using LanneVio.Persistence;
@@ -570,7 +569,7 @@ public partial class MainForm : Form
 			"Teamtailor",
 			StringComparison.OrdinalIgnoreCase))
 		{
-			return ExportKind.TeamTailor;
+			return ExportKind.Teamtailor;
 		}
 		return ExportKind.JsonResume;
 	}
@@ -600,6 +599,71 @@ public partial class MainForm : Form
 		}
 
 		return BuildFallbackFilterString(capability);
+	}
+
+	private string BuildFilterStringOpenFile()
+	{
+		return BuildFilterString("import");
+	}
+
+	private string BuildFilterStringSaveFile()
+	{
+		return BuildFilterString("export");
+	}
+
+	/// <summary>
+	/// The built-in filters when modules.json lists no usable format. The import order matches
+	/// Import.DetectFormat: 1 JSON, 2 Europass XML, 3 PDF, 4 Word, 5 LinkedIn ZIP.
+	/// </summary>
+	private static string BuildFallbackFilterString(
+		string capability)
+	{
+		if (string.Equals(capability, "import", StringComparison.OrdinalIgnoreCase))
+		{
+			return string.Join(
+				"|",
+				ConstantStrings.constJsonResumeFilter,
+				ConstantStrings.constEuropassCVFilter,
+				Localizer.Get("Import_Filter_PdfResume"),
+				Localizer.Get("Import_Filter_WordResume"),
+				ConstantStrings.constLinedinCVFilter);
+		}
+
+		return string.Join("|", ConstantStrings.constJsonResumeFilter, ConstantStrings.constTeamtailorFilter);
+	}
+
+	/// <summary>The formats of modules.json with this capability whose module the licence includes.</summary>
+	private IReadOnlyList<ModuleFormatInfo> GetLicensedFormats(
+		string capability)
+	{
+		return _moduleCatalog.GetFormats(capability)
+			.Where(format => IsModuleLicensed(format.Module))
+			.ToList();
+	}
+
+	/// <summary>The licensed format behind a 1-based dialog filter index, or null for a fallback filter.</summary>
+	private ModuleFormatInfo? TryGetSelectedFormat(
+		string capability,
+		int filterIndex)
+	{
+		IReadOnlyList<ModuleFormatInfo> formats = GetLicensedFormats(capability);
+		return filterIndex >= 1 && filterIndex <= formats.Count ? formats[filterIndex - 1] : null;
+	}
+
+	/// <summary>
+	/// A module whose id names a licence module (EnumAppModules) needs that module in the licence;
+	/// the other modules are part of every licence.
+	/// </summary>
+	private bool IsModuleLicensed(
+		ModuleDescriptor module)
+	{
+		if (!Enum.TryParse(module.Id, ignoreCase: false, out EnumAppModules licenseModule)
+			|| licenseModule == EnumAppModules.None)
+		{
+			return true;
+		}
+
+		return _license?.IsModuleIncluded(licenseModule.ToString()) == true;
 	}
 
 	private static string GetLocalizedImportFilter(

@@ -1,6 +1,6 @@
 using System.Globalization;
 using LanneVio.Abstractions;
-using LanneVio.Importer.Import;
+using static LanneVio.Importer.Import;
 using LanneVio.Persistence;
 using LanneVio.Shared;
 using LanneVio.SharedResources;
@@ -172,6 +172,82 @@ public partial class MainForm
             InitialDirectory = _defaultDocumentsPath,
             FilterIndex = 1
         };
+    }
+
+    private async void openToolStripMenuItem_Click(object? sender, EventArgs e)
+    {
+        await OpenResumeFileAsync();
+    }
+
+    /// <summary>
+    /// Customizer ▸ Masterdata ▸ Open: reads a CV file through the import handler of the chosen
+    /// format into the left tree. PDF and Word imports are shown for review first, and an approved
+    /// review also approves the importer's structure profile.
+    /// </summary>
+    private async Task OpenResumeFileAsync()
+    {
+        using var openFileDialog = CreateOpenFileDialog();
+        if (openFileDialog.ShowDialog(this) != DialogResult.OK)
+        {
+            return;
+        }
+
+        var fileName = openFileDialog.FileName;
+        var selectedFormat = TryGetSelectedFormat("import", openFileDialog.FilterIndex);
+        var format = selectedFormat is null
+            ? DetectFormat(openFileDialog.FilterIndex, fileName)
+            : ResumeFormatHandlers.ToImportFormat(selectedFormat.Format.Id, fileName);
+
+        await RunFileOperationAsync(async cancellationToken =>
+        {
+            var handler = _availableReadFormats.GetImportHandler(format);
+            if (!ImportedResumeReviewPolicy.RequiresReview(handler.FormatId))
+            {
+                var json = await TryReadResumeAsync(fileName, format, cancellationToken);
+                if (json is not null)
+                {
+                    TryApplyResumeJsonToCustomize(json, fileName);
+                }
+
+                return;
+            }
+
+            ImportedResume? imported;
+            try
+            {
+                imported = await ResumeFileWorkflow.ImportAsync(handler, fileName, cancellationToken);
+            }
+            catch (Exception ex) when (ex is not OperationCanceledException)
+            {
+                _logger.LogError(ex, "Import failed for file {FileName}", fileName);
+                ShowError(ex.Message);
+                return;
+            }
+
+            if (imported is null)
+            {
+                ShowUnknownFormatError();
+                return;
+            }
+
+            using var reviewDialog = new ImportedResumeReviewDialog(imported.Json, imported.Diagnostics, baselineJson: null);
+            if (reviewDialog.ShowDialog(this) != DialogResult.OK)
+            {
+                return;
+            }
+
+            var reviewedJson = reviewDialog.ResumeJson;
+            var profile = imported.Diagnostics?.StructureProfileMatches?.FirstOrDefault(match => match.Selected);
+            await ResumeFileWorkflow.CommitImportAsync(
+                () => TryApplyResumeJsonToCustomize(reviewedJson, fileName),
+                () => imported.ConfirmableHandler is null || profile is null || imported.Diagnostics?.SourceFingerprint is null
+                    ? Task.CompletedTask
+                    : ResumeFileWorkflow.ApproveAsync(
+                        imported.ConfirmableHandler,
+                        new ResumeStructureProfileApproval(fileName, imported.Diagnostics.SourceFingerprint, profile.ProfileId, profile.Label, reviewedJson),
+                        cancellationToken),
+                cancellationToken);
+        });
     }
 
     private async Task<string> TryReadResumeAsync(string fileName, ImportFormat format, CancellationToken cancellationToken)

@@ -433,7 +433,7 @@ public partial class MainForm
         if (!CanCurrentUser(ResolveSavePermissionForActiveResume()))
             return;
 
-        if (TryHandleLeftSourceConcurrencyConflict(path, showMessage: false))
+        if (TryHandleLeftSourceConcurrencyConflict(path, showDialog: false))
             return;
 
         try

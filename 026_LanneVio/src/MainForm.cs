@@ -2,18 +2,14 @@ using System.Globalization;
 using System.Net.Http;
 using System.Security.Claims;
 using LanneVio.Abstractions;
-using LanneVio.Abstractions.Hardware;
-using LanneVio.Abstractions.Idp;
 using LanneVio.Ai;
 using LanneVio.GitHub;
 using LanneVio.Licensing;
 using LanneVio.MyApplication;
 using LanneVio.Platform;
-using LanneVio.SharedResources.Attributes;
 using LanneVio.Updater;
 using LanneVio.Validator;
 using LanneVio.ViewerHost;
-using LanneVio.Viewer.Backend;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 
@@ -43,6 +39,7 @@ public partial class MainForm : Form
     private const string _sampledataFolderName = "sampledata";
     private bool _updateSearchManuallyTriggered = false;
     private bool _customizePanelWired = false;
+    private readonly int[] _allowedLevels = new[] { 0, 1, 2 };
     private readonly int[] _allowedLevelsInBasicSection = new[] { 0, 1 };
     private readonly int[] _allowedContextMenuLevels = new[] { 0, 1, 2 };
     private readonly string _applicationHomepage = "https://vendor.example/lannevio/";
@@ -117,6 +114,8 @@ public partial class MainForm : Form
     private LanneVio.Modules.Validator.ValidatorTarget _lastValidationTarget = LanneVio.Modules.Validator.ValidatorTarget.Right;
     private EventHandler? _validationTabChangeHandler;
     private readonly ResumeFileWorkflow _resumeFileWorkflow = new();
+    private readonly ResumeFormatHandlers _availableReadFormats = new();
+    private static readonly System.Text.Json.JsonSerializerOptions _jsonEditorSerializerOptions = new() { WriteIndented = true, Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
     private System.Threading.CancellationTokenSource? _fileOperationCancellation;
 
     private System.ComponentModel.IContainer components;
@@ -171,18 +170,6 @@ public partial class MainForm : Form
     private ToolStripSeparator validationSeparator2;
     private ToolStripMenuItem validationSaveMenuItem;
     private ToolStripMenuItem validationSaveAsMenuItem;
-
-    private static DesignerLicenseContext LicenseContextForDesigner() => new();
-
-    /// <summary>
-    /// Chains with a designer licence context and manager but no service provider. The chained
-    /// constructor rejects a null provider with ArgumentNullException, so a working form always
-    /// comes from the DI overload.
-    /// </summary>
-    public MainForm(AppConfig config, IAppLogger legacyLogger)
-        : this(config, legacyLogger, logger: null, services: null, license: LicenseContextForDesigner(), licenseManager: new DesignerLicenseManager())
-    {
-    }
 
     public MainForm(
         AppConfig config,
@@ -298,7 +285,7 @@ public partial class MainForm : Form
     {
         EnsureValidationTab();
 
-        SetupTabPage(LanneVio.Abstractions.EnumAppModules.Cognitive, tabPage2, () =>
+        SetupTabPage(LanneVio.Abstractions.EnumAppModules.CognitiveAssistant, tabPage2, () =>
         {
             if (_cognitivePanel is null)
             {
@@ -405,17 +392,17 @@ public partial class MainForm : Form
 
         return load.Status switch
         {
-            LicenseStatus.Invalid => string.Format(
+            LicenseStatus.PaidInvalid => string.Format(
                 CultureInfo.CurrentCulture,
                 LanneVio.Shared.Localizer.Get("Msg_LicensePaidInvalid"),
                 load.Message,
                 paidPath),
-            LicenseStatus.CallHomeRejected => string.Format(
+            LicenseStatus.PaidCallHomeRejected => string.Format(
                 CultureInfo.CurrentCulture,
                 LanneVio.Shared.Localizer.Get("Msg_LicenseCallHomeRejected"),
                 load.Message,
                 paidPath),
-            LicenseStatus.CallHomeUnavailable => string.Format(
+            LicenseStatus.PaidCallHomeUnavailable => string.Format(
                 CultureInfo.CurrentCulture,
                 LanneVio.Shared.Localizer.Get("Msg_LicenseCallHomeUnavailable"),
                 load.Message,

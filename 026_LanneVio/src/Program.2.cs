@@ -22,36 +22,8 @@ using Serilog;
 
 namespace LanneVio;
 
-internal static class Program
+internal static partial class Program
 {
-    private const string _versionFileName = "VERSION";
-    private const int _defaultTrialDays = 14;
-    private const string _startupLogFolderName = @"Cynomex Consulting\LanneVio";
-    private const string _startupLogFileName = "lannevio-startup.log";
-    private static readonly Lock _startupLogSync = new();
-    private static CrashReportService _crashReportService;
-    public static string AppVersion { get; private set; }
-
-    private sealed class TimestampedTraceListener : TraceListener
-    {
-        private readonly string _logFilePath;
-
-        public TimestampedTraceListener(string logFilePath)
-        {
-            _logFilePath = logFilePath;
-        }
-
-        public override void WriteLine(string message)
-        {
-            AppendStartupLogLine(message ?? string.Empty, _logFilePath);
-        }
-
-        public override void Write(string message)
-        {
-            AppendStartupLogLine(message ?? string.Empty, _logFilePath);
-        }
-    }
-
     [STAThread]
     public static void Main(string[] args)
     {
@@ -189,70 +161,6 @@ internal static class Program
         }
     }
 
-    internal static LicenseLoadResult LoadLicenseWithConfiguredCallHome(
-        ILicenseManager licenseManager,
-        int trialDays,
-        AppConfig config,
-        IAppLogger logger)
-    {
-        ArgumentNullException.ThrowIfNull(licenseManager);
-        ArgumentNullException.ThrowIfNull(logger);
-
-        return licenseManager.LoadLicense(trialDays, new LicenseLoadOptions
-        {
-            CallHome = config?.LicenseCallHome,
-            ClientVersion = AppVersion,
-            Logger = logger
-        });
-    }
-    private static bool TryInstallLicensefile(ILicenseManager licenseManager, AppConfig config, IAppLogger logger, ref LicenseLoadResult licenseLoad)
-    {
-        using var openFileDialog = new OpenFileDialog
-        {
-            Title = ResourceHelper.R("Caption_InstallLicenseDialog"),
-            Filter = ResourceHelper.R("OpenLicensefileFilter"),
-            CheckFileExists = true,
-            CheckPathExists = true,
-            Multiselect = false,
-            RestoreDirectory = true
-        };
-
-        if (openFileDialog.ShowDialog() != DialogResult.OK)
-        {
-            return false;
-        }
-
-        var selectedPath = openFileDialog.FileName;
-        var installResult = licenseManager.InstallPaidLicense(selectedPath);
-        if (!installResult.Success)
-        {
-            string message = string.Format(
-                CultureInfo.CurrentCulture,
-                ResourceHelper.R("Msg_LicenseInstallFailed"),
-                "BAD");
-            MessageBox.Show(
-                message,
-                ResourceHelper.R("Caption_InstallLicenseDialog"),
-                MessageBoxButtons.OK,
-                MessageBoxIcon.Error);
-            return false;
-        }
-
-        MessageBox.Show(
-            ResourceHelper.R("Msg_LicenseInstalled"),
-            ResourceHelper.R("Menu_Help_InstallLicense"),
-            MessageBoxButtons.OK,
-            MessageBoxIcon.Information);
-
-        // Reloads with the same trial length and call-home settings as the first check.
-        licenseLoad = LoadLicenseWithConfiguredCallHome(licenseManager, _defaultTrialDays, config, logger);
-        if (!CheckLicenseLoad(licenseLoad, out string errorMessage))
-        {
-            return false;
-        }
-
-        return true;
-    }
     private static bool CheckLicenseLoad(LicenseLoadResult licenseLoad, out string errorMessage)
     {
         // A non-null context counts as success whatever the status says.
@@ -277,12 +185,12 @@ internal static class Program
                 ResourceHelper.R("Msg_LicensePaidInvalid"),
                 licenseLoad.Message,
                 paidPath),
-            LicenseStatus.CallHomeRejected => string.Format(
+            LicenseStatus.PaidCallHomeRejected => string.Format(
                 CultureInfo.CurrentCulture,
                 ResourceHelper.R("Msg_LicenseCallHomeRejected"),
                 licenseLoad.Message,
                 paidPath),
-            LicenseStatus.CallHomeUnavailable => string.Format(
+            LicenseStatus.PaidCallHomeUnavailable => string.Format(
                 CultureInfo.CurrentCulture,
                 ResourceHelper.R("Msg_LicenseCallHomeUnavailable"),
                 licenseLoad.Message,
@@ -352,37 +260,6 @@ internal static class Program
         }
     }
 
-    internal static bool TryInitializeMultiUserAccess(
-        ILicenseContext license,
-        IServiceProvider services,
-        out string errorMessage)
-    {
-        ArgumentNullException.ThrowIfNull(services);
-
-        errorMessage = string.Empty;
-        // An absent or unlicensed multi-user feature is not an error. The current-user context is
-        // set explicitly to null and startup proceeds.
-        if (license == null || !LicensedFeatures.IsMultiUserFeatureLicensed(license))
-        {
-            services.GetRequiredService<CurrentUserContextHolder>().Context = null;
-            return true;
-        }
-
-        try
-        {
-            var bootstrapper = services.GetRequiredService<MultiUserAccessBootstrapper>();
-            bootstrapper.InitializeForLicense(license);
-            return true;
-        }
-        catch (Exception ex)
-        {
-            // The exception text becomes the dialog message, and Main returns without opening the
-            // main window.
-            errorMessage = ex.Message;
-            return false;
-        }
-    }
-
     private static IHost BuildHost(
         string[] args,
         SC.Module.Logger.Logger legacyLogger,
@@ -440,7 +317,7 @@ internal static class Program
                 sp.GetService<ProjectHelios.ClientSdk.IProjectHeliosClientSdk>(),
                 config,
                 sp.GetRequiredService<IAppLogger>(),
-                applicationVersionProvider: () => AppVersion));
+                appVersionProvider: () => AppVersion));
             RegisterClientLicenseMessageService(services, config);
             services.AddSingleton<IWindowsIdentityProvider, WindowsIdentityProvider>();
             services.AddSingleton<MultiUserAccessBootstrapper>();
@@ -488,231 +365,4 @@ internal static class Program
             ]));
     }
 
-    private static void RegisterProjectHeliosClientSdk(IServiceCollection services, AppConfig config)
-    {
-        ArgumentNullException.ThrowIfNull(services);
-        ArgumentNullException.ThrowIfNull(config);
-
-        // A missing, empty or relative BaseAddress leaves the SDK unregistered instead of failing
-        // startup.
-        if (!Uri.TryCreate(config.ProjectHelios?.BaseAddress, UriKind.Absolute, out var baseAddress))
-        {
-            return;
-        }
-
-        services.AddProjectHeliosClientSdk(options =>
-        {
-            options.BaseAddress = baseAddress;
-            options.ApplicationId = "lannevio";
-            options.TenantId = config.ProjectHelios?.DefaultTenantId;
-        });
-    }
-    private static void InitializeVersion()
-    {
-        try
-        {
-            var versionPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, _versionFileName);
-            // Surrounding whitespace and the trailing newline are trimmed. A missing or unreadable
-            // file gives "Unknown", never an exception.
-            AppVersion = File.Exists(versionPath) ? File.ReadAllText(versionPath).Trim() : "Unknown";
-        }
-        catch
-        {
-            AppVersion = "Unknown";
-        }
-    }
-
-    private static void SetupGlobalExceptionHandlers()
-    {
-        // After the message the UI thread keeps running, so a UI exception does not end the
-        // application.
-        Application.ThreadException += (_, args) =>
-        {
-            TrySendCrashReport(args.Exception, "Application.ThreadException", isTerminating: false);
-            MessageBox.Show(
-                string.Format(
-                    CultureInfo.CurrentCulture,
-                    ResourceHelper.R("Msg_UnhandledUiException"),
-                    Environment.NewLine,
-                    args.Exception.Message),
-                ResourceHelper.R("Caption_ApplicationError"),
-                MessageBoxButtons.OK,
-                MessageBoxIcon.Error);
-        };
-
-        AppDomain.CurrentDomain.UnhandledException += (_, args) =>
-        {
-            // A thrown non-Exception object is neither reported nor shown.
-            if (args.ExceptionObject is Exception exception)
-            {
-                TrySendCrashReport(exception, "AppDomain.CurrentDomain.UnhandledException", args.IsTerminating);
-                MessageBox.Show(
-                    string.Format(
-                        CultureInfo.CurrentCulture,
-                        ResourceHelper.R("Msg_UnhandledException"),
-                        Environment.NewLine,
-                        exception.Message),
-                    ResourceHelper.R("Caption_ApplicationError"),
-                    MessageBoxButtons.OK,
-                    MessageBoxIcon.Error);
-            }
-        };
-
-        TaskScheduler.UnobservedTaskException += (_, args) =>
-        {
-            TrySendCrashReport(args.Exception, "TaskScheduler.UnobservedTaskException", isTerminating: false);
-        };
-    }
-
-    private static void TrySendCrashReport(Exception exception, string source, bool isTerminating)
-    {
-        if (_crashReportService is null)
-        {
-            return;
-        }
-
-        // Handlers block until the report attempt finishes, because the process may end as soon as
-        // the handler returns.
-        _crashReportService.TrySendUnhandledExceptionAsync(exception, source, isTerminating).GetAwaiter().GetResult();
-    }
-
-    private static void ConfigureTraceListeners()
-    {
-        var startupLogFilePath = GetStartupLogFilePath();
-        // Process-level only, so other components in this process can find the startup log without
-        // a reference to this class.
-        Environment.SetEnvironmentVariable("LANNEVIO_LOG_PATH", startupLogFilePath, EnvironmentVariableTarget.Process);
-        var startupTraceListener = new TimestampedTraceListener(startupLogFilePath);
-        // Clearing also removes the built-in default listener. It is added back after the file
-        // listener so debugger output still appears.
-        Trace.Listeners.Clear();
-        Trace.Listeners.Add(startupTraceListener);
-        Trace.Listeners.Add(new DefaultTraceListener());
-        // Flushes after each write, so lines survive an abrupt exit.
-        Debug.AutoFlush = true;
-        Trace.AutoFlush = true;
-    }
-
-    internal static string GetStartupLogFilePath()
-    {
-        return GetStartupLogFilePathForRoot(Path.GetTempPath());
-    }
-
-    internal static string GetStartupLogFilePathForRoot(string tempRoot)
-    {
-        // Example: a root of "C:\Temp\" gives "C:\Temp\" + _startupLogFolderName +
-        // "\lannevio-startup.log".
-        ArgumentException.ThrowIfNullOrWhiteSpace(tempRoot);
-
-        return Path.Combine(tempRoot, _startupLogFolderName, _startupLogFileName);
-    }
-
-    internal static void AppendStartupLogLine(string message, string logFilePath = null)
-    {
-        // A null path falls back to the default path in the temp folder, and the directory is
-        // created on each call.
-        var targetPath = logFilePath ?? GetStartupLogFilePath();
-        var directory = Path.GetDirectoryName(targetPath);
-        if (!string.IsNullOrWhiteSpace(directory))
-        {
-            Directory.CreateDirectory(directory);
-        }
-
-        // Local time in an invariant format, so the timestamp layout does not change with the
-        // configured culture.
-        var line = $"[{DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture)}] {message}{Environment.NewLine}";
-        // Serialises writers in this process. FileShare.ReadWrite and Delete let the Serilog file
-        // sink, opened with shared: true on the same path, write to this file at the same time.
-        using (_startupLogSync.EnterScope())
-        {
-            try
-            {
-                using var stream = new FileStream(
-                    targetPath,
-                    FileMode.Append,
-                    FileAccess.Write,
-                    FileShare.ReadWrite | FileShare.Delete);
-                using var writer = new StreamWriter(stream);
-                writer.Write(line);
-            }
-            catch (IOException)
-            {
-                // Startup logging must never crash the application.
-            }
-            catch (UnauthorizedAccessException)
-            {
-                // Startup logging must never crash the application.
-            }
-        }
-    }
-    private static Serilog.Core.Logger CreateSerilogLogger(IConfiguration configuration)
-    {
-        var logFilePath = GetStartupLogFilePath();
-        // Parsing ignores case, so "debug" gives Debug. A missing or unrecognised value gives the
-        // fallback level.
-        var defaultLevel = ParseSerilogLevel(configuration["Settings:Serilog:MinimumLevel:Default"], Serilog.Events.LogEventLevel.Information);
-        var microsoftLevel = ParseSerilogLevel(configuration["Settings:Serilog:MinimumLevel:Override:Microsoft"], Serilog.Events.LogEventLevel.Warning);
-        var systemLevel = ParseSerilogLevel(configuration["Settings:Serilog:MinimumLevel:Override:System"], Serilog.Events.LogEventLevel.Warning);
-
-        return new Serilog.LoggerConfiguration()
-            .MinimumLevel.Is(defaultLevel)
-            .MinimumLevel.Override("Microsoft", microsoftLevel)
-            .MinimumLevel.Override("System", systemLevel)
-            .Enrich.FromLogContext()
-            .WriteTo.File(
-                logFilePath,
-                outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss.fff} [{Level:u3}] {SourceContext} {Message:lj}{NewLine}{Exception}",
-                shared: true)
-            .CreateLogger();
-    }
-
-    private static Serilog.Events.LogEventLevel ParseSerilogLevel(string configuredLevel, Serilog.Events.LogEventLevel fallback)
-    {
-        return Enum.TryParse<Serilog.Events.LogEventLevel>(configuredLevel, ignoreCase: true, out var level)
-            ? level
-            : fallback;
-    }
-
-    /// <summary>
-    /// If building the localised message fails, a fixed text that needs no resources is shown
-    /// instead.
-    /// </summary>
-    private static void ShowFatalStartupMessage(Exception ex)
-    {
-        try
-        {
-            MessageBox.Show(
-                string.Format(
-                    CultureInfo.CurrentCulture,
-                    ResourceHelper.R("Msg_UnhandledException"),
-                    Environment.NewLine,
-                    ex.Message),
-                ResourceHelper.R("Caption_ApplicationError"),
-                MessageBoxButtons.OK,
-                MessageBoxIcon.Error);
-        }
-        catch
-        {
-            MessageBox.Show(
-                $"Uventet feil ved oppstart.{Environment.NewLine}{Environment.NewLine}{ex.Message}",
-                "LanneVio",
-                MessageBoxButtons.OK,
-                MessageBoxIcon.Error);
-        }
-    }
-    private static void ShowHelp()
-    {
-        // GetCommandLineArgs includes the executable path at index 0, unlike Main's args.
-        var executableName = Path.GetFileName(Environment.GetCommandLineArgs()[0]);
-        var message = string.Format(
-            CultureInfo.CurrentCulture,
-            ResourceHelper.R("Msg_HelpText"),
-            executableName,
-            Environment.NewLine);
-        MessageBox.Show(
-            message,
-            ResourceHelper.R("Caption_Help"),
-            MessageBoxButtons.OK,
-            MessageBoxIcon.Information);
-    }
 }

@@ -26,7 +26,7 @@ using System.IO;
 
 namespace LanneVio;
 
-internal static class Program
+internal static partial class Program
 {
     public static string AppVersion { get; private set; }
     private const string _versionFileName = "VERSION";
@@ -35,148 +35,6 @@ internal static class Program
     private const string _startupLogFileName = "lannevio-startup.log";
     private static readonly Lock _startupLogSync = new();
     private static CrashReportService _crashReportService;
-
-    [STAThread]
-    public static void Main(string[] args)
-    {
-        // This runs outside the try, so a failure here is not shown by ShowFatalStartupMessage.
-        ConfigureTraceListeners();
-
-        try
-        {
-            // Handlers are registered first so even early startup failures show a message.
-            SetupGlobalExceptionHandlers();
-            InitializeVersion();
-
-            ApplicationConfiguration.Initialize();
-
-            try
-            {
-                // Any failure is ignored and startup continues with the mode already in effect.
-                Application.SetHighDpiMode(HighDpiMode.SystemAware);
-            }
-            catch { }
-
-            SC.Module.Logger.Logger legacyLogger = new SC.Module.Logger.Logger();
-            LegacyLoggerAdapter logger = new LegacyLoggerAdapter(legacyLogger);
-
-            ConfigurationService configService = new ConfigurationService(logger);
-            AppConfig config = configService.Load();
-            AiProviders.ApplyConfiguredModels(config.AiProviderModels);
-            JsonResumeSchemaSettings.Configure(config.Settings?.JsonResumeSchemaPath);
-            StartupTelemetryReporter startupTelemetry = new StartupTelemetryReporter(
-                config,
-                new NdjsonStartupTelemetrySink(config),
-                logger);
-
-            var parsed = CommandLineParser.Parse(args, config);
-            bool changed = parsed.Changed;
-            bool don = parsed.DisplayOnly;
-            bool eon = parsed.ExportOnly;
-
-            // Display-only or export-only requests show help and exit before configuration is
-            // saved or the database is touched.
-            if (don || eon)
-            {
-                ShowHelp();
-                return;
-            }
-
-            if (changed)
-            {
-                // Saved only when parsing changed the configuration, so command-line overrides
-                // persist for later runs.
-                configService.Save(config);
-            }
-
-            // Applied before the database and licence steps, so their messages use the configured
-            // culture.
-            configService.ApplyCulture(config);
-
-            try
-            {
-                EnsureDatabaseInitialized(config, logger);
-            }
-            catch (Exception ex)
-            {
-                logger.LogError(ex, "Database initialization failed during startup.");
-                MessageBox.Show(
-                    ResourceHelper.R("Msg_DatabaseInitializationFailed"),
-                    ResourceHelper.R("Caption_ApplicationError"),
-                    MessageBoxButtons.OK,
-                    MessageBoxIcon.Error);
-                // A database failure ends startup before any licence check.
-                return;
-            }
-
-            ILicenseManager licenseManager = CreateLicenseManager();
-            LicenseLoadResult licenseLoad = LoadLicenseWithConfiguredCallHome(
-                licenseManager,
-                _defaultTrialDays,
-                config,
-                logger);
-            // Tracked whatever the outcome, including failed loads.
-            startupTelemetry.TrackLicenseCheck(AppVersion, licenseLoad);
-            string errorMessage;
-            if (!CheckLicenseLoad(licenseLoad, out errorMessage))
-            {
-                MessageBox.Show(
-                    errorMessage,
-                    ResourceHelper.R("Caption_LicenseDialog"),
-                    MessageBoxButtons.OK,
-                    MessageBoxIcon.Error);
-                // Only an expired trial or an invalid paid licence offers installing a licence
-                // file.
-                if (licenseLoad.Status == LicenseStatus.TrialExpired || licenseLoad.Status == LicenseStatus.PaidLicenseInvalid)
-                {
-                    // licenseLoad is passed by ref and replaced by the reload result, so the
-                    // Context stored in the holder below comes from the reloaded licence.
-                    if (!TryInstallLicensefile(licenseManager, config, logger, ref licenseLoad))
-                    {
-                        return;
-                    }
-                }
-            }
-
-            using IHost host = BuildHost(args, legacyLogger, config, licenseManager);
-            try
-            {
-                // The ILicenseContext registration resolves this holder once and caches the result
-                // for the host's lifetime, and it throws while Context is still null. Set the
-                // holder before anything that depends on ILicenseContext is resolved.
-                host.Services.GetRequiredService<LicenseContextHolder>().Context = licenseLoad.Context;
-                // From here on, the global exception handlers can send crash reports. Before this
-                // point they only show a message box.
-                _crashReportService = host.Services.GetRequiredService<CrashReportService>();
-                string multiUserErrorMessage;
-                if (!TryInitializeMultiUserAccess(licenseLoad.Context, host.Services, out multiUserErrorMessage))
-                {
-                    MessageBox.Show(
-                        multiUserErrorMessage,
-                        ResourceHelper.R("Caption_MultiUserAccess"),
-                        MessageBoxButtons.OK,
-                        MessageBoxIcon.Error);
-                    return;
-                }
-                // Tracked only after multi-user access has initialized.
-                startupTelemetry.TrackAppStarted(AppVersion, licenseLoad);
-
-                var mainForm = host.Services.GetRequiredService<MainForm>();
-                Application.Run(mainForm);
-            }
-            finally
-            {
-                // Cleared before the host stops, so handlers firing during shutdown never use a
-                // service whose host is being torn down.
-                _crashReportService = null;
-                host.StopAsync().GetAwaiter().GetResult();
-            }
-        }
-        catch (Exception ex)
-        {
-            ShowFatalStartupMessage(ex);
-        }
-    }
 
     /// <summary>
     /// config may be null, which leaves CallHome null. licenseManager and logger must not be null.
@@ -223,7 +81,7 @@ internal static class Program
                         string.Format(
                             CultureInfo.CurrentCulture,
                             ResourceHelper.R("Msg_LicenseInstallFailed"),
-                            "BAD"),
+                            paidInstall.Error),
                         ResourceHelper.R("Caption_InstallLicenseDialog"),
                         MessageBoxButtons.OK,
                         MessageBoxIcon.Error);
@@ -243,84 +101,6 @@ internal static class Program
             }
         }
         return false;
-    }
-
-    /// <summary>
-    /// Any non-null context counts as success, whatever the status. Blank licence or trial paths
-    /// are replaced by the localized unknown-path text before formatting.
-    /// </summary>
-    private static bool CheckLicenseLoad(LicenseLoadResult licenseLoad, out string errorMessage)
-    {
-        if (licenseLoad.Context != null)
-        {
-            errorMessage = string.Empty;
-            return true;
-        }
-
-        string unknownPath = ResourceHelper.R("Msg_UnknownPath");
-        string paidLicensePath = string.IsNullOrWhiteSpace(licenseLoad.PaidLicensePath)
-            ? unknownPath
-            : licenseLoad.PaidLicensePath;
-        string trialStatePath = string.IsNullOrWhiteSpace(licenseLoad.TrialStatePath)
-            ? unknownPath
-            : licenseLoad.TrialStatePath;
-
-        switch (licenseLoad.Status)
-        {
-            case LicenseStatus.PaidLicenseInvalid:
-                errorMessage = string.Format(
-                    CultureInfo.CurrentCulture,
-                    ResourceHelper.R("Msg_LicensePaidInvalid"),
-                    licenseLoad.Message,
-                    paidLicensePath);
-                break;
-            case LicenseStatus.CallHomeRejected:
-                errorMessage = string.Format(
-                    CultureInfo.CurrentCulture,
-                    ResourceHelper.R("Msg_LicenseCallHomeRejected"),
-                    licenseLoad.Message,
-                    paidLicensePath);
-                break;
-            case LicenseStatus.CallHomeUnavailable:
-                errorMessage = string.Format(
-                    CultureInfo.CurrentCulture,
-                    ResourceHelper.R("Msg_LicenseCallHomeUnavailable"),
-                    licenseLoad.Message,
-                    paidLicensePath);
-                break;
-            case LicenseStatus.TrialExpired:
-                errorMessage = string.Format(
-                    CultureInfo.CurrentCulture,
-                    ResourceHelper.R("Msg_LicenseTrialExpired"),
-                    licenseLoad.Message);
-                break;
-            case LicenseStatus.TrialStateCorrupt:
-                errorMessage = string.Format(
-                    CultureInfo.CurrentCulture,
-                    ResourceHelper.R("Msg_LicenseTrialCorrupt"),
-                    licenseLoad.Message,
-                    trialStatePath);
-                break;
-            default:
-                errorMessage = string.Format(
-                    CultureInfo.CurrentCulture,
-                    ResourceHelper.R("Msg_LicenseLoadFailed"),
-                    licenseLoad.Status,
-                    licenseLoad.Message);
-                break;
-        }
-
-        return false;
-    }
-
-    internal static ILicenseManager CreateLicenseManager()
-    {
-        return StartupCompositionRoot.CreateLicenseManager();
-    }
-
-    internal static void EnsureDatabaseInitialized(AppConfig config, IAppLogger logger)
-    {
-        StartupCompositionRoot.EnsureDatabaseInitialized(config, logger);
     }
 
     /// <summary>
@@ -349,91 +129,6 @@ internal static class Program
             errorMessage = ex.Message;
             return false;
         }
-    }
-
-    private static IHost BuildHost(string[] args, SC.Module.Logger.Logger legacyLogger, AppConfig config, ILicenseManager licenseManager)
-    {
-        // CreateDefaultBuilder also takes args as a configuration source, so command-line values
-        // can set the Settings:Serilog keys read in CreateSerilogLogger.
-        return Host.CreateDefaultBuilder(args)
-            .ConfigureServices(
-                (context, services) =>
-                {
-                    // This is the same logger instance used before the host existed, so pre-host
-                    // and host logging share one sink.
-                    services.AddSingleton(legacyLogger);
-
-                    services.AddSingleton(config);
-                    services.AddSingleton(licenseManager);
-                    services.AddSingleton<LicenseContextHolder>();
-                    services.AddSingleton<CurrentUserContextHolder>();
-                    // This factory runs on first resolution only. If it runs before Program sets
-                    // the holder, it throws instead of returning null.
-                    services.AddSingleton<ILicenseContext>(sp => sp.GetRequiredService<LicenseContextHolder>().Context
-                        ?? throw new InvalidOperationException(ResourceHelper.R("Error_LicenseContextNotSet")));
-
-                    services.AddLogging(
-                        logging =>
-                        {
-                            logging.ClearProviders();
-                            // ClearProviders removes the default host providers so only Serilog
-                            // receives Microsoft logging. dispose: true lets host disposal flush
-                            // and close the Serilog logger.
-                            logging.AddSerilog(CreateSerilogLogger(context.Configuration), dispose: true);
-                        });
-
-                    services.AddHttpClient();
-                    RegisterProjectHeliosClientSdk(services, config);
-
-                    services.AddHttpClient<GitHubBrowserService>(client =>
-                    {
-                        // The trailing slash keeps relative request paths appended to the base
-                        // address instead of replacing its last segment.
-                        client.BaseAddress = new Uri("https://api.github.com/");
-                        client.Timeout = TimeSpan.FromSeconds(30);
-                    });
-                    services.AddSingleton<GitHubCredentialStore>();
-
-                    services.AddHttpClient<OpenAiProvider>();
-                    services.AddHttpClient<AzureOpenAiProvider>();
-                    services.AddHttpClient<AnthropicProvider>();
-                    services.AddHttpClient<GeminiProvider>();
-                    services.AddHttpClient<OllamaProvider>();
-                    // Each registration forwards to the typed HttpClient registration above.
-                    // Resolving IEnumerable<IAiProvider> yields all five providers, in this order.
-                    services.AddTransient<IAiProvider>(sp => sp.GetRequiredService<OpenAiProvider>());
-                    services.AddTransient<IAiProvider>(sp => sp.GetRequiredService<AzureOpenAiProvider>());
-                    services.AddTransient<IAiProvider>(sp => sp.GetRequiredService<AnthropicProvider>());
-                    services.AddTransient<IAiProvider>(sp => sp.GetRequiredService<GeminiProvider>());
-                    services.AddTransient<IAiProvider>(sp => sp.GetRequiredService<OllamaProvider>());
-                    services.AddTransient<AiProviderFactory>();
-                    services.AddTransient<IAiRewriteAssistant, MultiProviderRewriteAssistant>();
-                    services.AddSingleton<LanneVio.Abstractions.IAiPromptService, AiPromptService>();
-                    services.AddSingleton<IAppLogger>(sp => new LegacyLoggerAdapter(
-                        legacyLogger,
-                        sp.GetService<Microsoft.Extensions.Logging.ILogger<LegacyLoggerAdapter>>()));
-                    // GetService rather than GetRequiredService, because the SDK is registered
-                    // only when a valid absolute base address is configured. AppVersion is passed
-                    // as a delegate, so each report reads its current value.
-                    services.AddSingleton<CrashReportService>(sp => new CrashReportService(
-                        sp.GetService<IProjectHeliosClientSdk>(),
-                        config,
-                        sp.GetRequiredService<IAppLogger>(),
-                        null,
-                        () => AppVersion));
-                    StartupCompositionRoot.RegisterClientLicenseMessageService(services);
-                    services.AddSingleton<IWindowsIdentityProvider, WindowsIdentityProvider>();
-                    services.AddSingleton<MultiUserAccessBootstrapper>();
-                    services.AddSingleton<JsonValidationHelper>();
-                    services.AddTransient<Converters>();
-                    services.AddTransient<CustomizePanel>();
-                    services.AddTransient<AiAssistedCvManipulatorPanel>();
-                    services.AddTransient<CognitivePanel>();
-                    services.AddTransient<ValidatorPanel>();
-                    services.AddSingleton<ViewerServer>();
-                    services.AddTransient<MainForm>();
-                })
-            .Build();
     }
 
     private static void RegisterProjectHeliosClientSdk(IServiceCollection services, AppConfig config)

@@ -37,3 +37,11 @@ internal sealed record ImportedResumeDifference(
     ImportedResumeDifferenceKind Kind,
     string? PreviousValue,
     string? CurrentValue);
+
+/// <summary>How an imported value differs from the expected one.</summary>
+internal enum ImportedResumeDifferenceKind
+{
+    Added,
+    Changed,
+    Missing
+}

@@ -20,6 +20,12 @@ public class Logger
     public void LogInformation(string message, params object[] args)
         => Trace.TraceInformation(Format(message, args));
 
+    public void LogDebug(string message, params object[] args)
+        => Trace.WriteLine(Format(message, args));
+
+    public void LogWarning(string message, params object[] args)
+        => Trace.TraceWarning(Format(message, args));
+
     public void LogError(Exception exception, string message, params object[] args)
         => Trace.TraceError(Format(message, args) + (exception is null ? string.Empty : Environment.NewLine + exception));
 

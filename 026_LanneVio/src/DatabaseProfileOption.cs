@@ -1,0 +1,4 @@
+namespace LanneVio;
+
+/// <summary>One database profile from the Database section, as the settings dialog lists it.</summary>
+internal sealed record DatabaseProfileOption(string Name, string Provider, string DatabasePath, bool Enabled);
