@@ -85,6 +85,72 @@ public partial class MainForm : Form
         }
     }
 
+    private async void CognitivePanel_LoadCvFromGithubRequested(object? sender, EventArgs e)
+    {
+        var json = await BrowseAndTryReadResumeFromGitHubAsync();
+        if (!string.IsNullOrWhiteSpace(json))
+        {
+            _cognitivePanel?.SetResumeJson(json);
+        }
+    }
+
+    private void CognitivePanel_LoadJobDescriptionRequested(object? sender, EventArgs e)
+    {
+        using var dlg = new OpenFileDialog
+        {
+            Title = Localizer.Get("CognitivePanel_OpenJdTitle"),
+            Filter = Localizer.Get("CognitivePanel_JdFilter"),
+            Multiselect = false,
+            CheckFileExists = true,
+            CheckPathExists = true,
+        };
+
+        if (dlg.ShowDialog(this) != DialogResult.OK)
+        {
+            return;
+        }
+
+        try
+        {
+            _cognitivePanel?.SetJobDescription(File.ReadAllText(dlg.FileName));
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(
+                string.Format(Localizer.Get("Msg_ReadingFileFailed"), ex.Message),
+                Localizer.Get("Caption_ReadFailed"),
+                MessageBoxButtons.OK,
+                MessageBoxIcon.Error);
+        }
+    }
+
+    private async void CognitivePanel_LoadJobDescriptionFromUrlRequested(object? sender, EventArgs e)
+    {
+        using (new BusyCursorScope(this))
+        {
+            var jobDescription = await BrowseAndTryReadJobAdFromUrlAsync();
+            if (!string.IsNullOrWhiteSpace(jobDescription))
+            {
+                _cognitivePanel?.SetJobDescription(jobDescription);
+            }
+        }
+    }
+
+    private void CognitivePanel_ResumeLoaded(object? sender, EventArgs e)
+    {
+        SetGeneralStatus(Localizer.Get("Guidance_CognitiveResumeLoaded"));
+    }
+
+    private void CognitivePanel_JobDescriptionLoaded(object? sender, EventArgs e)
+    {
+        SetGeneralStatus(Localizer.Get("Guidance_CognitiveJobDescriptionLoaded"));
+    }
+
+    private void CognitivePanel_AnalysisCompleted(object? sender, EventArgs e)
+    {
+        SetGeneralStatus(Localizer.Get("Guidance_CognitiveAnalysisCompleted"));
+    }
+
     private bool EnsureAiAssistedCvManipulatorPanelLoaded()
     {
         // The panel is created once and then reused. On failure the field stays null, so the next
@@ -115,7 +181,7 @@ public partial class MainForm : Form
 
     private async Task ShowPendingSentinelClientMessagesAsync()
     {
-        var messages = await _clientLicenseMessageService.GetPendingMessagesAsync(_license as LicenseContext);
+        var messages = await _clientLicenseMessageService.GetPendingMessagesAsync(_license as LanneVio.Licensing.LicenseContext);
         foreach (var message in messages)
         {
             MessageBox.Show(

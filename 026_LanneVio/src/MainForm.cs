@@ -298,6 +298,8 @@ public partial class MainForm : Form
             // every licence application. Without this, events would fire once per call.
             _cognitivePanel.LoadCvFromGithubRequested -= CognitivePanel_LoadCvFromGithubRequested;
             _cognitivePanel.LoadCvFromGithubRequested += CognitivePanel_LoadCvFromGithubRequested;
+            _cognitivePanel.LoadJobDescriptionRequested -= CognitivePanel_LoadJobDescriptionRequested;
+            _cognitivePanel.LoadJobDescriptionRequested += CognitivePanel_LoadJobDescriptionRequested;
             _cognitivePanel.LoadJobDescriptionFromUrlRequested -= CognitivePanel_LoadJobDescriptionFromUrlRequested;
             _cognitivePanel.LoadJobDescriptionFromUrlRequested += CognitivePanel_LoadJobDescriptionFromUrlRequested;
             _cognitivePanel.ResumeLoaded -= CognitivePanel_ResumeLoaded;

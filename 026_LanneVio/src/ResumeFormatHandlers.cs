@@ -16,12 +16,16 @@ internal sealed class ResumeFormatHandlers
         new TeamTailorExportHandler()
     ];
 
+    // Kept for the window's lifetime: they remember the structure profiles the user approves.
+    private readonly OfflineResumeImportHandler _pdfImportHandler = new(ModuleFormatIds.PdfResume);
+    private readonly OfflineResumeImportHandler _wordImportHandler = new(ModuleFormatIds.WordResume);
+
     public IResumeImportHandler GetImportHandler(ImportFormat format) => format switch
     {
         ImportFormat.EuropassCv => new EuropassImportHandler(),
         ImportFormat.LinkedinCV => new LinkedinImportHandler(),
-        ImportFormat.PdfResume => new PdfResumeImportHandler(),
-        ImportFormat.WordResume => new WordResumeImportHandler(),
+        ImportFormat.PdfResume => _pdfImportHandler,
+        ImportFormat.WordResume => _wordImportHandler,
         _ => new JsonResumeImportHandler()
     };
 
