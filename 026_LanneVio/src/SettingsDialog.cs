@@ -23,8 +23,8 @@ internal sealed class SettingsDialog : Form
 
         _grid = new PropertyGrid { Dock = DockStyle.Fill, ToolbarVisible = false, PropertySort = PropertySort.Alphabetical };
         var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, FlowDirection = FlowDirection.RightToLeft, AutoSize = true };
-        var cancelButton = new Button { Text = Localizer.Get("Settings_Cancel"), DialogResult = DialogResult.Cancel };
-        var okButton = new Button { Text = "OK", DialogResult = DialogResult.OK };
+        var cancelButton = new Button { Text = Localizer.Get("Button_Cancel"), DialogResult = DialogResult.Cancel };
+        var okButton = new Button { Text = Localizer.Get("Button_OK"), DialogResult = DialogResult.OK };
         buttons.Controls.Add(cancelButton);
         buttons.Controls.Add(okButton);
         Controls.Add(_grid);
