@@ -1,11 +1,12 @@
 using System.Security.Cryptography;
 using System.Text;
 using LanneVio.Abstractions;
+using LanneVio.Platform;
 
 namespace LanneVio;
 
 /// <summary>
-/// The AI API key, kept in ai-api-key.dat under the user's local application data folder and
+/// The AI API key, kept in ai-api-key.dat under the platform's application data folder and
 /// protected with DPAPI for the current user.
 /// </summary>
 internal sealed class AiApiKeyStore
@@ -17,7 +18,7 @@ internal sealed class AiApiKeyStore
     {
         _logger = logger ?? throw new ArgumentNullException(nameof(logger));
         _filePath = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+            AppDataPaths.GetPlatformDefaultBaseDirectory(),
             "Cynomex Consulting",
             "LanneVio",
             Filenames.AiApiKeyFileName);
