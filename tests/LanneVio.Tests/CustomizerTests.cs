@@ -130,7 +130,7 @@ public class CustomizerTests
     private sealed class FakeAssistant(Func<string, string> reply) : IAiRewriteAssistant
     {
         public Task<AiRewriteResult> GenerateRewriteInsightAsync(string jdText, string resumeJson, string tone, CancellationToken cancellationToken = default) =>
-            Task.FromResult(new AiRewriteResult(true, reply(resumeJson), ""));
+            Task.FromResult(new AiRewriteResult(Success: true, Content: reply(resumeJson), ErrorMessage: ""));
     }
 
     private sealed class FakePromptService : IAiPromptService
