@@ -204,7 +204,7 @@ public sealed class ImporterTests : IDisposable
     {
         string path = Path.Combine(_folder, "cv.docx");
         using WordprocessingDocument document = WordprocessingDocument.Create(path, WordprocessingDocumentType.Document);
-        document.AddMainDocumentPart().Document = new Document(new Body(
+        document.AddMainDocumentPart().Document = new DocumentFormat.OpenXml.Wordprocessing.Document(new Body(
             lines.Select(line => new Paragraph(new Run(new Text(line))))));
         return path;
     }
