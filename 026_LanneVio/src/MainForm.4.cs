@@ -5,9 +5,7 @@ using System.Runtime.InteropServices;
 using System.Security.Principal;
 using System.Windows.Forms;
 using LanneVio.Abstractions;
-using LanneVio.Ai.Contracts;
 using LanneVio.Converter;
-using LanneVio.Importer.ImporterUtilities;
 using LanneVio.Modules.AiCvManipulator;
 using LanneVio.Modules.Customizer;
 using LanneVio.MyApplication;
@@ -87,6 +85,72 @@ public partial class MainForm : Form
         }
     }
 
+    private async void CognitivePanel_LoadCvFromGithubRequested(object? sender, EventArgs e)
+    {
+        var json = await BrowseAndTryReadResumeFromGitHubAsync();
+        if (!string.IsNullOrWhiteSpace(json))
+        {
+            _cognitivePanel?.SetResumeJson(json);
+        }
+    }
+
+    private void CognitivePanel_LoadJobDescriptionRequested(object? sender, EventArgs e)
+    {
+        using var dlg = new OpenFileDialog
+        {
+            Title = Localizer.Get("CognitivePanel_OpenJdTitle"),
+            Filter = Localizer.Get("CognitivePanel_JdFilter"),
+            Multiselect = false,
+            CheckFileExists = true,
+            CheckPathExists = true,
+        };
+
+        if (dlg.ShowDialog(this) != DialogResult.OK)
+        {
+            return;
+        }
+
+        try
+        {
+            _cognitivePanel?.SetJobDescription(File.ReadAllText(dlg.FileName));
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(
+                string.Format(Localizer.Get("Msg_ReadingFileFailed"), ex.Message),
+                Localizer.Get("Caption_ReadFailed"),
+                MessageBoxButtons.OK,
+                MessageBoxIcon.Error);
+        }
+    }
+
+    private async void CognitivePanel_LoadJobDescriptionFromUrlRequested(object? sender, EventArgs e)
+    {
+        using (new BusyCursorScope(this))
+        {
+            var jobDescription = await BrowseAndTryReadJobAdFromUrlAsync();
+            if (!string.IsNullOrWhiteSpace(jobDescription))
+            {
+                _cognitivePanel?.SetJobDescription(jobDescription);
+            }
+        }
+    }
+
+    private void CognitivePanel_ResumeLoaded(object? sender, EventArgs e)
+    {
+        SetGeneralStatus(Localizer.Get("Guidance_CognitiveResumeLoaded"));
+    }
+
+    private void CognitivePanel_JobDescriptionLoaded(object? sender, EventArgs e)
+    {
+        SetGeneralStatus(Localizer.Get("Guidance_CognitiveJobDescriptionLoaded"));
+    }
+
+    private void CognitivePanel_AnalysisCompleted(object? sender, EventArgs e)
+    {
+        SetGeneralStatus(Localizer.Get("Guidance_CognitiveAnalysisCompleted"));
+    }
+
     private bool EnsureAiAssistedCvManipulatorPanelLoaded()
     {
         // The panel is created once and then reused. On failure the field stays null, so the next
@@ -117,7 +181,7 @@ public partial class MainForm : Form
 
     private async Task ShowPendingSentinelClientMessagesAsync()
     {
-        var messages = await _clientLicenseMessageService.GetPendingMessagesAsync(_license as LicenseContext);
+        var messages = await _clientLicenseMessageService.GetPendingMessagesAsync(_license as LanneVio.Licensing.LicenseContext);
         foreach (var message in messages)
         {
             MessageBox.Show(
@@ -804,6 +868,13 @@ public partial class MainForm : Form
                 MessageBox.Show(Localizer.Get("Msg_ExportFailedOrIsEmpty"), Localizer.Get("Caption_Error"), MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         });
+    }
+
+    /// <summary>Exports through the export handler of the chosen modules.json format; null when none serves it.</summary>
+    private async Task<string?> TryExportWithPluginAsync(string json, ModuleFormatInfo format, CancellationToken cancellationToken)
+    {
+        var handler = _availableReadFormats.FindExportHandler(format.Format.Id);
+        return handler is null ? null : await ResumeFileWorkflow.ExportAsync(handler, json, cancellationToken);
     }
 
     private bool TryValidateJsonResumeExport(string json)
