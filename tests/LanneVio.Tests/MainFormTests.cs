@@ -37,6 +37,20 @@ public class MainFormTests
         });
     }
 
+    [Fact]
+    public void The_open_dialog_lists_each_import_format_in_the_order_the_importer_reads_the_filter_index()
+    {
+        using var sandbox = new UserDataSandbox();
+
+        OnUiThread(form =>
+        {
+            var parts = ((string)Call(form, "BuildFilterStringOpenFile")).Split('|');
+            Assert.Equal(
+                new[] { "*.json", "*.xml", "*.pdf", "*.docx", "*.zip" },
+                parts.Where((_, index) => index % 2 == 1));
+        });
+    }
+
     [Theory]
     [InlineData(true)]
     [InlineData(false)]
@@ -84,7 +98,7 @@ public class MainFormTests
                 var buildHost = _program.GetMethod("BuildHost", BindingFlags.NonPublic | BindingFlags.Static)!;
                 using var host = (IHost)buildHost.Invoke(null, [Array.Empty<string>(), new SC.Module.Logger.Logger(), config, new LicenseManager()])!;
                 host.Services.GetRequiredService<LicenseContextHolder>().Context = new LicenseContext(
-                    LicenseType.Trial, "test-trial", "Test", DateOnly.FromDateTime(DateTime.Today.AddDays(14)), [nameof(EnumAppModules.ValidationModule)]);
+                    LicenseType.Trial, "test-trial", "Test", DateOnly.FromDateTime(DateTime.Today.AddDays(14)), Enum.GetNames(typeof(EnumAppModules)));
                 using var form = host.Services.GetRequiredService<MainForm>();
                 form.Show();
                 check(form);
