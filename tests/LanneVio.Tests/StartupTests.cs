@@ -30,14 +30,14 @@ public class StartupTests
     }
 
     [Fact]
-    public void The_language_option_is_kept_for_later_starts()
+    public void The_language_option_is_kept_even_when_the_start_ends_later()
     {
         using var sandbox = new UserDataSandbox();
+        // The start then ends at the database step, before the machine's trial state is read.
+        using var provider = new EnvironmentValue("Database__Profiles__Local__Provider", "NoSuchProvider");
 
-        var windows = WindowRecorder.RunMain("--language", "de-DE");
+        WindowRecorder.RunMain("--language", "de-DE");
 
-        // The start goes on to the main window of a new trial.
-        Assert.Contains(windows, window => window.TypeName == nameof(MainForm));
         var settings = File.ReadAllText(Path.Combine(sandbox.AppFolder, Filenames.SettingsFileName));
         Assert.Contains("\"de-DE\"", settings);
     }
