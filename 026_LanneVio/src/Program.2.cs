@@ -288,10 +288,10 @@ internal static partial class Program
             });
             services.AddHttpClient();
             RegisterProjectHeliosClientSdk(services, config);
-            // A typed client with a fixed API base address and a 30-second timeout.
-            services.AddHttpClient<GitHubBrowserService>(static client =>
+            // A typed client with the API base address from Settings.GitHubApiBaseUrl and a 30-second timeout.
+            services.AddHttpClient<GitHubBrowserService>(client =>
             {
-                client.BaseAddress = new Uri("https://api.github.com/");
+                client.BaseAddress = new Uri(config.Settings?.GitHubApiBaseUrl ?? "https://api.github.com/");
                 client.Timeout = TimeSpan.FromSeconds(30);
             });
             services.AddSingleton<GitHubCredentialStore>();
