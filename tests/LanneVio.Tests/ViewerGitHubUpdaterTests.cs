@@ -8,8 +8,12 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using LanneVio.GitHub;
+using LanneVio.Licensing;
+using LanneVio.MyApplication;
 using LanneVio.Updater;
 using LanneVio.ViewerHost;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using Org.BouncyCastle.OpenSsl;
 using Org.BouncyCastle.Security;
 using Xunit;
@@ -48,7 +52,7 @@ public class ViewerGitHubUpdaterTests
     }
 
     [Fact]
-    public async Task GitHub_service_lists_repositories_and_json_files_and_reads_a_file_with_the_token()
+    public async Task GitHub_service_as_the_start_registers_it_lists_repositories_and_json_files_and_reads_a_file_with_the_token()
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
@@ -79,7 +83,12 @@ public class ViewerGitHubUpdaterTests
             }
         });
 
-        var service = new GitHubBrowserService(new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}/api/") });
+        // The service as the start registers it, with the API address from the settings.
+        var config = new AppConfig(new AppSettings { GitHubApiBaseUrl = $"http://127.0.0.1:{port}/api/" });
+        using var host = (IHost)typeof(MainForm).Assembly.GetType("LanneVio.Program", throwOnError: true)!
+            .GetMethod("BuildHost", BindingFlags.NonPublic | BindingFlags.Static)!
+            .Invoke(null, [Array.Empty<string>(), new SC.Module.Logger.Logger(), config, new LicenseManager()])!;
+        var service = host.Services.GetRequiredService<GitHubBrowserService>();
         var credentials = new GitHubCredentials(GitHubAuthMode.Token, null, null, "secret-token");
 
         var repository = Assert.Single(await service.ListRepositoriesAsync(credentials));
