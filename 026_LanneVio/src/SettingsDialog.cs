@@ -40,15 +40,19 @@ internal sealed class SettingsDialog : Form
         _grid.SelectedObject = _state;
     }
 
+    /// <summary>
+    /// The licence flag is the one the dialog was given, whatever the grid shows.
+    /// </summary>
     public MainFormSettingsState CaptureState()
     {
         if (_aiFeatureLicensed)
         {
-            return _state;
+            return _state with { AiFeatureLicensed = _original.AiFeatureLicensed };
         }
 
         return _state with
         {
+            AiFeatureLicensed = _original.AiFeatureLicensed,
             AiEnabled = _original.AiEnabled,
             AiProvider = _original.AiProvider,
             AiModel = _original.AiModel,

@@ -1,6 +1,11 @@
 using System.Globalization;
+using System.Reflection;
+using System.Windows.Forms;
 using LanneVio.Abstractions;
+using LanneVio.Licensing;
 using LanneVio.MyApplication;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using Xunit;
 
 namespace LanneVio.Tests;
@@ -58,6 +63,70 @@ public class SettingsTests
             Thread.CurrentThread.CurrentUICulture = uiCulture;
             Thread.CurrentThread.CurrentCulture = culture;
         }
+    }
+
+    [Fact]
+    public void The_settings_dialog_saves_to_the_user_file_and_keeps_the_AI_values_without_the_AI_licence()
+    {
+        using var sandbox = new UserDataSandbox();
+        using var shipped = new ShippedAppSettings();
+        var config = new AppConfig(new AppSettings { Outputfile = "resume_tailored.json", Language = "en", AiCustomizeMaxSelectedNodes = 5 });
+        // A paid licence without the AI module (CognitiveAssistant), made in the test.
+        // A key stored under an earlier licence stays stored.
+        var keyPath = Path.Combine(sandbox.AppFolder, Filenames.AiApiKeyFileName);
+        Directory.CreateDirectory(sandbox.AppFolder);
+        File.WriteAllText(keyPath, "stored");
+        var license = new LicenseContext(LicenseType.Full, "test-full", "Test", DateOnly.FromDateTime(DateTime.Today.AddDays(14)), ["ExportTeamTailor"]);
+        Exception? failure = null;
+        var thread = new Thread(() =>
+        {
+            try
+            {
+                var program = typeof(MainForm).Assembly.GetType("LanneVio.Program", throwOnError: true)!;
+                using var host = (IHost)program.GetMethod("BuildHost", BindingFlags.NonPublic | BindingFlags.Static)!
+                    .Invoke(null, [Array.Empty<string>(), new SC.Module.Logger.Logger(), config, new LicenseManager()])!;
+                host.Services.GetRequiredService<LicenseContextHolder>().Context = license;
+                using var form = host.Services.GetRequiredService<MainForm>();
+                form.Show();
+                var timer = new System.Windows.Forms.Timer { Interval = 50 };
+                timer.Tick += (_, _) =>
+                {
+                    foreach (var dialog in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToArray())
+                    {
+                        // In the grid: a new language, and the AI values and licence flag changed.
+                        var grid = dialog.Controls.OfType<PropertyGrid>().SingleOrDefault();
+                        if (grid is not null)
+                        {
+                            var properties = System.ComponentModel.TypeDescriptor.GetProperties(grid.SelectedObject);
+                            properties["Language"]!.SetValue(grid.SelectedObject, "nb");
+                            properties["AiFeatureLicensed"]!.SetValue(grid.SelectedObject, true);
+                            properties["AiMaxSelectedNodes"]!.SetValue(grid.SelectedObject, 9);
+                            properties["AiApiKey"]!.SetValue(grid.SelectedObject, "sk-test");
+                            dialog.DialogResult = DialogResult.OK;
+                        }
+                        else
+                        {
+                            dialog.Close();
+                        }
+                    }
+                };
+                timer.Start();
+                form.GetType().GetMethod("settingsToolStripMenuItem_Click", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(form, [form, EventArgs.Empty]);
+                timer.Stop();
+            }
+            catch (Exception ex)
+            {
+                failure = ex;
+            }
+        });
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        thread.Join();
+        Assert.Null(failure);
+
+        var saved = new ConfigurationService(new SilentLogger()).Load().Settings!;
+        Assert.Equal(("nb-NO", 5), (saved.Language, saved.AiCustomizeMaxSelectedNodes));
+        Assert.Equal("stored", File.ReadAllText(keyPath));
     }
 
     [Theory]
