@@ -62,6 +62,31 @@ public class MultiUserTests
     }
 
     [Fact]
+    public void A_cv_created_in_the_database_from_the_window_opens_again_with_its_saved_content()
+    {
+        using var sandbox = new UserDataSandbox();
+        var resumeJson = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "sampledata", "sampleresume_en.json"));
+
+        OnMultiUserWindow(sandbox, (form, profile, user) =>
+        {
+            // Each dialog (whose CV, its name, which CV) is confirmed with its preselected value.
+            using (AcceptDialogs())
+                Call(form, "MultiUserCreateResumeToolStripMenuItem_Click", null!, EventArgs.Empty);
+            var documents = new LocalResumeDocumentRepository(profile);
+            var created = documents.ListDocumentsForOwner(user.Id).Single();
+            documents.UpdateDocument(created.Id, user.Id, created.Revision, resumeJson, null);
+            using (AcceptDialogs())
+                Call(form, "MultiUserOpenResumeToolStripMenuItem_Click", null!, EventArgs.Empty);
+
+            var panel = form.Controls.OfType<TabControl>().Single().TabPages.Cast<TabPage>().SelectMany(page => page.Controls.OfType<CustomizePanel>()).Single();
+            Assert.Equal(string.Format(Localizer.Get("Default_MultiUserResumeNameFormat"), user.DisplayName), created.DisplayName);
+            Assert.True(panel.LeftTree.Nodes.Count > 0);
+            Assert.Equal((created.Id, 2), ((long)Field(form, "_activeResumeDocumentId"), (int)Field(form, "_activeResumeRevision")));
+            Assert.Equal((1L, 1L), (Count(profile, "resume_document_created"), Count(profile, "resume_document_opened")));
+        });
+    }
+
+    [Fact]
     public void User_administration_creates_updates_and_deletes_through_the_repository_and_maps_a_stale_update_to_the_conflict()
     {
         using var sandbox = new UserDataSandbox();
@@ -141,6 +166,19 @@ public class MultiUserTests
         {
             foreach (var form in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToArray())
                 form.Close();
+        };
+        timer.Start();
+        return timer;
+    }
+
+    /// <summary>Confirms each dialog the code under test shows with OK, while the returned scope lives.</summary>
+    private static IDisposable AcceptDialogs()
+    {
+        var timer = new System.Windows.Forms.Timer { Interval = 50 };
+        timer.Tick += (_, _) =>
+        {
+            foreach (var form in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToArray())
+                form.DialogResult = DialogResult.OK;
         };
         timer.Start();
         return timer;
