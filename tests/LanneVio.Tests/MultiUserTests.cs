@@ -134,6 +134,33 @@ public class MultiUserTests
         });
     }
 
+    [Fact]
+    public void A_standard_user_is_refused_user_administration()
+    {
+        using var sandbox = new UserDataSandbox();
+
+        OnMultiUserWindow(sandbox, (form, profile, user) =>
+        {
+            var opened = new List<string>();
+            var timer = new System.Windows.Forms.Timer { Interval = 50 };
+            timer.Tick += (_, _) =>
+            {
+                foreach (var dialog in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToArray())
+                {
+                    opened.Add(dialog.GetType().Name);
+                    dialog.Close();
+                }
+            };
+            timer.Start();
+            Call(form, "UserAdministrationToolStripMenuItem_Click", null!, EventArgs.Empty);
+            timer.Stop();
+
+            Assert.DoesNotContain("MultiUserManagementDialog", opened);
+            Assert.NotEmpty(opened);
+            Assert.Equal(0L, Count(profile, "multiuser_management_opened"));
+        }, administratorExists: true);
+    }
+
     private static object Invoke(Form dialog, string callback, object request) =>
         ((Delegate)dialog.GetType().GetField(callback, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(dialog)!).DynamicInvoke(request)!;
 
@@ -189,7 +216,7 @@ public class MultiUserTests
     /// runs the start's multi-user step and shows the main window; the check gets the window, the
     /// database profile and the signed-in user.
     /// </summary>
-    private static void OnMultiUserWindow(UserDataSandbox sandbox, Action<MainForm, DatabaseProfileSettings, UserRecord> check)
+    private static void OnMultiUserWindow(UserDataSandbox sandbox, Action<MainForm, DatabaseProfileSettings, UserRecord> check, bool administratorExists = false)
     {
         Exception? failure = null;
         var thread = new Thread(() =>
@@ -203,17 +230,26 @@ public class MultiUserTests
                 var buildHost = _program.GetMethod("BuildHost", BindingFlags.NonPublic | BindingFlags.Static)!;
                 using var host = (IHost)buildHost.Invoke(null, [Array.Empty<string>(), new SC.Module.Logger.Logger(), config, new LicenseManager()])!;
                 _program.GetMethod("EnsureDatabaseInitialized", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [config, host.Services.GetRequiredService<IAppLogger>()]);
+                if (administratorExists)
+                {
+                    new LocalAccessRepository(config.Database.ResolveEffectiveProfile()).CreateUser("Windows", @"VMnna", "anna", roleNames: ["Administrator"]);
+                }
+
                 var license = new LicenseContext(LicenseType.MultiUser, "test-multi-user", "Test", DateOnly.FromDateTime(DateTime.Today.AddDays(14)), Enum.GetNames(typeof(EnumAppModules)));
                 host.Services.GetRequiredService<LicenseContextHolder>().Context = license;
                 object?[] args = [license, host.Services, null];
                 Assert.True((bool)_program.GetMethod("TryInitializeMultiUserAccess", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, args)!, (string?)args[2]);
 
-                // The first user found at start is the signed-in one, as Administrator.
+                // The user found or created at start is the signed-in one: the first as Administrator.
                 var context = host.Services.GetRequiredService<CurrentUserContextHolder>().Context!;
-                Assert.Equal(["Administrator"], context.RoleNames);
+                Assert.Equal([administratorExists ? "StandardUser" : "Administrator"], context.RoleNames);
                 var profile = config.Database.ResolveEffectiveProfile();
                 using var form = host.Services.GetRequiredService<MainForm>();
                 form.Show();
+                // The window's database CV menus are open to an Administrator only.
+                Assert.All(
+                    ["_multiUserCreateResumeToolStripMenuItem", "_multiUserOpenResumeToolStripMenuItem"],
+                    name => Assert.Equal(!administratorExists, ((ToolStripItem)Field(form, name)).Enabled));
                 check(form, profile, new LocalAccessRepository(profile).FindUserById(context.UserId)!);
             }
             catch (Exception ex)
