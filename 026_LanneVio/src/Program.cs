@@ -94,10 +94,16 @@ internal static partial class Program
                     MessageBoxButtons.OK,
                     MessageBoxIcon.Information);
                 // The licence is reloaded rather than trusting the install result, so status and
-                // context come through the same path as at startup. The reload's error text is
-                // discarded.
+                // context come through the same path as at startup. A reload without context shows
+                // its error text.
                 licenseLoad = LoadLicenseWithConfiguredCallHome(licenseManager, _defaultTrialDays, config, logger);
-                return CheckLicenseLoad(licenseLoad, out _);
+                if (CheckLicenseLoad(licenseLoad, out var reloadError))
+                {
+                    return true;
+                }
+
+                MessageBox.Show(reloadError, ResourceHelper.R("Caption_LicenseDialog"), MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return false;
             }
         }
         return false;
