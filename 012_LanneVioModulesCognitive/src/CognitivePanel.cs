@@ -174,6 +174,9 @@ public sealed class CognitivePanel : UserControl
     TabControl hostTabControl,
     TabPage hostTabPage)
     {
+        // The host sets the tab up on every licence application; the menu is built once.
+        if (_menuRoot is not null) return;
+
         _hostTabControl = hostTabControl;
         _hostTabPage = hostTabPage;
 

@@ -151,6 +151,34 @@ public partial class MainForm : Form
         SetGeneralStatus(Localizer.Get("Guidance_CognitiveAnalysisCompleted"));
     }
 
+    /// <summary>
+    /// Puts the CV item that holds the hit into the tailored CV, placed as a drag from the master CV
+    /// places it: for "work[0].highlights[1]" the job work[0] (the hit's parent), for
+    /// "basics.summary" the summary line.
+    /// </summary>
+    private void CognitivePanel_AddToCustomCvRequested(object? sender, LanneVio.Modules.Matcher.UI.AddToCustomCvEventArgs e)
+    {
+        EnsureCustomizePanel();
+        var path = e.Hit.Path;
+        var sectionEnd = path.IndexOfAny(['.', '[']);
+        if (_customizePanel == null || sectionEnd <= 0)
+        {
+            return;
+        }
+
+        var itemJson = path[sectionEnd] == '['
+            ? $"[{e.Hit.ParentJson}]"
+            : $"{{\"{path[(sectionEnd + 1)..].Split('.', '[')[0]}\": {e.Hit.NodeJson}}}";
+        var sectionNode = new TreeNode("resume").Nodes.Add(path[..sectionEnd]);
+        using (var item = System.Text.Json.JsonDocument.Parse(itemJson))
+        {
+            TreeViewHelper.BuildTreeFromJson(sectionNode, item.RootElement);
+        }
+
+        _customizePanel.AddToRightTree(sectionNode.Nodes[0]);
+        UpdateRightSideDerivedUi();
+    }
+
     private bool EnsureAiAssistedCvManipulatorPanelLoaded()
     {
         // The panel is created once and then reused. On failure the field stays null, so the next

@@ -308,6 +308,8 @@ public partial class MainForm : Form
             _cognitivePanel.JobDescriptionLoaded += CognitivePanel_JobDescriptionLoaded;
             _cognitivePanel.AnalysisCompleted -= CognitivePanel_AnalysisCompleted;
             _cognitivePanel.AnalysisCompleted += CognitivePanel_AnalysisCompleted;
+            _cognitivePanel.AddToCustomCvRequested -= CognitivePanel_AddToCustomCvRequested;
+            _cognitivePanel.AddToCustomCvRequested += CognitivePanel_AddToCustomCvRequested;
             _cognitivePanel.SetGitHubReadEnabled(HasGitHubCredentials());
             ReplaceTabContent(tabPage2, _cognitivePanel);
             _cognitivePanel.AttachMenu(menuStrip1, tabControl1, tabPage2);
