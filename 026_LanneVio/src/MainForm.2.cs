@@ -841,6 +841,10 @@ public partial class MainForm : Form
             UpdateLeftSideDerivedUi();
         };
 
+        // The designer's Collapse and Remove items make the tailored tree's context menu.
+        _customizePanel.RightTree.ContextMenuStrip = new ContextMenuStrip(components);
+        _customizePanel.RightTree.ContextMenuStrip.Items.AddRange(new ToolStripItem[] { toolStripMenuItem2, toolStripMenuItem3 });
+
         _customizePanelWired = true;
     }
 
