@@ -16,7 +16,7 @@ namespace LanneVio.Tests;
 /// The main window as the start's host builds it, for a trial licence made in the test.
 /// </summary>
 [Collection(UserDataCollection.Name)]
-public class MainFormTests
+public partial class MainFormTests
 {
     private static readonly Type _program = typeof(MainForm).Assembly.GetType("LanneVio.Program", throwOnError: true)!;
 
