@@ -75,6 +75,39 @@ public partial class MainFormTests
         });
     }
 
+    [Fact]
+    public void Remove_in_the_tailored_trees_context_menu_asks_first_then_removes_the_node()
+    {
+        using var sandbox = new UserDataSandbox();
+        var path = Path.Combine(AppContext.BaseDirectory, "sampledata", "sampleresume_en.json");
+
+        OnUiThread(form =>
+        {
+            Call(form, "TryApplyResumeJsonToCustomize", File.ReadAllText(path), path);
+            var panel = Panel(form);
+            panel.LeftTree.SelectedNode = TreeViewHelper.FindNodeByText(panel.LeftTree.Nodes, "work");
+            Call(form, "AddSelectedLeftNodeToTailored");
+            panel.RightTree.SelectedNode = TreeViewHelper.FindNodeByText(panel.RightTree.Nodes, "work");
+            var asked = false;
+            using var confirm = new System.Windows.Forms.Timer { Interval = 100 };
+            confirm.Tick += (_, _) =>
+            {
+                var yes = Application.OpenForms.Cast<Form>().Where(open => open != form)
+                    .SelectMany(open => open.Controls.OfType<Button>()).FirstOrDefault(button => button.DialogResult == DialogResult.Yes || button.Text.Contains("Yes"));
+                if (yes is null) return;
+                confirm.Stop();
+                asked = true;
+                yes.PerformClick();
+            };
+            confirm.Start();
+
+            panel.RightTree.ContextMenuStrip!.Items.Cast<ToolStripItem>().Single(item => item.Text == Shared.Localizer.Get("Context_Remove")).PerformClick();
+
+            Assert.True(asked);
+            Assert.Null(TreeViewHelper.FindNodeByText(panel.RightTree.Nodes, "work"));
+        });
+    }
+
     private static CustomizePanel Panel(Form form) =>
         Tabs(form).TabPages.Cast<TabPage>().SelectMany(page => page.Controls.OfType<CustomizePanel>()).Single();
 
