@@ -10,7 +10,7 @@ using Xunit;
 namespace LanneVio.Tests;
 
 /// <summary>
-/// Customizer ▸ Tailored ▸ Save and Masterdata ▸ Open of a Word CV, through the window's members
+/// Customizer ▸ Tailored ▸ Save, Masterdata ▸ Open of a Word CV and the tailored tree's Remove, through the window's members
 /// in the order its menu handlers call them; the file dialogs are left out.
 /// </summary>
 public partial class MainFormTests
