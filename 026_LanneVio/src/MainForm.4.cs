@@ -32,6 +32,22 @@ public partial class MainForm : Form
             return;
         }
 
+        var text = ReadJobDescriptionFile();
+        if (text is null)
+        {
+            return;
+        }
+
+        _customizePanel.SetJobAdText(text);
+        SetGeneralStatus(WorkflowGuidance.AfterAiCustomizerJobDescriptionLoaded());
+    }
+
+    /// <summary>
+    /// Asks for a job description file and returns its text, or null when the user cancels or
+    /// the file cannot be read (the failure is shown).
+    /// </summary>
+    private string? ReadJobDescriptionFile()
+    {
         using var dlg = new OpenFileDialog
         {
             Title = Localizer.Get("CognitivePanel_OpenJdTitle"),
@@ -43,14 +59,12 @@ public partial class MainForm : Form
 
         if (dlg.ShowDialog(this) != DialogResult.OK)
         {
-            return;
+            return null;
         }
 
         try
         {
-            var text = File.ReadAllText(dlg.FileName);
-            _customizePanel.SetJobAdText(text);
-            SetGeneralStatus(WorkflowGuidance.AfterAiCustomizerJobDescriptionLoaded());
+            return File.ReadAllText(dlg.FileName);
         }
         catch (Exception ex)
         {
@@ -59,6 +73,7 @@ public partial class MainForm : Form
                 Localizer.Get("Caption_ReadFailed"),
                 MessageBoxButtons.OK,
                 MessageBoxIcon.Error);
+            return null;
         }
     }
 
@@ -96,31 +111,10 @@ public partial class MainForm : Form
 
     private void CognitivePanel_LoadJobDescriptionRequested(object? sender, EventArgs e)
     {
-        using var dlg = new OpenFileDialog
+        var text = ReadJobDescriptionFile();
+        if (text is not null)
         {
-            Title = Localizer.Get("CognitivePanel_OpenJdTitle"),
-            Filter = Localizer.Get("CognitivePanel_JdFilter"),
-            Multiselect = false,
-            CheckFileExists = true,
-            CheckPathExists = true,
-        };
-
-        if (dlg.ShowDialog(this) != DialogResult.OK)
-        {
-            return;
-        }
-
-        try
-        {
-            _cognitivePanel?.SetJobDescription(File.ReadAllText(dlg.FileName));
-        }
-        catch (Exception ex)
-        {
-            MessageBox.Show(
-                string.Format(Localizer.Get("Msg_ReadingFileFailed"), ex.Message),
-                Localizer.Get("Caption_ReadFailed"),
-                MessageBoxButtons.OK,
-                MessageBoxIcon.Error);
+            _cognitivePanel?.SetJobDescription(text);
         }
     }
 
