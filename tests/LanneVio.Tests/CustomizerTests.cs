@@ -97,7 +97,7 @@ public class CustomizerTests
         panel.SetJobAdText("Kotlin developer wanted");
 
         bool added;
-        using (DismissMessageBoxes())
+        using (WindowTestSupport.DismissMessageBoxes())
             added = panel.RunAiExtractionAsync().GetAwaiter().GetResult();
 
         Assert.True(added);
@@ -113,19 +113,6 @@ public class CustomizerTests
 
     private static TreeNode Section(TreeView tree, string name) =>
         tree.Nodes[0].Nodes.Cast<TreeNode>().Single(n => n.Text == name);
-
-    /// <summary>Closes each message box the code under test shows, while the returned scope lives.</summary>
-    private static IDisposable DismissMessageBoxes()
-    {
-        var timer = new System.Windows.Forms.Timer { Interval = 50 };
-        timer.Tick += (_, _) =>
-        {
-            foreach (var form in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToArray())
-                form.Close();
-        };
-        timer.Start();
-        return timer;
-    }
 
     private sealed class FakeAssistant(Func<string, string> reply) : IAiRewriteAssistant
     {

@@ -21,14 +21,10 @@ public partial class MainFormTests
     public void Saving_the_tailored_tree_exports_it_in_the_format_chosen_in_the_save_dialog(int filterIndex, string formatId, string employerPath)
     {
         using var sandbox = new UserDataSandbox();
-        var path = Path.Combine(AppContext.BaseDirectory, "sampledata", "sampleresume_en.json");
 
         OnUiThread(form =>
         {
-            Call(form, "TryApplyResumeJsonToCustomize", File.ReadAllText(path), path);
-            var panel = Panel(form);
-            panel.LeftTree.SelectedNode = TreeViewHelper.FindNodeByText(panel.LeftTree.Nodes, "work");
-            Call(form, "AddSelectedLeftNodeToTailored");
+            var panel = OpenSampleAndTailorItsWork(form);
 
             var format = (ModuleFormatInfo)Call(form, "TryGetSelectedFormat", "export", filterIndex);
             var baseJson = (string)Member(typeof(MainForm), null, "ConvertTreeViewChildrenForFile", panel.RightTree)!;
@@ -79,14 +75,10 @@ public partial class MainFormTests
     public void Remove_in_the_tailored_trees_context_menu_asks_first_then_removes_the_node()
     {
         using var sandbox = new UserDataSandbox();
-        var path = Path.Combine(AppContext.BaseDirectory, "sampledata", "sampleresume_en.json");
 
         OnUiThread(form =>
         {
-            Call(form, "TryApplyResumeJsonToCustomize", File.ReadAllText(path), path);
-            var panel = Panel(form);
-            panel.LeftTree.SelectedNode = TreeViewHelper.FindNodeByText(panel.LeftTree.Nodes, "work");
-            Call(form, "AddSelectedLeftNodeToTailored");
+            var panel = OpenSampleAndTailorItsWork(form);
             panel.RightTree.SelectedNode = TreeViewHelper.FindNodeByText(panel.RightTree.Nodes, "work");
             var asked = false;
             using var confirm = new System.Windows.Forms.Timer { Interval = 100 };
@@ -106,6 +98,17 @@ public partial class MainFormTests
             Assert.True(asked);
             Assert.Null(TreeViewHelper.FindNodeByText(panel.RightTree.Nodes, "work"));
         });
+    }
+
+    /// <summary>Opens the sample résumé into the left tree and adds its work section to the tailored tree, as the menus do.</summary>
+    private static CustomizePanel OpenSampleAndTailorItsWork(MainForm form)
+    {
+        var path = Path.Combine(AppContext.BaseDirectory, "sampledata", "sampleresume_en.json");
+        Call(form, "TryApplyResumeJsonToCustomize", File.ReadAllText(path), path);
+        var panel = Panel(form);
+        panel.LeftTree.SelectedNode = TreeViewHelper.FindNodeByText(panel.LeftTree.Nodes, "work");
+        Call(form, "AddSelectedLeftNodeToTailored");
+        return panel;
     }
 
     private static CustomizePanel Panel(Form form) =>

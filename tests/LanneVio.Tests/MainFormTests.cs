@@ -18,8 +18,6 @@ namespace LanneVio.Tests;
 [Collection(UserDataCollection.Name)]
 public partial class MainFormTests
 {
-    private static readonly Type _program = typeof(MainForm).Assembly.GetType("LanneVio.Program", throwOnError: true)!;
-
     [Fact]
     public void The_main_window_shows_its_tabs_and_menus()
     {
@@ -89,31 +87,14 @@ public partial class MainFormTests
     /// <summary>Builds the start's host, gives it a trial licence and runs the check on the main window.</summary>
     private static void OnUiThread(Action<MainForm> check)
     {
-        Exception? failure = null;
-        var thread = new Thread(() =>
+        WindowTestSupport.RunOnStaThread(() =>
         {
-            try
-            {
-                var config = new AppConfig(new AppSettings { Outputfile = "resume_tailored.json", Language = "en" });
-                var buildHost = _program.GetMethod("BuildHost", BindingFlags.NonPublic | BindingFlags.Static)!;
-                using var host = (IHost)buildHost.Invoke(null, [Array.Empty<string>(), new SC.Module.Logger.Logger(), config, new LicenseManager()])!;
-                host.Services.GetRequiredService<LicenseContextHolder>().Context = new LicenseContext(
-                    LicenseType.Trial, "test-trial", "Test", DateOnly.FromDateTime(DateTime.Today.AddDays(14)), Enum.GetNames(typeof(EnumAppModules)));
-                using var form = host.Services.GetRequiredService<MainForm>();
-                form.Show();
-                check(form);
-            }
-            catch (Exception ex)
-            {
-                failure = ex;
-            }
+            var config = new AppConfig(new AppSettings { Outputfile = "resume_tailored.json", Language = "en" });
+            using var host = WindowTestSupport.BuildHost(config, new LicenseContext(
+                LicenseType.Trial, "test-trial", "Test", DateOnly.FromDateTime(DateTime.Today.AddDays(14)), Enum.GetNames(typeof(EnumAppModules))));
+            using var form = host.Services.GetRequiredService<MainForm>();
+            form.Show();
+            check(form);
         });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        thread.Join();
-        if (failure is not null)
-        {
-            throw new Xunit.Sdk.XunitException(failure.ToString());
-        }
     }
 }

@@ -20,8 +20,6 @@ namespace LanneVio.Tests;
 [Collection(UserDataCollection.Name)]
 public class MultiUserTests
 {
-    private static readonly Type _program = typeof(MainForm).Assembly.GetType("LanneVio.Program", throwOnError: true)!;
-
     [Theory]
     [InlineData(false)]
     [InlineData(true)]
@@ -41,7 +39,7 @@ public class MultiUserTests
                 documents.UpdateDocument(document.Id, user.Id, document.Revision, "{\"other\":true}", null);
             }
 
-            using (DismissMessageBoxes())
+            using (WindowTestSupport.DismissMessageBoxes())
                 Call(form, "MultiUserSaveResumeToolStripMenuItem_Click", null!, EventArgs.Empty);
 
             var stored = documents.ListDocumentsForOwner(user.Id).Single();
@@ -185,19 +183,6 @@ public class MultiUserTests
         return (long)command.ExecuteScalar()!;
     }
 
-    /// <summary>Closes each message box the code under test shows, while the returned scope lives.</summary>
-    private static IDisposable DismissMessageBoxes()
-    {
-        var timer = new System.Windows.Forms.Timer { Interval = 50 };
-        timer.Tick += (_, _) =>
-        {
-            foreach (var form in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToArray())
-                form.Close();
-        };
-        timer.Start();
-        return timer;
-    }
-
     /// <summary>Confirms each dialog the code under test shows with OK, while the returned scope lives.</summary>
     private static IDisposable AcceptDialogs()
     {
@@ -218,51 +203,34 @@ public class MultiUserTests
     /// </summary>
     private static void OnMultiUserWindow(UserDataSandbox sandbox, Action<MainForm, DatabaseProfileSettings, UserRecord> check, bool administratorExists = false)
     {
-        Exception? failure = null;
-        var thread = new Thread(() =>
+        WindowTestSupport.RunOnStaThread(() =>
         {
-            try
+            var config = new AppConfig(new AppSettings { Outputfile = "resume_tailored.json", Language = "en" })
             {
-                var config = new AppConfig(new AppSettings { Outputfile = "resume_tailored.json", Language = "en" })
-                {
-                    Database = new DatabaseSettings { Enabled = true, Provider = "Sqlite", DatabasePath = Path.Combine(sandbox.Root, "lannevio.db") }
-                };
-                var buildHost = _program.GetMethod("BuildHost", BindingFlags.NonPublic | BindingFlags.Static)!;
-                using var host = (IHost)buildHost.Invoke(null, [Array.Empty<string>(), new SC.Module.Logger.Logger(), config, new LicenseManager()])!;
-                _program.GetMethod("EnsureDatabaseInitialized", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [config, host.Services.GetRequiredService<IAppLogger>()]);
-                if (administratorExists)
-                {
-                    new LocalAccessRepository(config.Database.ResolveEffectiveProfile()).CreateUser("Windows", @"VMnna", "anna", roleNames: ["Administrator"]);
-                }
-
-                var license = new LicenseContext(LicenseType.MultiUser, "test-multi-user", "Test", DateOnly.FromDateTime(DateTime.Today.AddDays(14)), Enum.GetNames(typeof(EnumAppModules)));
-                host.Services.GetRequiredService<LicenseContextHolder>().Context = license;
-                object?[] args = [license, host.Services, null];
-                Assert.True((bool)_program.GetMethod("TryInitializeMultiUserAccess", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, args)!, (string?)args[2]);
-
-                // The user found or created at start is the signed-in one: the first as Administrator.
-                var context = host.Services.GetRequiredService<CurrentUserContextHolder>().Context!;
-                Assert.Equal([administratorExists ? "StandardUser" : "Administrator"], context.RoleNames);
-                var profile = config.Database.ResolveEffectiveProfile();
-                using var form = host.Services.GetRequiredService<MainForm>();
-                form.Show();
-                // The window's database CV menus are open to an Administrator only.
-                Assert.All(
-                    ["_multiUserCreateResumeToolStripMenuItem", "_multiUserOpenResumeToolStripMenuItem"],
-                    name => Assert.Equal(!administratorExists, ((ToolStripItem)Field(form, name)).Enabled));
-                check(form, profile, new LocalAccessRepository(profile).FindUserById(context.UserId)!);
-            }
-            catch (Exception ex)
+                Database = new DatabaseSettings { Enabled = true, Provider = "Sqlite", DatabasePath = Path.Combine(sandbox.Root, "lannevio.db") }
+            };
+            var license = new LicenseContext(LicenseType.MultiUser, "test-multi-user", "Test", DateOnly.FromDateTime(DateTime.Today.AddDays(14)), Enum.GetNames(typeof(EnumAppModules)));
+            using var host = WindowTestSupport.BuildHost(config, license);
+            WindowTestSupport.Program.GetMethod("EnsureDatabaseInitialized", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [config, host.Services.GetRequiredService<IAppLogger>()]);
+            if (administratorExists)
             {
-                failure = ex;
+                new LocalAccessRepository(config.Database.ResolveEffectiveProfile()).CreateUser("Windows", @"VM\anna", "anna", roleNames: ["Administrator"]);
             }
+
+            object?[] args = [license, host.Services, null];
+            Assert.True((bool)WindowTestSupport.Program.GetMethod("TryInitializeMultiUserAccess", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, args)!, (string?)args[2]);
+
+            // The user found or created at start is the signed-in one: the first as Administrator.
+            var context = host.Services.GetRequiredService<CurrentUserContextHolder>().Context!;
+            Assert.Equal([administratorExists ? "StandardUser" : "Administrator"], context.RoleNames);
+            var profile = config.Database.ResolveEffectiveProfile();
+            using var form = host.Services.GetRequiredService<MainForm>();
+            form.Show();
+            // The window's database CV menus are open to an Administrator only.
+            Assert.All(
+                ["_multiUserCreateResumeToolStripMenuItem", "_multiUserOpenResumeToolStripMenuItem"],
+                name => Assert.Equal(!administratorExists, ((ToolStripItem)Field(form, name)).Enabled));
+            check(form, profile, new LocalAccessRepository(profile).FindUserById(context.UserId)!);
         });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        thread.Join();
-        if (failure is not null)
-        {
-            throw new Xunit.Sdk.XunitException(failure.ToString());
-        }
     }
 }

@@ -29,8 +29,6 @@ public class PanelWindowTests
         "Responsibilities\n- Build automated tests and deployments for the release pipeline\n" +
         "Requirements\n- Experience with C# and SQL\n";
 
-    private static readonly Type _program = typeof(MainForm).Assembly.GetType("LanneVio.Program", throwOnError: true)!;
-
     private sealed class FakeAssistant(AiRewriteResult result) : IAiRewriteAssistant
     {
         public List<(string Instruction, string Source, string Tone)> Calls { get; } = new();
@@ -151,36 +149,19 @@ public class PanelWindowTests
     /// </summary>
     private static void OnUiThread(LicenseType licenseType, IAiRewriteAssistant? assistant, Action<MainForm> check)
     {
-        Exception? failure = null;
-        var thread = new Thread(() =>
+        WindowTestSupport.RunOnStaThread(() =>
         {
-            try
-            {
-                var config = new AppConfig(new AppSettings { Outputfile = "resume_tailored.json", Language = "en", AiEnabled = true });
-                var buildHost = _program.GetMethod("BuildHost", BindingFlags.NonPublic | BindingFlags.Static)!;
-                using var host = (IHost)buildHost.Invoke(null, [Array.Empty<string>(), new SC.Module.Logger.Logger(), config, new LicenseManager()])!;
-                host.Services.GetRequiredService<LicenseContextHolder>().Context = new LicenseContext(
-                    licenseType, "test-licence", "Test", DateOnly.FromDateTime(DateTime.Today.AddDays(14)), Enum.GetNames(typeof(EnumAppModules)));
-                IServiceProvider services = assistant is null
-                    ? host.Services
-                    : new WithPanel(host.Services, new AiAssistedCvManipulatorPanel(assistant));
-                using var form = assistant is null
-                    ? services.GetRequiredService<MainForm>()
-                    : ActivatorUtilities.CreateInstance<MainForm>(services);
-                form.Show();
-                check(form);
-            }
-            catch (Exception ex)
-            {
-                failure = ex;
-            }
+            var config = new AppConfig(new AppSettings { Outputfile = "resume_tailored.json", Language = "en", AiEnabled = true });
+            using var host = WindowTestSupport.BuildHost(config, new LicenseContext(
+                licenseType, "test-licence", "Test", DateOnly.FromDateTime(DateTime.Today.AddDays(14)), Enum.GetNames(typeof(EnumAppModules))));
+            IServiceProvider services = assistant is null
+                ? host.Services
+                : new WithPanel(host.Services, new AiAssistedCvManipulatorPanel(assistant));
+            using var form = assistant is null
+                ? services.GetRequiredService<MainForm>()
+                : ActivatorUtilities.CreateInstance<MainForm>(services);
+            form.Show();
+            check(form);
         });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        thread.Join();
-        if (failure is not null)
-        {
-            throw new Xunit.Sdk.XunitException(failure.ToString());
-        }
     }
 }

@@ -77,52 +77,37 @@ public class SettingsTests
         Directory.CreateDirectory(sandbox.AppFolder);
         File.WriteAllText(keyPath, "stored");
         var license = new LicenseContext(LicenseType.Full, "test-full", "Test", DateOnly.FromDateTime(DateTime.Today.AddDays(14)), ["ExportTeamTailor"]);
-        Exception? failure = null;
-        var thread = new Thread(() =>
+        WindowTestSupport.RunOnStaThread(() =>
         {
-            try
+            using var host = WindowTestSupport.BuildHost(config, license);
+            using var form = host.Services.GetRequiredService<MainForm>();
+            form.Show();
+            var timer = new System.Windows.Forms.Timer { Interval = 50 };
+            timer.Tick += (_, _) =>
             {
-                var program = typeof(MainForm).Assembly.GetType("LanneVio.Program", throwOnError: true)!;
-                using var host = (IHost)program.GetMethod("BuildHost", BindingFlags.NonPublic | BindingFlags.Static)!
-                    .Invoke(null, [Array.Empty<string>(), new SC.Module.Logger.Logger(), config, new LicenseManager()])!;
-                host.Services.GetRequiredService<LicenseContextHolder>().Context = license;
-                using var form = host.Services.GetRequiredService<MainForm>();
-                form.Show();
-                var timer = new System.Windows.Forms.Timer { Interval = 50 };
-                timer.Tick += (_, _) =>
+                foreach (var dialog in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToArray())
                 {
-                    foreach (var dialog in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToArray())
+                    // In the grid: a new language, and the AI values and licence flag changed.
+                    var grid = dialog.Controls.OfType<PropertyGrid>().SingleOrDefault();
+                    if (grid is not null)
                     {
-                        // In the grid: a new language, and the AI values and licence flag changed.
-                        var grid = dialog.Controls.OfType<PropertyGrid>().SingleOrDefault();
-                        if (grid is not null)
-                        {
-                            var properties = System.ComponentModel.TypeDescriptor.GetProperties(grid.SelectedObject);
-                            properties["Language"]!.SetValue(grid.SelectedObject, "nb");
-                            properties["AiFeatureLicensed"]!.SetValue(grid.SelectedObject, true);
-                            properties["AiMaxSelectedNodes"]!.SetValue(grid.SelectedObject, 9);
-                            properties["AiApiKey"]!.SetValue(grid.SelectedObject, "sk-test");
-                            dialog.DialogResult = DialogResult.OK;
-                        }
-                        else
-                        {
-                            dialog.Close();
-                        }
+                        var properties = System.ComponentModel.TypeDescriptor.GetProperties(grid.SelectedObject);
+                        properties["Language"]!.SetValue(grid.SelectedObject, "nb");
+                        properties["AiFeatureLicensed"]!.SetValue(grid.SelectedObject, true);
+                        properties["AiMaxSelectedNodes"]!.SetValue(grid.SelectedObject, 9);
+                        properties["AiApiKey"]!.SetValue(grid.SelectedObject, "sk-test");
+                        dialog.DialogResult = DialogResult.OK;
                     }
-                };
-                timer.Start();
-                form.GetType().GetMethod("settingsToolStripMenuItem_Click", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(form, [form, EventArgs.Empty]);
-                timer.Stop();
-            }
-            catch (Exception ex)
-            {
-                failure = ex;
-            }
+                    else
+                    {
+                        dialog.Close();
+                    }
+                }
+            };
+            timer.Start();
+            form.GetType().GetMethod("settingsToolStripMenuItem_Click", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(form, [form, EventArgs.Empty]);
+            timer.Stop();
         });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        thread.Join();
-        Assert.Null(failure);
 
         var saved = new ConfigurationService(new SilentLogger()).Load().Settings!;
         Assert.Equal(("nb-NO", 5), (saved.Language, saved.AiCustomizeMaxSelectedNodes));

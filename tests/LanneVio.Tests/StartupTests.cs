@@ -98,8 +98,7 @@ internal static class WindowRecorder
     public static List<RecordedWindow> RunMain(params string[] args)
     {
         var windows = new List<RecordedWindow>();
-        Exception? failure = null;
-        var thread = new Thread(() =>
+        WindowTestSupport.RunOnStaThread(() =>
         {
             using var timer = new System.Windows.Forms.Timer { Interval = 300 };
             timer.Tick += (_, _) =>
@@ -116,20 +115,8 @@ internal static class WindowRecorder
                 }
             };
             timer.Start();
-            try
-            {
-                var program = typeof(MainForm).Assembly.GetType("LanneVio.Program", throwOnError: true)!;
-                program.GetMethod("Main", BindingFlags.Public | BindingFlags.Static)!.Invoke(null, [args]);
-            }
-            catch (Exception ex)
-            {
-                failure = ex;
-            }
-        });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        Assert.True(thread.Join(TimeSpan.FromSeconds(60)), "The start did not end.");
-        Assert.Null(failure);
+            WindowTestSupport.Program.GetMethod("Main", BindingFlags.Public | BindingFlags.Static)!.Invoke(null, [args]);
+        }, TimeSpan.FromSeconds(60));
         return windows;
     }
 
