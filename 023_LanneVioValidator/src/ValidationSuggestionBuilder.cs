@@ -29,9 +29,8 @@ public static partial class ValidationSuggestionBuilder
             return $"Bruk ISO-dato som tekst på {DescribePath(normalizedPath)}: yyyy, yyyy-MM eller yyyy-MM-dd.";
         }
 
-        // Any quoted word in the message counts as the missing field, so a message like 'expected
-        // "string"' yields a hint to add "string"; this is why type checks come last.
-        var missingField = TryExtractMissingField(normalizedMessage);
+        // Only a message about required properties names a missing field: its first quoted word.
+        var missingField = normalizedMessage.Contains("required", StringComparison.OrdinalIgnoreCase) ? TryExtractMissingField(normalizedMessage) : null;
         if (!string.IsNullOrWhiteSpace(missingField))
         {
             return $"Legg til obligatorisk felt '{missingField}' under {DescribeParentPath(normalizedPath)}.";

@@ -32,6 +32,9 @@ public class ValidationTests
         Assert.Contains(result.Errors, e => e.Path == "/basics/phone" && e.Message.StartsWith("type") && e.Suggestion != null);
         Assert.Contains(result.Errors, e => e.Path == "/skills" && e.Message.Contains("array") && e.Suggestion != null);
         Assert.Equal(3, result.Errors.Count);
+        Assert.DoesNotContain("obligatorisk", result.Errors.Single(e => e.Path == "/skills").Suggestion);
+        Assert.Equal("Legg til obligatorisk felt 'email' under objektet /basics.",
+            ValidationSuggestionBuilder.BuildSuggestion("required: Required properties [\"email\"] are not present", "/basics"));
     }
 
     [Fact]
