@@ -413,6 +413,7 @@ namespace LanneVio.Modules.Customizer
 
                 // Insertion follows tree order rather than AI ranking, so the right tree matches
                 // what manual adding in source order would produce.
+                int addedCount = 0;
                 foreach (AICustomizerSelectionEngine.SelectedNodeResult selectedNode in
                          OrderSelectedNodesLikeManualInsertion(selectedSections))
                 {
@@ -422,14 +423,14 @@ namespace LanneVio.Modules.Customizer
                         // Only nodes that can be located after insertion get metadata; the others
                         // stay untinted.
                         _aiMetadataByRightNode[addedRightNode] = selectedNode;
+                        addedCount++;
                     }
                 }
 
-                // The count reported is the number of selections, which can exceed the number of
-                // distinct right-tree nodes after duplicates collapse into one level-2 entry.
+                // The count reported is the number of nodes that reached the right tree.
                 MessageBox.Show(
                     this,
-                    string.Format(Resource1.AICustomizer_Info_AddedSections, selectedSections.Count),
+                    string.Format(Resource1.AICustomizer_Info_AddedSections, addedCount),
                     Resource1.AICustomizer_Caption,
                     MessageBoxButtons.OK,
                     MessageBoxIcon.Information);
