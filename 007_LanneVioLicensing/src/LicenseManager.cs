@@ -59,8 +59,9 @@ public sealed class LicenseManager : ILicenseManager
     }
 
     /// <summary>
-    /// Refuses a file that is no LanneVio licence file. An installed file is first copied to a
-    /// time-stamped .bak beside it.
+    /// Refuses a file that is no LanneVio licence file or fails the checks of loading, and then
+    /// leaves the installed file as it was. An installed file is first copied to a time-stamped
+    /// .bak beside it.
     /// </summary>
     public LicenseInstallResult InstallPaidLicense(string filePath)
     {
@@ -68,6 +69,12 @@ public sealed class LicenseManager : ILicenseManager
         if (file is null)
         {
             return new LicenseInstallResult { Success = false, Error = ResourceHelper.R("License_Error_NotALicenseFile") };
+        }
+
+        var refusal = CheckPaidFile(file, null, false);
+        if (refusal is not null)
+        {
+            return new LicenseInstallResult { Success = false, Error = refusal };
         }
 
         var installedPath = Path.Combine(_settingsDirectory, Filenames.PaidLicenseFileName);
@@ -121,7 +128,7 @@ public sealed class LicenseManager : ILicenseManager
                 TrialManager.TouchLastSeen(trialPath, state, _protector, _stateStore);
 
             // A trial includes every module; its limits are applied where the code checks IsTrial.
-            var context = new LicenseContext(LicenseType.Trial, string.Empty, string.Empty, state.ExpiresAt, Enum.GetNames(typeof(EnumAppModules)));
+            var context = new LicenseContext(LicenseType.Trial, string.Empty, string.Empty, state.ExpiresAt, Enum.GetNames(typeof(EnumAppModules)).Where(name => name != nameof(EnumAppModules.None)));
             return Result(LicenseStatus.TrialActive, string.Empty, context, paidPath, trialPath);
         }
         catch (Exception ex)
@@ -138,22 +145,10 @@ public sealed class LicenseManager : ILicenseManager
             return Result(LicenseStatus.PaidInvalid, ResourceHelper.R("License_Error_NotALicenseFile"), null, paidPath, trialPath);
         }
 
-        if (!VerifySignature(file, out var reason))
+        var refusal = CheckPaidFile(file, knownModules, strictModuleNames);
+        if (refusal is not null)
         {
-            return Result(LicenseStatus.PaidInvalid, reason, null, paidPath, trialPath);
-        }
-
-        if (DateOnly.FromDateTime(DateTime.UtcNow) > file.ValidUntil)
-        {
-            return Result(LicenseStatus.PaidInvalid, Format("License_Error_Expired", file.ValidUntil.ToString("yyyy-MM-dd")), null, paidPath, trialPath);
-        }
-
-        var unknownModule = strictModuleNames && knownModules is not null
-            ? file.EnabledModules.FirstOrDefault(module => !knownModules.Contains(module, StringComparer.Ordinal))
-            : null;
-        if (unknownModule is not null)
-        {
-            return Result(LicenseStatus.PaidInvalid, Format("License_Error_UnknownModule", unknownModule), null, paidPath, trialPath);
+            return Result(LicenseStatus.PaidInvalid, refusal, null, paidPath, trialPath);
         }
 
         var callHome = options?.CallHome;
@@ -169,6 +164,28 @@ public sealed class LicenseManager : ILicenseManager
 
         var context = new LicenseContext((LicenseType)file.LicenseType, file.LicenseId, file.Customer, file.ValidUntil, file.EnabledModules);
         return Result(LicenseStatus.PaidValid, string.Empty, context, paidPath, trialPath);
+    }
+
+    /// <summary>
+    /// Why a paid file is refused (signature, expiry, a module not known when the names are
+    /// strict), or null when it passes.
+    /// </summary>
+    private static string? CheckPaidFile(LicenseFile file, string[]? knownModules, bool strictModuleNames)
+    {
+        if (!VerifySignature(file, out var reason))
+        {
+            return reason;
+        }
+
+        if (DateOnly.FromDateTime(DateTime.UtcNow) > file.ValidUntil)
+        {
+            return Format("License_Error_Expired", file.ValidUntil.ToString("yyyy-MM-dd"));
+        }
+
+        var unknownModule = strictModuleNames && knownModules is not null
+            ? file.EnabledModules.FirstOrDefault(module => !knownModules.Contains(module, StringComparer.Ordinal))
+            : null;
+        return unknownModule is null ? null : Format("License_Error_UnknownModule", unknownModule);
     }
 
     /// <summary>

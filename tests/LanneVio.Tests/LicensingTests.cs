@@ -89,6 +89,7 @@ public class LicensingTests : IDisposable
         Assert.True(context.IsTrial);
         Assert.Equal("Trial", context.LicenseTypeName);
         Assert.True(context.IsModuleIncluded(nameof(EnumAppModules.CognitiveAssistant)));
+        Assert.False(context.IsModuleIncluded(nameof(EnumAppModules.None)));
         Assert.Equal(DateOnly.FromDateTime(DateTime.UtcNow).AddDays(14), ReadState(File.ReadAllBytes(TrialPath)).ExpiresAt);
         Assert.False(string.IsNullOrEmpty(_store.Read("TrialState")));
     }
@@ -133,25 +134,22 @@ public class LicensingTests : IDisposable
     }
 
     [Fact]
-    public void An_installed_paid_licence_file_replaces_the_old_one_with_a_backup_and_is_reported_invalid()
+    public void A_made_up_paid_licence_file_is_refused_at_install_and_at_load_and_the_trial_goes_on()
     {
-        var first = WriteLicenceFile("first", "L-1");
-        var second = WriteLicenceFile("second", "L-2");
+        var madeUp = WriteLicenceFile("made-up", "L-1");
 
-        Assert.True(_manager.InstallPaidLicense(first).Success);
-        var install = _manager.InstallPaidLicense(second);
+        var install = _manager.InstallPaidLicense(madeUp);
+        var next = _manager.LoadLicense(14);
+        File.Copy(madeUp, PaidPath);
         var result = _manager.LoadLicense(14);
 
-        Assert.True(install.Success);
-        Assert.True(install.ReplacedExisting);
-        Assert.Equal(PaidPath, install.InstalledPath);
-        Assert.Equal(File.ReadAllText(first), File.ReadAllText(install.BackupPath));
-        Assert.Equal(File.ReadAllText(second), File.ReadAllText(PaidPath));
+        Assert.False(install.Success);
+        Assert.Contains("prod-2025-01", install.Error);
+        Assert.Equal(LicenseStatus.TrialActive, next.Status);
         Assert.Equal(LicenseStatus.PaidInvalid, result.Status);
         Assert.Null(result.Context);
         Assert.Equal(PaidPath, result.PaidLicensePath);
         Assert.Contains("prod-2025-01", result.Message);
-        Assert.False(File.Exists(TrialPath));
     }
 
     [Theory]
@@ -160,7 +158,7 @@ public class LicensingTests : IDisposable
     [InlineData("{\"product\":\"Other\",\"licenseId\":\"X\",\"signature\":\"abc\"}")]
     public void Installing_a_file_that_is_no_licence_fails_and_leaves_the_installed_one(string content)
     {
-        Assert.True(_manager.InstallPaidLicense(WriteLicenceFile("installed", "L-1")).Success);
+        File.Copy(WriteLicenceFile("installed", "L-1"), PaidPath);
         var installed = File.ReadAllText(PaidPath);
         var bad = Path.Combine(_dir, "bad.lannevio-license");
         File.WriteAllText(bad, content);
