@@ -254,7 +254,9 @@ public partial class MainForm
     {
         try
         {
-            return await _availableReadFormats.ReadResumeAsync(fileName, format, cancellationToken);
+            // A handler that gives no CV fails like an unreadable file.
+            return await _availableReadFormats.ReadResumeAsync(fileName, format, cancellationToken)
+                ?? throw new InvalidDataException("The import handler gave no CV.");
         }
         catch (OperationCanceledException)
         {

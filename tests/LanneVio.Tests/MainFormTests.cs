@@ -79,6 +79,38 @@ public partial class MainFormTests
         });
     }
 
+    [Fact]
+    public void An_xml_file_that_is_no_europass_cv_shows_the_unknown_format_message_and_leaves_the_tree_empty()
+    {
+        using var sandbox = new UserDataSandbox();
+        var path = Path.Combine(sandbox.Root, "notes.xml");
+        File.WriteAllText(path, "<notes><note>hello</note></notes>");
+
+        OnUiThread(form =>
+        {
+            var messages = new List<string>();
+            using var closer = new System.Windows.Forms.Timer { Interval = 50 };
+            closer.Tick += (_, _) =>
+            {
+                foreach (var box in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToArray())
+                {
+                    messages.Add(WindowRecorder.MessageOf(box));
+                    box.Close();
+                }
+            };
+            closer.Start();
+            var context = new PumpedContext();
+            SynchronizationContext.SetSynchronizationContext(context);
+            var read = (Task<string>)Call(form, "TryReadResumeAsync", path, ImportFormat.EuropassCv, CancellationToken.None);
+            while (!read.IsCompleted)
+                context.RunPending();
+
+            Assert.Null(read.Result);
+            Assert.Equal([Localizer.Get("Msg_UnknownFormat")], messages);
+            Assert.Empty(Tabs(form).TabPages.Cast<TabPage>().SelectMany(page => page.Controls.OfType<CustomizePanel>()).Single().LeftTree.Nodes);
+        });
+    }
+
     private static TabControl Tabs(Form form) => form.Controls.OfType<TabControl>().Single();
 
     private static object Call(object target, string name, params object[] args) =>

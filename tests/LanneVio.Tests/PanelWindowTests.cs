@@ -1,4 +1,3 @@
-using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Reflection;
 using System.Text.Json.Nodes;
@@ -47,25 +46,6 @@ public class PanelWindowTests
             serviceType == typeof(AiAssistedCvManipulatorPanel) ? panel
             : serviceType == typeof(IServiceProvider) ? this
             : inner.GetService(serviceType);
-    }
-
-    /// <summary>
-    /// Runs the panel's await continuations on the test's thread: Mono's
-    /// WindowsFormsSynchronizationContext posts to the first UI thread of the process.
-    /// </summary>
-    private sealed class PumpedContext : SynchronizationContext
-    {
-        private readonly ConcurrentQueue<(SendOrPostCallback Callback, object? State)> _queue = new();
-
-        public override void Post(SendOrPostCallback d, object? state) => _queue.Enqueue((d, state));
-
-        public void RunPending()
-        {
-            while (_queue.TryDequeue(out var item))
-            {
-                item.Callback(item.State);
-            }
-        }
     }
 
     [Fact]

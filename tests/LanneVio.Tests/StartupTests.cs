@@ -121,7 +121,7 @@ internal static class WindowRecorder
     }
 
     /// <summary>The text of a message box (Mono keeps it in a field), or the form's labels.</summary>
-    private static string MessageOf(Form form)
+    internal static string MessageOf(Form form)
     {
         var field = form.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
         if (field?.GetValue(form) is string text)

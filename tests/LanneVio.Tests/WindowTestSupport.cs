@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Reflection;
 using System.Windows.Forms;
 using LanneVio.Abstractions;
@@ -65,5 +66,24 @@ internal static class WindowTestSupport
         };
         timer.Start();
         return timer;
+    }
+}
+
+/// <summary>
+/// Runs a window's await continuations on the test's thread: Mono's
+/// WindowsFormsSynchronizationContext posts to the first UI thread of the process.
+/// </summary>
+internal sealed class PumpedContext : SynchronizationContext
+{
+    private readonly ConcurrentQueue<(SendOrPostCallback Callback, object? State)> _queue = new();
+
+    public override void Post(SendOrPostCallback d, object? state) => _queue.Enqueue((d, state));
+
+    public void RunPending()
+    {
+        while (_queue.TryDequeue(out var item))
+        {
+            item.Callback(item.State);
+        }
     }
 }
