@@ -57,6 +57,16 @@ public class SettingsTests
             Assert.Equal("nb", reloaded.Settings!.Language);
             Assert.Equal("nb", Thread.CurrentThread.CurrentUICulture.Name);
             Assert.Equal("nb-NO", Thread.CurrentThread.CurrentCulture.Name);
+            // The window, built after the culture is applied as the start does, reads Norwegian.
+            WindowTestSupport.RunOnStaThread(() =>
+            {
+                service.ApplyCulture(reloaded);
+                using var host = WindowTestSupport.BuildHost(reloaded, new LicenseContext(
+                    LicenseType.Trial, "test-trial", "Test", DateOnly.FromDateTime(DateTime.Today.AddDays(14)), Enum.GetNames(typeof(EnumAppModules))));
+                using var form = host.Services.GetRequiredService<MainForm>();
+                form.Show();
+                Assert.Contains("Hjelp", form.MainMenuStrip!.Items.Cast<ToolStripItem>().Select(item => item.Text));
+            });
         }
         finally
         {
