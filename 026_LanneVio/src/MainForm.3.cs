@@ -375,6 +375,7 @@ namespace LanneVio
                 _customizerReadFromGitHubToolStripMenuItem.ShowShortcutKeys = true;
 
                 tabPage2.Text = Shared.Localizer.Get("Tab_CognitiveAssistant", tabPage2.Text);
+                GeneralStatusLabel.Text = Shared.Localizer.Get("Status_Ready", GeneralStatusLabel.Text);
                 // The null-conditional assignment skips this when the AI tab page was never
                 // created.
                 _aiAssistedCvManipulatorTabPage?.Text = Shared.Localizer.Get("Tab_AiCvManipulator");
