@@ -89,16 +89,7 @@ public partial class MainFormTests
         OnUiThread(form =>
         {
             var messages = new List<string>();
-            using var closer = new System.Windows.Forms.Timer { Interval = 50 };
-            closer.Tick += (_, _) =>
-            {
-                foreach (var box in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToArray())
-                {
-                    messages.Add(WindowRecorder.MessageOf(box));
-                    box.Close();
-                }
-            };
-            closer.Start();
+            using var closer = WindowTestSupport.DismissMessageBoxes(messages);
             var context = new PumpedContext();
             SynchronizationContext.SetSynchronizationContext(context);
             var read = (Task<string>)Call(form, "TryReadResumeAsync", path, ImportFormat.EuropassCv, CancellationToken.None);

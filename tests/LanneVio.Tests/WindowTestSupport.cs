@@ -55,14 +55,20 @@ internal static class WindowTestSupport
         }
     }
 
-    /// <summary>Closes each message box the code under test shows, while the returned scope lives.</summary>
-    public static IDisposable DismissMessageBoxes()
+    /// <summary>
+    /// Closes each message box the code under test shows, while the returned scope lives; each
+    /// box's text goes into messages when given.
+    /// </summary>
+    public static IDisposable DismissMessageBoxes(List<string>? messages = null)
     {
         var timer = new System.Windows.Forms.Timer { Interval = 50 };
         timer.Tick += (_, _) =>
         {
             foreach (var form in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToArray())
+            {
+                messages?.Add(WindowRecorder.MessageOf(form));
                 form.Close();
+            }
         };
         timer.Start();
         return timer;
