@@ -144,7 +144,7 @@ public sealed partial class LocalAccessRepository
     /// <summary>
     /// Adds one role without touching the others. Single throws when the user or role does not
     /// exist. Assigning a role the user already holds is a silent no-op and does not change
-    /// UpdatedUtc.
+    /// UpdatedUtc or Revision.
     /// </summary>
     public void AssignRole(string identityProvider, string identityKey, string roleName, int? actingUserId = null)
     {
@@ -174,6 +174,7 @@ public sealed partial class LocalAccessRepository
             RoleId = role.Id
         });
         user.UpdatedUtc = DateTime.UtcNow;
+        user.Revision += 1;
         dbContext.SaveChanges();
     }
 

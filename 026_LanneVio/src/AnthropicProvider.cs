@@ -74,7 +74,7 @@ namespace LanneVio
                 if (!result.IsSuccessStatusCode) return AiProviderExecution.CreateHttpFailureResult("Anthropic", result.StatusCode, _logger);
                 return AiProviderExecution.CreateSuccessOrEmptyResponseResult(result.Content);
             }
-            catch (Exception exception)
+            catch (Exception exception) when (!cancellationToken.IsCancellationRequested)
             {
                 return AiProviderExecution.CreateExceptionResult("Anthropic", exception, _logger);
             }

@@ -78,7 +78,7 @@ namespace LanneVio
                 if (!result.IsSuccessStatusCode) return AiProviderExecution.CreateHttpFailureResult("AzureOpenAI", result.StatusCode, _logger);
                 return AiProviderExecution.CreateSuccessOrEmptyResponseResult(result.Content, result.FinishReason, result.PromptTokens, result.CompletionTokens, result.TotalTokens, result.RawResponseBody);
             }
-            catch (Exception exception)
+            catch (Exception exception) when (!cancellationToken.IsCancellationRequested)
             {
                 return AiProviderExecution.CreateExceptionResult("AzureOpenAI", exception, _logger);
             }

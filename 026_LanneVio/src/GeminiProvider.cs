@@ -74,7 +74,7 @@ namespace LanneVio
                 if (!result.IsSuccessStatusCode) return AiProviderExecution.CreateHttpFailureResult("Gemini", result.StatusCode, _logger);
                 return AiProviderExecution.CreateSuccessOrEmptyResponseResult(result.Content, result.FinishReason, result.PromptTokens, result.CompletionTokens, result.TotalTokens, result.RawResponseBody);
             }
-            catch (Exception exception)
+            catch (Exception exception) when (!cancellationToken.IsCancellationRequested)
             {
                 return AiProviderExecution.CreateExceptionResult("Gemini", exception, _logger);
             }

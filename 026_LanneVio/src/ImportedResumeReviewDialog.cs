@@ -68,7 +68,7 @@ internal sealed class ImportedResumeReviewDialog : Form
     var splitTop = new SplitContainer
     {
       Dock = DockStyle.Fill,
-      Orientation = Orientation.Horizontal,
+      Orientation = Orientation.Vertical,
       SplitterDistance = 470
     };
     splitTop.Panel1.Controls.Add(sourceGroup);
@@ -100,7 +100,7 @@ internal sealed class ImportedResumeReviewDialog : Form
     var splitBottom = new SplitContainer
     {
       Dock = DockStyle.Fill,
-      Orientation = Orientation.Vertical,
+      Orientation = Orientation.Horizontal,
       SplitterDistance = 430
     };
     splitBottom.Panel1.Controls.Add(splitTop);

@@ -561,7 +561,10 @@ public partial class MainForm : Form
         }
         catch (Exception)
         {
-            _validationPanel.ShowAiInsight(AiOperationMessageFormatter.FormatFallbackNotice(null));
+            if (requestId == Volatile.Read(ref _validationAiRequestId))
+            {
+                _validationPanel.ShowAiInsight(AiOperationMessageFormatter.FormatFallbackNotice(null));
+            }
         }
     }
 

@@ -507,7 +507,8 @@ public partial class MainForm : Form
         // These paths are built only for the log line and are not passed to the stores.
         var localAppDataFolder = Path.Combine(platformBase, "Cynomex Consulting", "LanneVio");
         // Falls back to Environment.UserName when no Windows identity name is available.
-        var windowsIdentity = WindowsIdentity.GetCurrent()?.Name ?? Environment.UserName;
+        using var currentIdentity = WindowsIdentity.GetCurrent();
+        var windowsIdentity = currentIdentity?.Name ?? Environment.UserName;
         var settingsPath = Path.Combine(localAppDataFolder, "settings.json");
         var githubSecretsPath = Path.Combine(localAppDataFolder, "github-credentials.dat");
         var aiApiKeyPath = Path.Combine(localAppDataFolder, "ai-api-key.dat");
@@ -616,7 +617,7 @@ public partial class MainForm : Form
 
     private void omToolStripMenuItem_Click(object sender, EventArgs e)
     {
-        var frm = new AboutBox1(_license);
+        using var frm = new AboutBox1(_license);
         frm.ShowDialog();
     }
 

@@ -849,7 +849,7 @@ public partial class MainForm
         }
 
         var repository = new LocalAccessRepository(profile);
-        var users = repository.ListUsers(activeOnly: false);
+        var users = repository.ListUsers();
         var selectedUser = PromptForUserSelection(users);
         if (selectedUser is null)
         {

@@ -722,7 +722,11 @@ public partial class MainForm
 
         try
         {
-            // A reported conflict ends the save and leaves the pending state as it is.
+            // Missing save permission or a reported conflict ends the save and leaves the pending
+            // state as it is.
+            if (!CanCurrentUser(ResolveSavePermissionForActiveResume()))
+                return;
+
             if (TryHandleLeftSourceConcurrencyConflict(_pendingLeftPath, showMessage))
                 return;
 

@@ -106,10 +106,11 @@ namespace LanneVio
                     Model = model
                 };
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
             {
                 // Second safety net for providers that throw instead of returning a failure
-                // result. The exception message becomes the error text.
+                // result. The exception message becomes the error text; the caller's
+                // cancellation reaches the caller.
                 _logger.LogWarning("AI-kall kastet exception: {Msg}", ex.Message);
                 return new AiRewriteResult(
                     success: false,

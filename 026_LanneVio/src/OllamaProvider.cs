@@ -79,9 +79,9 @@ namespace LanneVio
                 if (!result.IsSuccessStatusCode) return AiProviderExecution.CreateHttpFailureResult("Ollama", result.StatusCode, _logger);
                 return AiProviderExecution.CreateSuccessOrEmptyResponseResult(result.ResponseText);
             }
-            catch (Exception exception)
+            catch (Exception exception) when (!cancellationToken.IsCancellationRequested)
             {
-                // Every exception, including cancellation, is turned into a failure result, so
+                // Every exception but the caller's cancellation is turned into a failure result, so
                 // callers get a result instead of an exception.
                 return AiProviderExecution.CreateExceptionResult("Ollama", exception, _logger);
             }

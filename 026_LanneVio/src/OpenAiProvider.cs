@@ -89,7 +89,7 @@ namespace LanneVio
                 // raw body along with the text.
                 return AiProviderExecution.CreateSuccessOrEmptyResponseResult(result.Content, result.FinishReason, result.PromptTokens, result.CompletionTokens, result.TotalTokens, result.RawResponseBody);
             }
-            catch (Exception exception)
+            catch (Exception exception) when (!cancellationToken.IsCancellationRequested)
             {
                 // Every exception, including cancellation, is turned into a failure result, so
                 // callers get a result instead of an exception.

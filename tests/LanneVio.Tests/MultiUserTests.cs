@@ -3,6 +3,7 @@ using System.Windows.Forms;
 using LanneVio.Abstractions;
 using LanneVio.Licensing;
 using LanneVio.Modules.Customizer;
+using LanneVio.Modules.Validator;
 using LanneVio.MyApplication;
 using LanneVio.Persistence;
 using LanneVio.Shared;
@@ -156,6 +157,27 @@ public class MultiUserTests
             Assert.DoesNotContain("MultiUserManagementDialog", opened);
             Assert.NotEmpty(opened);
             Assert.Equal(0L, Count(profile, "multiuser_management_opened"));
+        }, administratorExists: true);
+    }
+
+    [Fact]
+    public void Switching_to_validation_writes_no_valid_pending_master_text_for_a_user_without_save_permission()
+    {
+        using var sandbox = new UserDataSandbox();
+
+        OnMultiUserWindow(sandbox, (form, profile, user) =>
+        {
+            var path = Path.Combine(sandbox.Root, "master.json");
+            File.WriteAllText(path, "{}");
+            Call(form, "EnsureValidationTab");
+            foreach (var (name, value) in new[] { ("_pendingLeftPath", path), ("_pendingLeftJson", File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "sampledata", "sampleresume_en.json"))) })
+                form.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(form, value);
+            ValidatorPanel.SetTarget(ValidatorTarget.MasterData);
+
+            var tabs = form.Controls.OfType<TabControl>().Single();
+            tabs.SelectedTab = tabs.TabPages.Cast<TabPage>().Single(page => page.Name == "tabPageValidation");
+
+            Assert.Equal("{}", File.ReadAllText(path));
         }, administratorExists: true);
     }
 

@@ -134,6 +134,11 @@ public sealed class PersistenceTests : IDisposable
         users.UpdateUserAccess(owner.Id, "Anne", true, ["Administrator"], renamed.Revision);
         staleCopy.Revision += 1;
         Assert.Throws<DbUpdateConcurrencyException>(() => staleContext.SaveChanges());
+
+        // A role assignment counts as a change: an edit read before it cannot drop the new role.
+        var beforeAssign = users.FindUserById(owner.Id)!;
+        users.AssignRole("Windows", @"VM\anna", "CvManager");
+        Assert.Throws<LocalConcurrencyConflictException>(() => users.UpdateUserAccess(owner.Id, "Anna", true, ["Administrator"], beforeAssign.Revision));
     }
 
     [Fact]

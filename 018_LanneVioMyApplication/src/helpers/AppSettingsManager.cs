@@ -51,15 +51,16 @@ public class AppSettingsManager<T> where T : class, new()
     {
         T merged = new T();
 
-        // Only whole public properties are compared: a non-null user value, including false or 0
-        // for non-nullable types, always replaces the default. Read-only properties would make
-        // SetValue throw.
+        // Only whole public properties are compared: a user value that is null or still the value
+        // of a fresh T (such as false or 0 for a property the user file omits) keeps the default.
+        // Read-only properties would make SetValue throw.
         foreach (var prop in typeof(T).GetProperties())
         {
             var overrideValue = prop.GetValue(overrides);
             var defaultValue = prop.GetValue(defaults);
+            var unsetValue = prop.GetValue(merged);
 
-            prop.SetValue(merged, overrideValue ?? defaultValue);
+            prop.SetValue(merged, overrideValue is null || Equals(overrideValue, unsetValue) ? defaultValue : overrideValue);
         }
 
         return merged;
