@@ -31,21 +31,22 @@ public sealed class ParserRules
         DateSpanRx = new Regex(DateSpanRegex, RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
         // When SectionHeadings has entries, the flat Headings list is ignored entirely and
-        // headings repeated across sections appear once.
+        // headings repeated across sections appear once. A null phrase list adds nothing.
         var all = (SectionHeadings.Count > 0)
-            ? SectionHeadings.Values.SelectMany(v => v).Distinct(StringComparer.OrdinalIgnoreCase)
+            ? SectionHeadings.Values.SelectMany(v => v ?? []).Distinct(StringComparer.OrdinalIgnoreCase)
             : Headings;
 
         // Heading phrases are escaped, so they match literally and must fill the whole trimmed
         // line.
         HeadingRx = new Regex(@"^\s*(" + string.Join("|", all.Select(Regex.Escape)) + @")\s*$", RegexOptions.IgnoreCase | RegexOptions.Compiled);
         // Matches at line start only: a listed prefix followed by a colon or dash, a URL, a run of
-        // at least seven digit-like characters, or an email address.
-        ContactLineRx = new Regex(@"^(?:\s*(?:" + string.Join("|", ContactPrefixes.Select(Regex.Escape)) + @")\s*[:\-]|https?://|\+?\d[\d\-\s()]{6,}|[A-Z0-9._%+\-]+@[A-Z0-9.\-]+\.[A-Z]{2,})", RegexOptions.IgnoreCase | RegexOptions.Compiled);
-        KnownTitleRx = new Regex(@"\b(" + string.Join("|", TitlePatterns.Select(Regex.Escape)) + @")\b", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+        // at least seven digit-like characters, or an email address. Here and in the two patterns
+        // below an empty list joins as (?!), which never matches, not as an empty group.
+        ContactLineRx = new Regex(@"^(?:\s*(?:" + string.Join("|", ContactPrefixes.Select(Regex.Escape).DefaultIfEmpty("(?!)")) + @")\s*[:\-]|https?://|\+?\d[\d\-\s()]{6,}|[A-Z0-9._%+\-]+@[A-Z0-9.\-]+\.[A-Z]{2,})", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+        KnownTitleRx = new Regex(@"\b(" + string.Join("|", TitlePatterns.Select(Regex.Escape).DefaultIfEmpty("(?!)")) + @")\b", RegexOptions.IgnoreCase | RegexOptions.Compiled);
         // OrgHints are joined without escaping, so each entry is treated as regex syntax and a
         // malformed one makes Compile throw.
-        OrgHintRx = new Regex(@"\b(" + string.Join("|", OrgHints) + @")\b", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+        OrgHintRx = new Regex(@"\b(" + string.Join("|", OrgHints.DefaultIfEmpty("(?!)")) + @")\b", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
         LanguageRx = LanguageMap
             .Select(l => new LanguageRuleCompiled(l, new Regex(l.Pattern, RegexOptions.IgnoreCase | RegexOptions.Compiled)))
