@@ -157,12 +157,12 @@ internal static partial class LocalHeuristicConverter
         if (!includeUnlabeledOutsideOthers) return inTarget;
 
         // A line counts as unlabeled when it lies in no other section's range and is not a
-        // heading. Lines inside the target's own ranges are not excluded here, so they can come
-        // out of both sequences.
+        // heading. Lines inside the target's own ranges are not excluded here, so they come out
+        // of both sequences; Distinct keeps each index once, at its first place.
         var unlabeled = Enumerable.Range(0, lines.Length)
             .Where(i => !InAnyExcept(sec, i, target) && !IsHeading(lines[i])); // <-- holde IsHeading
 
-        return inTarget.Concat(unlabeled);
+        return inTarget.Concat(unlabeled).Distinct();
     }
 
     /// <summary> Hvis en seksjon ikke finnes, returnerer vi (-1, -1). </summary>
@@ -437,6 +437,7 @@ internal static partial class LocalHeuristicConverter
         {
             var t = lines[i];
             if (
+                i == 0 ||
                 string.IsNullOrWhiteSpace(t) ||
                 rules.ContactLineRx.IsMatch(t) ||
                 SeparatorLineRx().IsMatch(t)
@@ -504,15 +505,16 @@ internal static partial class LocalHeuristicConverter
         // 5) Guard for tom/ufulliggende blokk
         if (start >= lines.Length || start >= end) return null;
 
-        // 6) Samle profilteksten
-        var block = string.Join(" ",
+        // 6) Samle profilteksten. The lines stay apart until the bullets below are replaced, so a
+        // bullet on any line is found, not only on the first.
+        var block = string.Join("\n",
             lines[start..end]
                 .Where(l => !rules.ContactLineRx.IsMatch(l) && !SeparatorLineRx().IsMatch(l))
                 .Select(l => l.Trim()));
 
         // 7) Rydding: bullets → «. », doble mellomrom, doble punktum, avsluttende punktum
-        block = Regex.Replace(block, @"(?m)^\s*[•\-\*\u2022]\s+", ". ");
-        block = Regex.Replace(block, @"\s{2,}", " ").Trim();
+        block = Regex.Replace(block, @"(?m)\n?^\s*[•\-\*\u2022]\s+", ". ");
+        block = Regex.Replace(block, @"\s+", " ").Trim();
         // Collapses runs such as ". ." or ".." into a single ". ". Without this, the bullet
         // replacement above could create them.
         block = Regex.Replace(block, @"(?:\.\s*){2,}", ". ");
@@ -1195,7 +1197,7 @@ internal static partial class LocalHeuristicConverter
         }
 
         // 2) Globale bullets
-        foreach (Match m in Regex.Matches(raw, @"^[*•-]\s*([A-Za-z0-9#\+\./\-\s]{2,40})$", RegexOptions.Multiline))
+        foreach (Match m in Regex.Matches(raw, @"^[*•-]\s*([A-Za-z0-9#\+\./\- \t]{2,40})$", RegexOptions.Multiline))
         {
             var s = NormalizeSkill(m.Groups[1].Value.Trim());
             if (s.Length <= 30) skills.Add(s);
