@@ -576,7 +576,7 @@ internal static partial class LocalHeuristicConverter
             var url = UrlRx().Match(rest);
 
             // Takes up to 6 bullet lines directly below the date line. CollectBullets stops at a
-            // blank line, a heading, a separator or a "Word:" line.
+            // blank line, a heading, a separator, the next date line or a "Word:" line.
             var highlights = CollectBullets(lines, i + 1, 6);
 
             work.Add(new()
@@ -681,6 +681,7 @@ internal static partial class LocalHeuristicConverter
         if (start < 0) return [];
 
         var volunteer = new List<Dictionary<string, object?>>();
+        var taken = 0; // bullet lines below the last entry that are already its highlights
 
         for (var i = start; i < end; i++)
         {
@@ -690,13 +691,17 @@ internal static partial class LocalHeuristicConverter
             var line = lines[i].Trim();
             if (line.Length == 0) continue;
 
+            // A bullet line under an entry is one of its highlights, not an entry of its own.
+            var bullet = Regex.IsMatch(line, @"^[-•*]\s+");
+            if (bullet && taken > 0) { taken--; continue; }
+
             var m = Regex.Match(
                 line,
                 @"(?<from>\d{4}(?:[./-]\d{1,2})?)\s*(?:–|-|til|to|->)\s*(?<to>\d{4}(?:[./-]\d{1,2})?|nå|present|current)",
                 RegexOptions.IgnoreCase
             );
 
-            // Each line is still added even without a date span, with null dates.
+            // Each other line is still added even without a date span, with null dates.
             string? from = m.Success ? NormalizeDate(m.Groups["from"].Value) : null;
             string? to = m.Success
                 ? (Regex.IsMatch(m.Groups["to"].Value, @"^(nå|present|current)$", RegexOptions.IgnoreCase)
@@ -721,7 +726,9 @@ internal static partial class LocalHeuristicConverter
                 organization = parts[1];
             }
 
-            var highlights = CollectBullets(lines, i + 1, 4);
+            // A bullet entry's following bullets are entries like it, not its highlights.
+            var highlights = bullet ? [] : CollectBullets(lines, i + 1, 4, stopAtText: true);
+            taken = highlights.Length;
 
             volunteer.Add(new()
             {
@@ -1041,12 +1048,17 @@ internal static partial class LocalHeuristicConverter
         if (start < 0) return [];
 
         var projects = new List<Dictionary<string, object?>>();
+        var taken = 0; // bullet lines below the last project that are already its highlights
         for (int i = start; i < end; i++)
         {
             if (InAnyExcept(sec, i, Sec.Projects)) continue;
 
             var line = lines[i].Trim();
             if (string.IsNullOrEmpty(line)) continue;
+
+            // A bullet line under a project is one of its highlights, not a project of its own.
+            var bullet = Regex.IsMatch(line, @"^[-•*]\s+");
+            if (bullet && taken > 0) { taken--; continue; }
 
             // URL (hvis linjen har en)
             var urlMatch = UrlRx().Match(line);
@@ -1068,8 +1080,9 @@ internal static partial class LocalHeuristicConverter
             // Prosjektnavn (fjern bullets)
             var name = line.TrimStart(new[] { '-', '•', '*', ' ' }).Trim();
 
-            // Samle highlights
-            var highlights = CollectBullets(lines, i + 1, 5);
+            // Samle highlights; a bullet project's following bullets are projects like it
+            var highlights = bullet ? [] : CollectBullets(lines, i + 1, 5, stopAtText: true);
+            taken = highlights.Length;
 
             projects.Add(new()
             {
@@ -1265,11 +1278,13 @@ internal static partial class LocalHeuristicConverter
         return (start, end);
     }
 
-    private static string[] CollectBullets(string[] lines, int fromIndex, int max)
+    private static string[] CollectBullets(string[] lines, int fromIndex, int max, bool stopAtText = false)
     {
         var list = new List<string>();
-        // Non-bullet, non-blank lines are skipped without stopping the scan. Blank lines,
-        // headings, separators and "Word:" lines stop it, as does reaching max items.
+        // Non-bullet, non-blank lines are skipped without stopping the scan, unless stopAtText is
+        // set by a caller that makes each such line an entry of its own. Blank lines, headings,
+        // separators, date-span lines (the next entry) and "Word:" lines stop it, as does reaching
+        // max items.
         for (int i = fromIndex; i < lines.Length && list.Count < max; i++)
         {
             var t = lines[i].Trim();
@@ -1277,7 +1292,7 @@ internal static partial class LocalHeuristicConverter
             if (IsHeading(t)) break;
             if (Regex.IsMatch(t, @"^[-•*]\s+"))
                 list.Add(Regex.Replace(t, @"^[-•*]\s+", string.Empty).Trim());
-            else if (t.Length == 0 || Regex.IsMatch(t, @"^\w+\s*:$")) break; // stopp på tomme/underoverskrifter
+            else if (t.Length == 0 || stopAtText || RulesProvider.Current.DateSpanRx.IsMatch(t) || Regex.IsMatch(t, @"^\w+\s*:$")) break; // stopp på tomme/underoverskrifter/neste oppføring
         }
         return [.. list];
     }
