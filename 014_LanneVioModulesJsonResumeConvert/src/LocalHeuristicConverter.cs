@@ -1150,20 +1150,22 @@ internal static partial class LocalHeuristicConverter
                 if (string.IsNullOrWhiteSpace(t)) continue;
                 if (Regex.IsMatch(t, @"^\w+\s*:$")) continue;
 
-                // "Norsk – C2" gives the language "Norsk" and the fluency "C2". A line without a
-                // dash falls through to the comma list with an empty fluency.
-                var m = Regex.Match(t, @"^(?<lang>[A-Za-zÆØÅæøå \-]+)\s*[–\-]\s*(?<fluency>.+)$");
-                if (m.Success)
-                {
-                    var lang = CultureTitle(m.Groups["lang"].Value.Trim());
-                    var level = m.Groups["fluency"].Value.Trim();
-                    candidates.Add(new() { ["language"] = lang, ["fluency"] = level });
-                    continue;
-                }
-
-                // komma-liste uten nivå på samme linje
+                // Each comma-separated part is one language. "Norsk – C2" gives the language
+                // "Norsk" and the fluency "C2"; a part without a dash gets an empty fluency.
                 foreach (var part in SplitCommaList(t))
+                {
+                    var m = Regex.Match(part, @"^(?<lang>[A-Za-zÆØÅæøå \-]+)\s*[–\-]\s*(?<fluency>.+)$");
+                    if (m.Success)
+                    {
+                        var lang = CultureTitle(m.Groups["lang"].Value.Trim());
+                        var level = m.Groups["fluency"].Value.Trim();
+                        candidates.Add(new() { ["language"] = lang, ["fluency"] = level });
+                        continue;
+                    }
+
+                    // komma-liste uten nivå på samme linje
                     candidates.Add(new() { ["language"] = CultureTitle(part), ["fluency"] = string.Empty });
+                }
             }
         }
 
