@@ -157,12 +157,12 @@ internal static partial class LocalHeuristicConverter
         if (!includeUnlabeledOutsideOthers) return inTarget;
 
         // A line counts as unlabeled when it lies in no other section's range and is not a
-        // heading. Lines inside the target's own ranges are not excluded here, so they can come
-        // out of both sequences.
+        // heading. Lines inside the target's own ranges are not excluded here, so they come out
+        // of both sequences; Distinct keeps each index once, at its first place.
         var unlabeled = Enumerable.Range(0, lines.Length)
             .Where(i => !InAnyExcept(sec, i, target) && !IsHeading(lines[i])); // <-- holde IsHeading
 
-        return inTarget.Concat(unlabeled);
+        return inTarget.Concat(unlabeled).Distinct();
     }
 
     /// <summary> Hvis en seksjon ikke finnes, returnerer vi (-1, -1). </summary>
@@ -437,6 +437,7 @@ internal static partial class LocalHeuristicConverter
         {
             var t = lines[i];
             if (
+                i == 0 ||
                 string.IsNullOrWhiteSpace(t) ||
                 rules.ContactLineRx.IsMatch(t) ||
                 SeparatorLineRx().IsMatch(t)
@@ -504,15 +505,16 @@ internal static partial class LocalHeuristicConverter
         // 5) Guard for tom/ufulliggende blokk
         if (start >= lines.Length || start >= end) return null;
 
-        // 6) Samle profilteksten
-        var block = string.Join(" ",
+        // 6) Samle profilteksten. The lines stay apart until the bullets below are replaced, so a
+        // bullet on any line is found, not only on the first.
+        var block = string.Join("\n",
             lines[start..end]
                 .Where(l => !rules.ContactLineRx.IsMatch(l) && !SeparatorLineRx().IsMatch(l))
                 .Select(l => l.Trim()));
 
         // 7) Rydding: bullets → «. », doble mellomrom, doble punktum, avsluttende punktum
-        block = Regex.Replace(block, @"(?m)^\s*[•\-\*\u2022]\s+", ". ");
-        block = Regex.Replace(block, @"\s{2,}", " ").Trim();
+        block = Regex.Replace(block, @"(?m)\n?^\s*[•\-\*\u2022]\s+", ". ");
+        block = Regex.Replace(block, @"\s+", " ").Trim();
         // Collapses runs such as ". ." or ".." into a single ". ". Without this, the bullet
         // replacement above could create them.
         block = Regex.Replace(block, @"(?:\.\s*){2,}", ". ");
@@ -574,7 +576,7 @@ internal static partial class LocalHeuristicConverter
             var url = UrlRx().Match(rest);
 
             // Takes up to 6 bullet lines directly below the date line. CollectBullets stops at a
-            // blank line, a heading, a separator or a "Word:" line.
+            // blank line, a heading, a separator, the next date line or a "Word:" line.
             var highlights = CollectBullets(lines, i + 1, 6);
 
             work.Add(new()
@@ -679,6 +681,7 @@ internal static partial class LocalHeuristicConverter
         if (start < 0) return [];
 
         var volunteer = new List<Dictionary<string, object?>>();
+        var taken = 0; // bullet lines below the last entry that are already its highlights
 
         for (var i = start; i < end; i++)
         {
@@ -688,13 +691,17 @@ internal static partial class LocalHeuristicConverter
             var line = lines[i].Trim();
             if (line.Length == 0) continue;
 
+            // A bullet line under an entry is one of its highlights, not an entry of its own.
+            var bullet = Regex.IsMatch(line, @"^[-•*]\s+");
+            if (bullet && taken > 0) { taken--; continue; }
+
             var m = Regex.Match(
                 line,
                 @"(?<from>\d{4}(?:[./-]\d{1,2})?)\s*(?:–|-|til|to|->)\s*(?<to>\d{4}(?:[./-]\d{1,2})?|nå|present|current)",
                 RegexOptions.IgnoreCase
             );
 
-            // Each line is still added even without a date span, with null dates.
+            // Each other line is still added even without a date span, with null dates.
             string? from = m.Success ? NormalizeDate(m.Groups["from"].Value) : null;
             string? to = m.Success
                 ? (Regex.IsMatch(m.Groups["to"].Value, @"^(nå|present|current)$", RegexOptions.IgnoreCase)
@@ -719,7 +726,9 @@ internal static partial class LocalHeuristicConverter
                 organization = parts[1];
             }
 
-            var highlights = CollectBullets(lines, i + 1, 4);
+            // A bullet entry's following bullets are entries like it, not its highlights.
+            var highlights = bullet ? [] : CollectBullets(lines, i + 1, 4, stopAtText: true);
+            taken = highlights.Length;
 
             volunteer.Add(new()
             {
@@ -1039,12 +1048,17 @@ internal static partial class LocalHeuristicConverter
         if (start < 0) return [];
 
         var projects = new List<Dictionary<string, object?>>();
+        var taken = 0; // bullet lines below the last project that are already its highlights
         for (int i = start; i < end; i++)
         {
             if (InAnyExcept(sec, i, Sec.Projects)) continue;
 
             var line = lines[i].Trim();
             if (string.IsNullOrEmpty(line)) continue;
+
+            // A bullet line under a project is one of its highlights, not a project of its own.
+            var bullet = Regex.IsMatch(line, @"^[-•*]\s+");
+            if (bullet && taken > 0) { taken--; continue; }
 
             // URL (hvis linjen har en)
             var urlMatch = UrlRx().Match(line);
@@ -1066,8 +1080,9 @@ internal static partial class LocalHeuristicConverter
             // Prosjektnavn (fjern bullets)
             var name = line.TrimStart(new[] { '-', '•', '*', ' ' }).Trim();
 
-            // Samle highlights
-            var highlights = CollectBullets(lines, i + 1, 5);
+            // Samle highlights; a bullet project's following bullets are projects like it
+            var highlights = bullet ? [] : CollectBullets(lines, i + 1, 5, stopAtText: true);
+            taken = highlights.Length;
 
             projects.Add(new()
             {
@@ -1135,20 +1150,22 @@ internal static partial class LocalHeuristicConverter
                 if (string.IsNullOrWhiteSpace(t)) continue;
                 if (Regex.IsMatch(t, @"^\w+\s*:$")) continue;
 
-                // "Norsk – C2" gives the language "Norsk" and the fluency "C2". A line without a
-                // dash falls through to the comma list with an empty fluency.
-                var m = Regex.Match(t, @"^(?<lang>[A-Za-zÆØÅæøå \-]+)\s*[–\-]\s*(?<fluency>.+)$");
-                if (m.Success)
-                {
-                    var lang = CultureTitle(m.Groups["lang"].Value.Trim());
-                    var level = m.Groups["fluency"].Value.Trim();
-                    candidates.Add(new() { ["language"] = lang, ["fluency"] = level });
-                    continue;
-                }
-
-                // komma-liste uten nivå på samme linje
+                // Each comma-separated part is one language. "Norsk – C2" gives the language
+                // "Norsk" and the fluency "C2"; a part without a dash gets an empty fluency.
                 foreach (var part in SplitCommaList(t))
+                {
+                    var m = Regex.Match(part, @"^(?<lang>[A-Za-zÆØÅæøå \-]+)\s*[–\-]\s*(?<fluency>.+)$");
+                    if (m.Success)
+                    {
+                        var lang = CultureTitle(m.Groups["lang"].Value.Trim());
+                        var level = m.Groups["fluency"].Value.Trim();
+                        candidates.Add(new() { ["language"] = lang, ["fluency"] = level });
+                        continue;
+                    }
+
+                    // komma-liste uten nivå på samme linje
                     candidates.Add(new() { ["language"] = CultureTitle(part), ["fluency"] = string.Empty });
+                }
             }
         }
 
@@ -1195,7 +1212,7 @@ internal static partial class LocalHeuristicConverter
         }
 
         // 2) Globale bullets
-        foreach (Match m in Regex.Matches(raw, @"^[*•-]\s*([A-Za-z0-9#\+\./\-\s]{2,40})$", RegexOptions.Multiline))
+        foreach (Match m in Regex.Matches(raw, @"^[*•-]\s*([A-Za-z0-9#\+\./\- \t]{2,40})$", RegexOptions.Multiline))
         {
             var s = NormalizeSkill(m.Groups[1].Value.Trim());
             if (s.Length <= 30) skills.Add(s);
@@ -1263,11 +1280,13 @@ internal static partial class LocalHeuristicConverter
         return (start, end);
     }
 
-    private static string[] CollectBullets(string[] lines, int fromIndex, int max)
+    private static string[] CollectBullets(string[] lines, int fromIndex, int max, bool stopAtText = false)
     {
         var list = new List<string>();
-        // Non-bullet, non-blank lines are skipped without stopping the scan. Blank lines,
-        // headings, separators and "Word:" lines stop it, as does reaching max items.
+        // Non-bullet, non-blank lines are skipped without stopping the scan, unless stopAtText is
+        // set by a caller that makes each such line an entry of its own. Blank lines, headings,
+        // separators, date-span lines (the next entry) and "Word:" lines stop it, as does reaching
+        // max items.
         for (int i = fromIndex; i < lines.Length && list.Count < max; i++)
         {
             var t = lines[i].Trim();
@@ -1275,7 +1294,7 @@ internal static partial class LocalHeuristicConverter
             if (IsHeading(t)) break;
             if (Regex.IsMatch(t, @"^[-•*]\s+"))
                 list.Add(Regex.Replace(t, @"^[-•*]\s+", string.Empty).Trim());
-            else if (t.Length == 0 || Regex.IsMatch(t, @"^\w+\s*:$")) break; // stopp på tomme/underoverskrifter
+            else if (t.Length == 0 || stopAtText || RulesProvider.Current.DateSpanRx.IsMatch(t) || Regex.IsMatch(t, @"^\w+\s*:$")) break; // stopp på tomme/underoverskrifter/neste oppføring
         }
         return [.. list];
     }
