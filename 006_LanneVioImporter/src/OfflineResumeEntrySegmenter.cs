@@ -38,17 +38,19 @@ internal sealed partial class OfflineResumeEntrySegmenter
                     DateRangeRegex().Replace(sectionLines[index].Text, string.Empty).Trim(' ', '|', ',', ';')),
                 sectionLines[index].SourceBlockId);
             // Header lines for an entry come only from lines since the previous date line,
-            // skipping bullets and other dated lines, so one entry's details never become the next
-            // entry's headers.
+            // skipping bullets and other dated lines.
             var previousLines = sectionLines.Skip(previousDateLine + 1).Take(index - previousDateLine - 1)
                 .Where(line => !line.IsBullet)
                 .Where(line => !DateRangeRegex().IsMatch(line.Text))
                 .Select(line => new ResumeEntryValue(line.Text, line.SourceBlockId))
                 .ToList();
             // Text left on the date line (split on '|') wins; otherwise up to the last two plain
-            // lines before it are used, e.g. a title line and a company line.
+            // lines before it are used, e.g. a title line and a company line. When the section's
+            // first entry had one line above its date line, later entries take one too, so a plain
+            // detail line of the entry before stays one of its details.
+            var headerLineCount = markers.Count > 0 && markers[0].DateLineIndex - markers[0].HeaderStart == 1 ? 1 : 2;
             IReadOnlyList<ResumeEntryValue> explicitHeaders =
-                headers.Count > 0 ? headers : previousLines.TakeLast(2).ToArray();
+                headers.Count > 0 ? headers : previousLines.TakeLast(headerLineCount).ToArray();
             // When headers sit above the date line, the entry starts at those lines, but never
             // before the line after the previous date line.
             var headerStart = headers.Count > 0

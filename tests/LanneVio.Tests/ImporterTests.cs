@@ -70,6 +70,17 @@ public sealed class ImporterTests : IDisposable
     }
 
     [Fact]
+    public async Task A_plain_detail_line_stays_with_its_entry_when_the_next_entry_has_one_header_line()
+    {
+        JsonNode resume = JsonNode.Parse(await new OfflineResumeImportHandler(ModuleFormatIds.WordResume).ImportAsync(WriteDocx(
+            ["Kari Nordmann", "Work experience", "Acme AS", "2019 - present", "Built the billing system", "Beta AS", "2015 - 2019"])))!;
+
+        Assert.Equal("""["Built the billing system"]""", resume["work"]![0]!["highlights"]?.ToJsonString());
+        Assert.Equal("Beta AS", (string?)resume["work"]![1]!["name"]);
+        Assert.Null(resume["work"]![1]!["position"]);
+    }
+
+    [Fact]
     public async Task A_pdf_with_no_readable_text_gives_its_import_error()
     {
         var builder = new PdfDocumentBuilder();
