@@ -605,10 +605,12 @@ internal sealed partial class OfflineResumeFieldMapper
             return;
         }
 
-        ClassifiedResumeLine[] sources = lines.Where(line => line.Section == section).ToArray();
-        // Items are paired with section lines by index. AddSimpleList skips lines that are blank
-        // after trimming bullets, so pairing relies on those lines lining up with the emitted
-        // items.
+        ClassifiedResumeLine[] sources = lines
+            .Where(line => line.Section == section)
+            .Where(line => !string.IsNullOrWhiteSpace(line.Text.TrimStart('•', '-', '–', '*', ' ')))
+            .ToArray();
+        // Items are paired with section lines by index, so lines that are blank after trimming
+        // bullets are skipped here as AddSimpleList skips them.
         for (int index = 0; index < array.Count && index < sources.Length; index++)
         {
             if (array[index] is not JsonObject entry)

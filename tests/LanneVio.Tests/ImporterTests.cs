@@ -80,6 +80,18 @@ public sealed class ImporterTests : IDisposable
         Assert.Null(resume["work"]![1]!["position"]);
     }
 
+    [Theory]
+    [InlineData("Certificates", "certificates")]
+    [InlineData("Projects", "projects")]
+    public async Task A_lone_bullet_line_in_a_list_section_leaves_each_item_traced_to_its_own_line(string heading, string property)
+    {
+        ResumeImportResult result = await new OfflineResumeImportHandler(ModuleFormatIds.WordResume)
+            .ImportWithDiagnosticsAsync(WriteDocx(["Kari Nordmann", heading, "•", "First item", "Second item"]));
+
+        Assert.Equal(["document:block-4", "document:block-5"], result.Diagnostics.FieldTraces
+            .Where(trace => trace.Target.StartsWith(property + "[")).Select(trace => trace.SourceBlockIds.Single()));
+    }
+
     [Fact]
     public async Task A_pdf_with_no_readable_text_gives_its_import_error()
     {
