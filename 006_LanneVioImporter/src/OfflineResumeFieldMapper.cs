@@ -64,14 +64,14 @@ internal sealed partial class OfflineResumeFieldMapper
         TraceTimedEntries(
             resume,
             "work",
-            segmentation.WorkEntries,
+            segmentation.WorkEntries.Where(segment => CreateWorkEntry(segment, structureProfile).Count > 0).ToArray(),
             segment => ResolveWorkHeaders(segment, structureProfile),
             traces,
             structureProfile);
         TraceTimedEntries(
             resume,
             "education",
-            segmentation.EducationEntries,
+            segmentation.EducationEntries.Where(segment => CreateEducationEntry(segment, structureProfile).Count > 0).ToArray(),
             segment => ResolveEducationHeaders(segment, structureProfile),
             traces,
             structureProfile);
@@ -486,7 +486,8 @@ internal sealed partial class OfflineResumeFieldMapper
         string secondProperty = propertyName == "work" ? "position" : "area";
         string detailsProperty = propertyName == "work" ? "highlights" : "courses";
         // Traces are matched to entries by position in both lists, and the loop stops at the
-        // shorter one. This relies on the JSON array and the segment list being in the same order.
+        // shorter one. This relies on the JSON array and the segment list being in the same order,
+        // so the caller passes only the segments that gave an entry.
         for (int index = 0; index < segments.Count && index < array.Count; index++)
         {
             if (array[index] is not JsonObject entry)
