@@ -64,14 +64,14 @@ internal sealed partial class OfflineResumeFieldMapper
         TraceTimedEntries(
             resume,
             "work",
-            segmentation.WorkEntries,
+            segmentation.WorkEntries.Where(segment => CreateWorkEntry(segment, structureProfile).Count > 0).ToArray(),
             segment => ResolveWorkHeaders(segment, structureProfile),
             traces,
             structureProfile);
         TraceTimedEntries(
             resume,
             "education",
-            segmentation.EducationEntries,
+            segmentation.EducationEntries.Where(segment => CreateEducationEntry(segment, structureProfile).Count > 0).ToArray(),
             segment => ResolveEducationHeaders(segment, structureProfile),
             traces,
             structureProfile);
@@ -486,7 +486,8 @@ internal sealed partial class OfflineResumeFieldMapper
         string secondProperty = propertyName == "work" ? "position" : "area";
         string detailsProperty = propertyName == "work" ? "highlights" : "courses";
         // Traces are matched to entries by position in both lists, and the loop stops at the
-        // shorter one. This relies on the JSON array and the segment list being in the same order.
+        // shorter one. This relies on the JSON array and the segment list being in the same order,
+        // so the caller passes only the segments that gave an entry.
         for (int index = 0; index < segments.Count && index < array.Count; index++)
         {
             if (array[index] is not JsonObject entry)
@@ -605,10 +606,12 @@ internal sealed partial class OfflineResumeFieldMapper
             return;
         }
 
-        ClassifiedResumeLine[] sources = lines.Where(line => line.Section == section).ToArray();
-        // Items are paired with section lines by index. AddSimpleList skips lines that are blank
-        // after trimming bullets, so pairing relies on those lines lining up with the emitted
-        // items.
+        ClassifiedResumeLine[] sources = lines
+            .Where(line => line.Section == section)
+            .Where(line => !string.IsNullOrWhiteSpace(line.Text.TrimStart('•', '-', '–', '*', ' ')))
+            .ToArray();
+        // Items are paired with section lines by index, so lines that are blank after trimming
+        // bullets are skipped here as AddSimpleList skips them.
         for (int index = 0; index < array.Count && index < sources.Length; index++)
         {
             if (array[index] is not JsonObject entry)
