@@ -253,9 +253,10 @@ public sealed class SimpleExprEngine : IExprEngine
     {
         if (string.IsNullOrEmpty(dotPath)) return node;
 
-        // Empty and blank segments are dropped, so "a..b" walks the same as "a.b". Inside an
-        // array, a segment must be a whole in-range integer index.
-        var bits = dotPath.Split('.').Select(b => b.Trim()).Where(b => b.Length > 0);
+        // Empty and blank segments are dropped, so "a..b" walks the same as "a.b", and a bracketed
+        // index "a[0]" the same as "a.0". Inside an array, a segment must be a whole in-range
+        // integer index.
+        var bits = dotPath.Split('.', '[', ']').Select(b => b.Trim()).Where(b => b.Length > 0);
         var cur = node;
         foreach (var b in bits)
         {

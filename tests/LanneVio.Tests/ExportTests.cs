@@ -81,6 +81,7 @@ public class ExportTests
     [InlineData("coalesce($.basics.missing, $.basics.label)", "Developer")]
     [InlineData("'candidates'", "candidates")]
     [InlineData("$.basics.location.city", "Oslo")]
+    [InlineData("$.basics.profiles[1].network", "LinkedIn")]
     public void SimpleExprEngine_evaluates_the_expressions_the_mappings_use(string expr, string expected)
     {
         Assert.Equal(expected, (string?)new SimpleExprEngine().Eval(expr, JsonNode.Parse(Resume)!));
