@@ -28,7 +28,9 @@ internal sealed class ViewerPayloadStore
             string? resolvedName = null;
             ViewerServer.InMemoryPayload? payload;
 
-            if (_payloads.TryGetValue(name!, out payload))
+            // A missing name reads as an empty one, so the token fallback below still runs.
+            name ??= string.Empty;
+            if (_payloads.TryGetValue(name, out payload))
             {
                 resolvedName = name;
             }

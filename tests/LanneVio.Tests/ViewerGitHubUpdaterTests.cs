@@ -52,6 +52,19 @@ public class ViewerGitHubUpdaterTests
     }
 
     [Fact]
+    public void Viewer_payload_store_finds_a_payload_by_its_token_when_no_name_is_given()
+    {
+        var payload = new ViewerServer.InMemoryPayload(Encoding.UTF8.GetBytes("{}"), "tok");
+        var storeType = typeof(ViewerServer).Assembly.GetType("LanneVio.ViewerHost.ViewerPayloadStore", throwOnError: true)!;
+        var store = Activator.CreateInstance(storeType, new Dictionary<string, ViewerServer.InMemoryPayload> { ["abc.json"] = payload });
+
+        var (status, served) = ((int, ViewerServer.InMemoryPayload?))storeType.GetMethod("Consume")!.Invoke(store, new object?[] { null, "tok" })!;
+
+        Assert.Equal(200, status);
+        Assert.Same(payload, served);
+    }
+
+    [Fact]
     public async Task GitHub_service_as_the_start_registers_it_lists_repositories_and_json_files_and_reads_a_file_with_the_token()
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
