@@ -24,8 +24,8 @@ namespace LanneVio.Updater
         /// </summary>
         public static async Task UpdateCustomDomainAsync(string url, string expectedSha256, string destPath)
         {
-            // Failures, including a hash mismatch, are traced and not rethrown, so the task
-            // completes either way.
+            // Failures, including a hash mismatch, are traced and rethrown, so the task fails
+            // and the caller can report it.
             try
             {
                 if (!IsHttpsUrl(url))
@@ -41,6 +41,7 @@ namespace LanneVio.Updater
             catch (Exception ex)
             {
                 Trace.TraceInformation($"Error: {ex.Message}");
+                throw;
             }
         }
 

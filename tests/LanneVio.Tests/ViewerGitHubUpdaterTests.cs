@@ -176,6 +176,15 @@ public class ViewerGitHubUpdaterTests
         }
     }
 
+    [Fact]
+    public async Task Custom_domain_update_fails_when_the_download_fails()
+    {
+        var destPath = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+
+        await Assert.ThrowsAsync<HttpRequestException>(
+            () => CustomDomainUpdater.UpdateCustomDomainAsync("https://127.0.0.1:1/LanneVio.zip", "AB12", destPath));
+    }
+
     private sealed class ManifestHandler(string json) : HttpMessageHandler
     {
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) =>
