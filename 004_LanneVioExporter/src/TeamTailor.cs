@@ -46,8 +46,7 @@ public class TeamTailor
         AssertPath("First title", json, "$.work.0.position");
 
         var transformer = new MappingTransformer(new SimpleExprEngine());
-        // The first pass ignores ct, so cancellation is only observed in the second pass.
-        var cap = await transformer.TransformAsync(json, spec, CancellationToken.None);
+        var cap = await transformer.TransformAsync(json, spec, ct);
         TryWriteDebugCap(cap);
 
         var outSpec = MappingLoader.LoadMapping(Path.Combine(AppContext.BaseDirectory, "mappings", "cap-to-teamtailor-json.yml"));

@@ -480,14 +480,14 @@ public sealed class CognitivePanel : UserControl
             {
                 if (item.Hits.Count == 0)
                 {
-                    // A requirement with no hits still gets one row, with score "0.000", so every
-                    // requirement is listed.
+                    // A requirement with no hits still gets one row, with score 0 written like the
+                    // hit scores, so every requirement is listed and sorts by number.
                     int r = _grid.Rows.Add(
                         item.Section,
                         item.Requirement,
                         "",
                         Resource1.MatchPanel_NoHits,
-                        "0.000",
+                        0.0.ToString("F3"),
                         "");
                     // The placeholder CvHit keeps the tuple shape, so the double-click dialog
                     // still opens for this row. Its empty Text makes the context menu refuse it.

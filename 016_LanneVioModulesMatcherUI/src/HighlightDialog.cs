@@ -69,11 +69,11 @@ public sealed class HighlightDialog : Form
         Width = 1100;
         Height = 700;
 
-        // Blank tokens are dropped and duplicates removed ignoring case, so "Java" and "java" are
-        // highlighted once; a null sequence gives an empty array and no highlighting.
+        // Blank tokens are dropped and exact duplicates removed, so "Java" and "java" both stay for
+        // case-sensitive matching; a null sequence gives an empty array and no highlighting.
         _tokens = tokens?
                       .Where(t => !string.IsNullOrWhiteSpace(t))
-                      .Distinct(StringComparer.OrdinalIgnoreCase)
+                      .Distinct(StringComparer.Ordinal)
                       .ToArray()
                   ?? Array.Empty<string>();
 

@@ -876,7 +876,9 @@ public class JsonValidationHelper
     /// <returns>True if the string is valid JSON, otherwise false.</returns>
     public bool ValidateJson(string jsonContent)
     {
-        return TryParseJson(jsonContent, out _);
+        var valid = TryParseJson(jsonContent, out var doc);
+        doc?.Dispose();
+        return valid;
     }
     
     /// <summary>

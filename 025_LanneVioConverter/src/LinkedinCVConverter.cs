@@ -171,8 +171,8 @@ namespace LanneVio.Converter
             } else {
                 // ProfileSummary is tried before Profile with the same alias list, so a summary in
                 // the dedicated file takes precedence.
-                summary = GetFromAliases(pSum, CvConfig.AliasesCfg.Sections[_sectionBasics]["Summary"])
-                          ?? GetFromAliases(prof, CvConfig.AliasesCfg.Sections[_sectionBasics]["Summary"])
+                summary = GetCfg(_sectionBasics, "Summary", pSum)
+                          ?? GetCfg(_sectionBasics, "Summary", prof)
                           ?? string.Empty;
             }
 

@@ -13,10 +13,11 @@ public sealed class IsoDateOnlyConverter : JsonConverter<DateOnly?>
         Type typeToConvert,
         JsonSerializerOptions options)
     {
-        // Numbers, booleans and other non-string tokens are turned into null rather than raising
-        // an error.
+        // Numbers, booleans, objects, arrays and other non-string tokens are turned into null
+        // rather than raising an error; an object or array is skipped whole.
         if (reader.TokenType != JsonTokenType.String)
         {
+            reader.TrySkip();
             return null;
         }
 
@@ -34,10 +35,11 @@ public sealed class IsoDateOnlyConverter : JsonConverter<DateOnly?>
             return date;
         }
 
-        // Falls back to full date-time text, keeping only the date part and dropping the time.
-        if (DateTime.TryParse(value, out var dateTime))
+        // Falls back to full date-time text, keeping the date part as written and dropping the
+        // time and any offset.
+        if (DateTimeOffset.TryParse(value, out var dateTime))
         {
-            return DateOnly.FromDateTime(dateTime);
+            return DateOnly.FromDateTime(dateTime.DateTime);
         }
 
         // Unparseable text yields null, so bad dates never throw.
