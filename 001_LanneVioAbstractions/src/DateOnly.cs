@@ -28,7 +28,7 @@ public readonly struct DateOnly : IEquatable<DateOnly>, IComparable<DateOnly>
 
     public static bool TryParse(string? s, out DateOnly result)
     {
-        var ok = DateTime.TryParse(s, CultureInfo.CurrentCulture, DateTimeStyles.None, out var value) && value.TimeOfDay == TimeSpan.Zero;
+        var ok = DateTime.TryParse(s, CultureInfo.CurrentCulture, DateTimeStyles.None, out var value) && value.TimeOfDay == TimeSpan.Zero && value.Kind == DateTimeKind.Unspecified;
         result = ok ? new DateOnly(value) : default;
         return ok;
     }
