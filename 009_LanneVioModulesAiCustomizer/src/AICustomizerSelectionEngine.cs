@@ -556,11 +556,16 @@ public static class AICustomizerSelectionEngine
         }
 
         // Last resort: bare node-/id- tokens carry no confidence, so the threshold is not applied
-        // to them.
+        // to them. Ids that the sources above dropped for a confidence below it stay out.
+        var belowThreshold = candidates
+            .SelectMany(candidate => TryExtractSelectionsFromJson(candidate, 0, out var all) ? all : [])
+            .Concat(ExtractNodeSelectionsFromLooseText(aiResponseText, 0))
+            .Select(selection => selection.Id)
+            .ToList();
         var values2 = Regex.Matches(aiResponseText, @"\b(?:node|id)-\d+\b", RegexOptions.IgnoreCase);
         return values2.Cast<Match>()
             .Select(match => match.Value)
-            .Where(id => !string.IsNullOrWhiteSpace(id))
+            .Where(id => !string.IsNullOrWhiteSpace(id) && !belowThreshold.Contains(id, StringComparer.OrdinalIgnoreCase))
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .Select(id => new NodeSelectionCandidate(id, null))
             .ToList();

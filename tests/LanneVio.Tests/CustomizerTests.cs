@@ -3,6 +3,7 @@ using System.Text.Json.Nodes;
 using System.Windows.Forms;
 using LanneVio.Abstractions;
 using LanneVio.Modules.Customizer;
+using LanneVio.SharedResources;
 using Xunit;
 
 namespace LanneVio.Tests;
@@ -106,6 +107,30 @@ public class CustomizerTests
         Assert.Equal(["basics", "work", "skills"], right.Nodes.Cast<TreeNode>().Select(n => n.Text));
         Assert.Equal("Kotlin Works (Kotlin developer)", Section(panel.RightTree, "work").Nodes.Cast<TreeNode>().Single().Text);
         Assert.Equal("Kotlin", Section(panel.RightTree, "skills").Nodes.Cast<TreeNode>().Single().Text);
+    }
+
+    [Theory]
+    // Below the minimum confidence (60) the entry is no pick, and ranking fills both slots.
+    [InlineData("""{"selected":[{"id":"{id}","confidence":40}]}""", 0, "Kotlin Works (Kotlin developer)", "Kotlin")]
+    public void AI_extraction_of_a_reply_that_picks_Old_Co_fills_the_other_slots_by_ranking(string reply, int withScore, params string[] expected)
+    {
+        var assistant = new FakeAssistant(catalogJson =>
+        {
+            var oldCo = JsonNode.Parse(catalogJson)!.AsArray().First(item => ((string)item!["text"]!).StartsWith("Old Co"))!;
+            return reply.Replace("{id}", (string)oldCo["id"]!).Replace("{path}", (string)oldCo["path"]!);
+        });
+        using var panel = NewPanel(assistant);
+        panel.PopulateLeftFromJson(Resume);
+        panel.MaxAiSelections = 2;
+        panel.SetJobAdText("Kotlin developer wanted");
+        var messages = new List<string>();
+
+        using (WindowTestSupport.DismissMessageBoxes(messages))
+            panel.RunAiExtractionAsync().GetAwaiter().GetResult();
+
+        Assert.Equal(expected, panel.RightTree.Nodes[0].Nodes.Cast<TreeNode>().Where(n => n.Text != "basics")
+            .SelectMany(n => n.Nodes.Cast<TreeNode>()).Select(n => n.Text));
+        Assert.Contains(string.Format(Resource1.AICustomizer_Info_ConfidenceSummary, withScore, expected.Length - withScore), messages);
     }
 
     private static CustomizePanel NewPanel(IAiRewriteAssistant? assistant = null) =>
