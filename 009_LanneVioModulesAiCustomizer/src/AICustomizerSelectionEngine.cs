@@ -56,9 +56,10 @@ public static class AICustomizerSelectionEngine
         }
 
         var byPath = SelectByAiPaths(root, aiResponseText, maxSections);
-        // The two AI sources together cover every slot. Merge them, keep the first occurrence of
-        // each item by case-insensitive FullPath, and trim to maxSections.
-        if (byIds.Count + byPath.Count >= maxSections)
+        // The two AI sources together cover every slot, an item named by both counting once. Merge
+        // them, keep the first occurrence of each item by case-insensitive FullPath, and trim to
+        // maxSections.
+        if (byIds.Concat(byPath).Select(node => node.Node.FullPath).Distinct(StringComparer.OrdinalIgnoreCase).Count() >= maxSections)
         {
             var merged = new List<SelectedNodeResult>(byIds.Count + byPath.Count);
             var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);

@@ -110,6 +110,8 @@ public class CustomizerTests
     }
 
     [Theory]
+    // Named both by id and by path the entry is one pick, and ranking by the ad fills the other slot.
+    [InlineData("""{"selected":[{"id":"{id}","path":"{path}","confidence":90}]}""", 1, "Kotlin Works (Kotlin developer)", "Old Co (Intern)")]
     // Below the minimum confidence (60) the entry is no pick, and ranking fills both slots.
     [InlineData("""{"selected":[{"id":"{id}","confidence":40}]}""", 0, "Kotlin Works (Kotlin developer)", "Kotlin")]
     public void AI_extraction_of_a_reply_that_picks_Old_Co_fills_the_other_slots_by_ranking(string reply, int withScore, params string[] expected)
