@@ -742,8 +742,9 @@ public static class AICustomizerSelectionEngine
     }
 
     /// <summary>
-    /// Finds the first balanced {...} or [...] in the text, skipping prose before it. A start that
-    /// never balances is abandoned and the scan resumes one character later.
+    /// Finds the first balanced {...} or [...] in the text that parses as JSON, skipping prose
+    /// before it. A start that never balances, or balances around prose such as "[see below]", is
+    /// abandoned and the scan resumes one character later.
     /// </summary>
     private static bool TryExtractJsonCandidate(string text, out string jsonCandidate)
     {
@@ -767,13 +768,16 @@ public static class AICustomizerSelectionEngine
             }
 
             jsonCandidate = trimmed[..(endIndex + 1)];
-            return true;
+            if (IsJson(jsonCandidate))
+            {
+                return true;
+            }
         }
 
         var searchStart = FindNextJsonContainerStart(trimmed, 0);
         while (searchStart >= 0)
         {
-            if (TryFindJsonDocumentEnd(trimmed, searchStart, out var endIndex))
+            if (TryFindJsonDocumentEnd(trimmed, searchStart, out var endIndex) && IsJson(trimmed[searchStart..(endIndex + 1)]))
             {
                 jsonCandidate = trimmed[searchStart..(endIndex + 1)];
                 return true;
@@ -783,6 +787,23 @@ public static class AICustomizerSelectionEngine
         }
 
         return false;
+    }
+
+    private static bool IsJson(string text)
+    {
+        try
+        {
+            using var doc = JsonDocument.Parse(text, new JsonDocumentOptions
+            {
+                AllowTrailingCommas = true,
+                CommentHandling = JsonCommentHandling.Skip
+            });
+            return true;
+        }
+        catch (JsonException)
+        {
+            return false;
+        }
     }
 
     private static bool TryFindJsonDocumentEnd(string text, int startIndex, out int endIndex)

@@ -114,6 +114,8 @@ public class CustomizerTests
     [InlineData("""{"selected":[{"id":"{id}","path":"{path}","confidence":90}]}""", 1, "Kotlin Works (Kotlin developer)", "Old Co (Intern)")]
     // Below the minimum confidence (60) the entry is no pick, and ranking fills both slots.
     [InlineData("""{"selected":[{"id":"{id}","confidence":40}]}""", 0, "Kotlin Works (Kotlin developer)", "Kotlin")]
+    // JSON after a bracketed phrase is still read, with its confidence.
+    [InlineData("""Picks [see below]: {"selected":[{"id":"{id}","confidence":"90%"}]}""", 1, "Kotlin Works (Kotlin developer)", "Old Co (Intern)")]
     public void AI_extraction_of_a_reply_that_picks_Old_Co_fills_the_other_slots_by_ranking(string reply, int withScore, params string[] expected)
     {
         var assistant = new FakeAssistant(catalogJson =>
