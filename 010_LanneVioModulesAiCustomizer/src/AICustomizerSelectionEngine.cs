@@ -487,8 +487,8 @@ public static partial class AICustomizerSelectionEngine
             return false;
         }
 
-        // When the trimmed text opens with a bracket, only that leading container is tried; no
-        // later container is searched if it fails to close.
+        // When the trimmed text opens with a bracket, no later container is searched if it fails
+        // to close; one that closes around text that is no JSON is passed over like prose.
         if (IsJsonContainerStart(trimmed[0]))
         {
             if (!TryFindJsonDocumentEnd(trimmed, 0, out var end))
@@ -497,20 +497,24 @@ public static partial class AICustomizerSelectionEngine
             }
 
             jsonCandidate = trimmed.Substring(0, end + 1);
-            return true;
+            if (IsJson(jsonCandidate))
+            {
+                return true;
+            }
         }
 
         var start = FindNextJsonContainerStart(trimmed, 0);
         while (start >= 0)
         {
-            if (TryFindJsonDocumentEnd(trimmed, start, out var end))
+            if (TryFindJsonDocumentEnd(trimmed, start, out var end) && IsJson(trimmed.Substring(start, end - start + 1)))
             {
                 jsonCandidate = trimmed.Substring(start, end - start + 1);
                 return true;
             }
 
-            // A bracket that does not close cleanly is skipped and the scan resumes one character
-            // later, so prose like "[see below]" before real JSON does not block it.
+            // A bracket that does not close cleanly, or closes around text that is no JSON such as
+            // "[see below]", is skipped and the scan resumes one character later, so such prose
+            // before real JSON does not block it.
             start = FindNextJsonContainerStart(trimmed, start + 1);
         }
 
@@ -606,6 +610,23 @@ public static partial class AICustomizerSelectionEngine
     }
 
     private static bool IsJsonContainerStart(char c) => c is '[' or '{';
+
+    private static bool IsJson(string text)
+    {
+        try
+        {
+            using var document = JsonDocument.Parse(text, new JsonDocumentOptions
+            {
+                AllowTrailingCommas = true,
+                CommentHandling = JsonCommentHandling.Skip
+            });
+            return true;
+        }
+        catch (JsonException)
+        {
+            return false;
+        }
+    }
 
     private static bool TryGetArrayProperty(JsonElement obj, string propertyName, out JsonElement array)
     {
