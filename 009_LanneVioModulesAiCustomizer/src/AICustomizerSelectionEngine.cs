@@ -56,9 +56,10 @@ public static class AICustomizerSelectionEngine
         }
 
         var byPath = SelectByAiPaths(root, aiResponseText, maxSections);
-        // The two AI sources together cover every slot. Merge them, keep the first occurrence of
-        // each item by case-insensitive FullPath, and trim to maxSections.
-        if (byIds.Count + byPath.Count >= maxSections)
+        // The two AI sources together cover every slot, an item named by both counting once. Merge
+        // them, keep the first occurrence of each item by case-insensitive FullPath, and trim to
+        // maxSections.
+        if (byIds.Concat(byPath).Select(node => node.Node.FullPath).Distinct(StringComparer.OrdinalIgnoreCase).Count() >= maxSections)
         {
             var merged = new List<SelectedNodeResult>(byIds.Count + byPath.Count);
             var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -556,11 +557,16 @@ public static class AICustomizerSelectionEngine
         }
 
         // Last resort: bare node-/id- tokens carry no confidence, so the threshold is not applied
-        // to them.
+        // to them. Ids that the sources above dropped for a confidence below it stay out.
+        var belowThreshold = candidates
+            .SelectMany(candidate => TryExtractSelectionsFromJson(candidate, 0, out var all) ? all : [])
+            .Concat(ExtractNodeSelectionsFromLooseText(aiResponseText, 0))
+            .Select(selection => selection.Id)
+            .ToList();
         var values2 = Regex.Matches(aiResponseText, @"\b(?:node|id)-\d+\b", RegexOptions.IgnoreCase);
         return values2.Cast<Match>()
             .Select(match => match.Value)
-            .Where(id => !string.IsNullOrWhiteSpace(id))
+            .Where(id => !string.IsNullOrWhiteSpace(id) && !belowThreshold.Contains(id, StringComparer.OrdinalIgnoreCase))
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .Select(id => new NodeSelectionCandidate(id, null))
             .ToList();
@@ -736,8 +742,9 @@ public static class AICustomizerSelectionEngine
     }
 
     /// <summary>
-    /// Finds the first balanced {...} or [...] in the text, skipping prose before it. A start that
-    /// never balances is abandoned and the scan resumes one character later.
+    /// Finds the first balanced {...} or [...] in the text that parses as JSON, skipping prose
+    /// before it. A start that never balances, or balances around prose such as "[see below]", is
+    /// abandoned and the scan resumes one character later.
     /// </summary>
     private static bool TryExtractJsonCandidate(string text, out string jsonCandidate)
     {
@@ -761,13 +768,16 @@ public static class AICustomizerSelectionEngine
             }
 
             jsonCandidate = trimmed[..(endIndex + 1)];
-            return true;
+            if (IsJson(jsonCandidate))
+            {
+                return true;
+            }
         }
 
         var searchStart = FindNextJsonContainerStart(trimmed, 0);
         while (searchStart >= 0)
         {
-            if (TryFindJsonDocumentEnd(trimmed, searchStart, out var endIndex))
+            if (TryFindJsonDocumentEnd(trimmed, searchStart, out var endIndex) && IsJson(trimmed[searchStart..(endIndex + 1)]))
             {
                 jsonCandidate = trimmed[searchStart..(endIndex + 1)];
                 return true;
@@ -777,6 +787,23 @@ public static class AICustomizerSelectionEngine
         }
 
         return false;
+    }
+
+    private static bool IsJson(string text)
+    {
+        try
+        {
+            using var doc = JsonDocument.Parse(text, new JsonDocumentOptions
+            {
+                AllowTrailingCommas = true,
+                CommentHandling = JsonCommentHandling.Skip
+            });
+            return true;
+        }
+        catch (JsonException)
+        {
+            return false;
+        }
     }
 
     private static bool TryFindJsonDocumentEnd(string text, int startIndex, out int endIndex)
