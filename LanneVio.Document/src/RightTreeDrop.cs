@@ -29,8 +29,8 @@ public static class RightTreeDrop
         int draggedLevel = LevelOf(tree, dragged);
         // For a level 2 entry the grandparent is the root, so this is the root text. For a level 0
         // node it is the node's own text.
-        string? parentText = draggedLevel == 0 ? tree.TextOf(dragged) : grandParent is null ? null : tree.TextOf(grandParent);
-        string? grandParentText = draggedLevel == 1 ? tree.TextOf(dragged) : draggedParent is null ? null : tree.TextOf(draggedParent);
+        string? rootText = draggedLevel == 0 ? tree.TextOf(dragged) : grandParent is null ? null : tree.TextOf(grandParent);
+        string? sectionText = draggedLevel == 1 ? tree.TextOf(dragged) : draggedParent is null ? null : tree.TextOf(draggedParent);
 
         if (draggedLevel == 0)
         {
@@ -47,12 +47,12 @@ public static class RightTreeDrop
 
         // A level 1 section has no grandparent, so it falls back to a root named "resume", which
         // is created if missing.
-        string actualParentText = parentText ?? "resume";
-        TNode parent = FindByText(tree, tree.ChildrenOf(null), actualParentText) ?? tree.AddChild(null, actualParentText);
+        string actualRootText = rootText ?? "resume";
+        TNode parent = FindByText(tree, tree.ChildrenOf(null), actualRootText) ?? tree.AddChild(null, actualRootText);
 
         if (draggedLevel == 1)
         {
-            TNode? existingSection = FindByText(tree, tree.ChildrenOf(parent), grandParentText);
+            TNode? existingSection = FindByText(tree, tree.ChildrenOf(parent), sectionText);
             // Replacing an existing section adds no level 1 node, so only a new section is checked
             // against the trial limit.
             if (options.IsTrialMode && existingSection is null && CountLevel1Nodes(tree) >= options.MaxLevel1NodesInTrial)
@@ -66,9 +66,9 @@ public static class RightTreeDrop
 
         // The search is recursive, so a deeper node with the same text can be chosen as the
         // section.
-        TNode grandParentNode = FindByText(tree, tree.ChildrenOf(parent), grandParentText)
-            ?? tree.AddChild(parent, grandParentText!);
-        TNode? inserted = InsertItem(tree, grandParentNode, dragged);
+        TNode section = FindByText(tree, tree.ChildrenOf(parent), sectionText)
+            ?? tree.AddChild(parent, sectionText!);
+        TNode? inserted = InsertItem(tree, section, dragged);
         return new DropResult<TNode>(inserted is null ? DropOutcome.ItemAlreadyPresent : DropOutcome.ItemInserted, inserted);
     }
 
