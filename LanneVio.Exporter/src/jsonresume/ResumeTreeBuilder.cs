@@ -14,7 +14,7 @@ namespace LanneVio.Exporter.jsonresume
         /// Shared key for the "name" field, used both to look up the child value and as the output
         /// property name.
         /// </summary>
-        private const string _vName = "name";
+        private const string _nameKey = "name";
 
         // ---- Awards ----
 
@@ -51,7 +51,7 @@ namespace LanneVio.Exporter.jsonresume
                 if (IsEmptyLeaf(ch)) continue;
                 arr.Add(new JsonObject
                 {
-                    [_vName] = NodeParsingHelpers.GetValue(ch, _vName) ?? Nz(ch.Text?.Trim()),
+                    [_nameKey] = NodeParsingHelpers.GetValue(ch, _nameKey) ?? Nz(ch.Text?.Trim()),
                     ["publisher"] = NodeParsingHelpers.GetValue(ch, "publisher"),
                     ["releaseDate"] = NodeParsingHelpers.GetDate(ch, "releaseDate"),
                     ["url"] = NodeParsingHelpers.GetValue(ch, "url"),
@@ -73,7 +73,7 @@ namespace LanneVio.Exporter.jsonresume
                 if (IsEmptyLeaf(ch)) continue;
                 arr.Add(new JsonObject
                 {
-                    [_vName] = NodeParsingHelpers.GetValue(ch, _vName) ?? Nz(ch.Text?.Trim()),
+                    [_nameKey] = NodeParsingHelpers.GetValue(ch, _nameKey) ?? Nz(ch.Text?.Trim()),
                     ["date"] = NodeParsingHelpers.GetDate(ch, "date"),
                     ["issuer"] = NodeParsingHelpers.GetValue(ch, "issuer"),
                     ["url"] = NodeParsingHelpers.GetValue(ch, "url")
@@ -94,7 +94,7 @@ namespace LanneVio.Exporter.jsonresume
                 if (IsEmptyLeaf(ch)) continue;
                 arr.Add(new JsonObject
                 {
-                    [_vName] = NodeParsingHelpers.GetValue(ch, _vName) ?? Nz(ch.Text?.Trim()),
+                    [_nameKey] = NodeParsingHelpers.GetValue(ch, _nameKey) ?? Nz(ch.Text?.Trim()),
                     ["reference"] = NodeParsingHelpers.GetValue(ch, "reference")
                                     ?? NodeParsingHelpers.GetValue(ch, "text")
                                     ?? NodeParsingHelpers.GetValue(ch, "summary")
@@ -115,7 +115,7 @@ namespace LanneVio.Exporter.jsonresume
                 if (IsEmptyLeaf(ch)) continue;
                 arr.Add(new JsonObject
                 {
-                    [_vName] = NodeParsingHelpers.GetValue(ch, _vName) ?? Nz(ch.Text?.Trim()),
+                    [_nameKey] = NodeParsingHelpers.GetValue(ch, _nameKey) ?? Nz(ch.Text?.Trim()),
                     ["keywords"] = BuildStringArray(ch, "keywords")
                 });
             }
@@ -158,12 +158,12 @@ namespace LanneVio.Exporter.jsonresume
             {
                 // Skills are the only section that does not skip empty leaves, so a blank child
                 // still produces an entry whose name is the empty string.
-                string? val = NodeParsingHelpers.GetValue(ch, _vName)?.GetValue<string>();
+                string? val = NodeParsingHelpers.GetValue(ch, _nameKey)?.GetValue<string>();
                 // The explicit name value wins; the node's own trimmed text is only the fallback.
                 val ??= ch.Text?.Trim();
                 arr.Add(new JsonObject
                 {
-                    [_vName] = Nz(val),
+                    [_nameKey] = Nz(val),
                     ["level"] = NodeParsingHelpers.GetValue(ch, "level"),
                     ["keywords"] = BuildStringArray(ch, "keywords")
                 });
@@ -308,7 +308,7 @@ namespace LanneVio.Exporter.jsonresume
                 if (IsEmptyLeaf(ch)) continue;
                 arr.Add(new JsonObject
                 {
-                    [_vName] = NodeParsingHelpers.GetValue(ch, _vName) ?? Nz(ch.Text?.Trim()),
+                    [_nameKey] = NodeParsingHelpers.GetValue(ch, _nameKey) ?? Nz(ch.Text?.Trim()),
                     ["startDate"] = NodeParsingHelpers.GetDate(ch, "startDate"),
                     ["endDate"] = NodeParsingHelpers.GetDate(ch, "endDate"),
                     ["description"] = NodeParsingHelpers.GetValue(ch, "description"),
@@ -332,7 +332,7 @@ namespace LanneVio.Exporter.jsonresume
                 if (IsEmptyLeaf(ch)) continue;
                 arr.Add(new JsonObject
                 {
-                    [_vName] = NodeParsingHelpers.GetValue(ch, _vName) ?? Nz(ch.Text?.Trim()),
+                    [_nameKey] = NodeParsingHelpers.GetValue(ch, _nameKey) ?? Nz(ch.Text?.Trim()),
                     ["position"] = NodeParsingHelpers.GetValue(ch, "position"),
                     ["url"] = NodeParsingHelpers.GetValue(ch, "url"),
                     ["summary"] = NodeParsingHelpers.GetValue(ch, "summary"),
