@@ -201,17 +201,7 @@ namespace LanneVio.Modules.Customizer
             using (var backgroundBrush = new SolidBrush(backColor))
                 e.Graphics.FillRectangle(backgroundBrush, rowBounds);
 
-            Font customFont = null;
-            try
-            {
-                customFont = font;
-                TextRenderer.DrawText(e.Graphics, e.Node.Text, customFont, e.Bounds, foreColor, TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
-            }
-            finally
-            {
-                if (customFont is not null && !ReferenceEquals(customFont, font))
-                    customFont.Dispose();
-            }
+            TextRenderer.DrawText(e.Graphics, e.Node.Text, font, e.Bounds, foreColor, TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
 
             if (isFocused)
                 ControlPaint.DrawFocusRectangle(e.Graphics, e.Bounds, foreColor, backColor);
@@ -708,7 +698,7 @@ namespace LanneVio.Modules.Customizer
                 OnTrialLimitReached();
                 return;
             }
-            var level2Node = TreeViewHelper.InsertLevel2Node(
+            TreeViewHelper.InsertLevel2Node(
                 level1Target ?? l0m.Nodes.Add(l1Target),
                 draggedNode);
             RightTreeChanged?.Invoke(this, EventArgs.Empty);
