@@ -728,8 +728,8 @@ namespace LanneVio.Modules.Customizer
 
             _rightTree.DragEnter += Tree_DragEnter_CopyOrNone;
             _rightTree.DragDrop += Tree_DragDrop_ToRight;
-            _rightTree.DragOver += TreeView2_DragOver;
-            _rightTree.DragLeave += TreeView2_DragLeave;
+            _rightTree.DragOver += TreeViewRight_DragOver;
+            _rightTree.DragLeave += TreeViewRight_DragLeave;
 
             _leftTree.KeyDown += TreeViewLeft_KeyDown_CtrlRightToAddLocal;
             _rightTree.KeyDown += TreeViewRight_KeyDown_DeleteLocal;

@@ -232,7 +232,7 @@ namespace LanneVio.Modules.Customizer
             ClearHoverNode(sender as TreeView, ref _hoveredRightNode);
         }
 
-        protected void TreeView2_DragOver(object sender, DragEventArgs e)
+        protected void TreeViewRight_DragOver(object sender, DragEventArgs e)
         {
             if (sender is not TreeView tv)
                 return;
@@ -240,7 +240,7 @@ namespace LanneVio.Modules.Customizer
             UpdateDropTarget(tv, e);
         }
 
-        protected void TreeView2_DragLeave(object sender, EventArgs e)
+        protected void TreeViewRight_DragLeave(object sender, EventArgs e)
         {
             ClearDropTarget(sender as TreeView);
         }
@@ -661,15 +661,15 @@ namespace LanneVio.Modules.Customizer
             // "resume".
             string root = l0Target ?? "resume";
             // Ensure the l0 parent exists under the right root.
-            var l0m = TreeViewHelper.FindNodeByText(RightTree.Nodes, root);
-            if (l0m == null)
-                l0m = RightTree.Nodes.Add(root);
+            var rootNode = TreeViewHelper.FindNodeByText(RightTree.Nodes, root);
+            if (rootNode == null)
+                rootNode = RightTree.Nodes.Add(root);
 
             if (nodeLevel == 1)
             {
                 // Check whether a level-1 node with the same text already exists so that
                 // we can replace it (overwrite) rather than add a duplicate.
-                var existingLevel1 = TreeViewHelper.FindNodeByText(l0m.Nodes, l1Target);
+                var existingLevel1 = TreeViewHelper.FindNodeByText(rootNode.Nodes, l1Target);
                 // Replacing an existing section with the same text leaves the count unchanged, so
                 // only a genuinely new section counts against the trial limit.
                 if (IsTrialMode && existingLevel1 == null
@@ -681,10 +681,10 @@ namespace LanneVio.Modules.Customizer
                 // The old section is removed before the clone is added, so a repeated drop
                 // overwrites it rather than duplicating it.
                 if (existingLevel1 != null)
-                    l0m.Nodes.Remove(existingLevel1);
+                    rootNode.Nodes.Remove(existingLevel1);
 
                 var level1Node = (TreeNode)draggedNode.Clone();
-                l0m.Nodes.Add(level1Node);
+                rootNode.Nodes.Add(level1Node);
                 RightTree.ExpandAll();
                 RightTreeChanged?.Invoke(this, EventArgs.Empty);
                 return;
@@ -692,14 +692,14 @@ namespace LanneVio.Modules.Customizer
 
             // If the level 1 parent is missing from the right tree, it is created by text before
             // the level 2 node is inserted; in trial mode only while the limit allows a new section.
-            var level1Target = TreeViewHelper.FindNodeByText(l0m.Nodes, l1Target);
+            var level1Target = TreeViewHelper.FindNodeByText(rootNode.Nodes, l1Target);
             if (IsTrialMode && level1Target == null && CountLevel1Nodes(RightTree) >= MaxLevel1NodesInTrial)
             {
                 OnTrialLimitReached();
                 return;
             }
             TreeViewHelper.InsertLevel2Node(
-                level1Target ?? l0m.Nodes.Add(l1Target),
+                level1Target ?? rootNode.Nodes.Add(l1Target),
                 draggedNode);
             RightTreeChanged?.Invoke(this, EventArgs.Empty);
         }
@@ -733,8 +733,8 @@ namespace LanneVio.Modules.Customizer
                 case JsonValueKind.Array:
                     foreach (var item in el.EnumerateArray())
                     {
-                        JsonValueKind kind2 = item.ValueKind;
-                        if (kind2 is JsonValueKind.String or JsonValueKind.Number or
+                        JsonValueKind itemKind = item.ValueKind;
+                        if (itemKind is JsonValueKind.String or JsonValueKind.Number or
                             JsonValueKind.True or JsonValueKind.False or JsonValueKind.Null)
                         {
                             var itemText = item.ToString();
