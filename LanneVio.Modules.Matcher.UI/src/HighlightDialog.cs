@@ -32,7 +32,7 @@ public sealed class HighlightDialog : Form
         string nodeJson,
         string parentJson)
     {
-        // 1. Initialize controls first
+        // Initialize controls first
         _rtbReq = new RichTextBox { Dock = DockStyle.Fill, ReadOnly = true, BorderStyle = BorderStyle.None };
 
         _rtbParent = new RichTextBox
@@ -57,7 +57,7 @@ public sealed class HighlightDialog : Form
         _btnCopyNode = new Button { Text = Resource1.MatchHighlight_CopyNode };
         _btnCopyParent = new Button { Text = Resource1.MatchHighlight_CopyParent };
 
-        // 2. Build title + data into fields
+        // Build title + data into fields
         _title = string.Format(
             CultureInfo.CurrentCulture,
             Resource1.MatchHighlight_TitleFormat,
@@ -87,7 +87,7 @@ public sealed class HighlightDialog : Form
 
         _parentJson = parentJson ?? string.Empty;
 
-        // 3. Main layout containers
+        // Main layout containers
         var split = new SplitContainer
         {
             Dock        = DockStyle.Fill,
