@@ -235,7 +235,7 @@ public sealed class SimpleExprEngine : IExprEngine
     }
 
     /// <summary>
-    /// Convert a tiny subset of SuperScript-style paths into dot-separated ones:
+    /// Convert a tiny subset of JSONPath-style paths into dot-separated ones:
     /// <c>$</c> / <c>.</c> -> "" (root), <c>$.a.b[0]</c> -> <c>a.b[0]</c>, <c>$.profile</c> -> <c>profile</c>.
     /// </summary>
     private static string NormalizePath(string path)
