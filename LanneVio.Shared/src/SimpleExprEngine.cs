@@ -201,10 +201,9 @@ public sealed class SimpleExprEngine : IExprEngine
             if (a.EndsWith("[*]", StringComparison.Ordinal))
             {
                 var basePath = a[..^3];
-                var innerNode = (ctx ?? root);
                 // The array is looked up in ctx first, then in root. A path that is not an array
                 // in either place gives an empty sequence rather than null.
-                var arr = Walk(innerNode, basePath) as JsonArray ?? Walk(root, basePath) as JsonArray;
+                var arr = Walk(ctx ?? root, basePath) as JsonArray ?? Walk(root, basePath) as JsonArray;
                 return arr ?? Enumerable.Empty<JsonNode?>();
             }
             var lsIdx = a.IndexOf("[*].", StringComparison.Ordinal);
