@@ -201,10 +201,9 @@ public sealed class SimpleExprEngine : IExprEngine
             if (a.EndsWith("[*]", StringComparison.Ordinal))
             {
                 var basePath = a[..^3];
-                var innerNode = (ctx ?? root);
                 // The array is looked up in ctx first, then in root. A path that is not an array
                 // in either place gives an empty sequence rather than null.
-                var arr = Walk(innerNode, basePath) as JsonArray ?? Walk(root, basePath) as JsonArray;
+                var arr = Walk(ctx ?? root, basePath) as JsonArray ?? Walk(root, basePath) as JsonArray;
                 return arr ?? Enumerable.Empty<JsonNode?>();
             }
             var lsIdx = a.IndexOf("[*].", StringComparison.Ordinal);
@@ -235,7 +234,7 @@ public sealed class SimpleExprEngine : IExprEngine
     }
 
     /// <summary>
-    /// Convert a tiny subset of SuperScript-style paths into dot-separated ones:
+    /// Convert a tiny subset of JSONPath-style paths into dot-separated ones:
     /// <c>$</c> / <c>.</c> -> "" (root), <c>$.a.b[0]</c> -> <c>a.b[0]</c>, <c>$.profile</c> -> <c>profile</c>.
     /// </summary>
     private static string NormalizePath(string path)
