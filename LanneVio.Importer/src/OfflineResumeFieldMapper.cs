@@ -303,8 +303,8 @@ internal sealed partial class OfflineResumeFieldMapper
         // NamedMonthRegex only accepts lowercase a–z letters. It therefore depends on NormalizeKey
         // producing lowercase text.
         return named.Success &&
-               _monthNumbers.TryGetValue(named.Groups["month"].Value, out int month2)
-            ? $"{named.Groups["year"].Value}-{month2:00}"
+               _monthNumbers.TryGetValue(named.Groups["month"].Value, out int monthNumber)
+            ? $"{named.Groups["year"].Value}-{monthNumber:00}"
             : null;
     }
 

@@ -6,7 +6,7 @@ namespace LanneVio.Importer;
 
 internal static class OfflineResumeImportRuleSchemaValidator
 {
-    private const String _resourceName = "LanneVio.Importer.offline-resume-import-rule.schema.json";
+    private const String _ruleResourceName = "LanneVio.Importer.offline-resume-import-rule.schema.json";
 
     private const String _fileResourceName = "LanneVio.Importer.offline-resume-import-rules.schema.json";
 
@@ -14,7 +14,7 @@ internal static class OfflineResumeImportRuleSchemaValidator
     /// Each schema is loaded once, on first use; if its resource is missing, that first call throws
     /// InvalidOperationException.
     /// </summary>
-    private static readonly Lazy<JsonSchema> _ruleSchema = new Lazy<JsonSchema>(() => LoadSchema(_resourceName));
+    private static readonly Lazy<JsonSchema> _ruleSchema = new Lazy<JsonSchema>(() => LoadSchema(_ruleResourceName));
 
     private static readonly Lazy<JsonSchema> _fileSchema = new Lazy<JsonSchema>(() => LoadSchema(_fileResourceName));
 
@@ -35,17 +35,17 @@ internal static class OfflineResumeImportRuleSchemaValidator
     {
         // A root that is not a JSON object, such as an array or a string, fails the header check
         // instead of throwing.
-        if ((JsonNode.Parse(root.GetRawText()) is not JsonObject schemaRules))
+        if ((JsonNode.Parse(root.GetRawText()) is not JsonObject header))
         {
             return false;
         }
 
         // Any existing rule list is replaced with an empty array, so the file schema checks only
         // the header fields; individual rules are checked separately through IsValid.
-        schemaRules["rules"] = new JsonArray();
+        header["rules"] = new JsonArray();
 
-        using JsonDocument rules = JsonDocument.Parse(schemaRules.ToJsonString());
-        return _fileSchema.Value.Evaluate(rules.RootElement, _options).IsValid;
+        using JsonDocument headerDocument = JsonDocument.Parse(header.ToJsonString());
+        return _fileSchema.Value.Evaluate(headerDocument.RootElement, _options).IsValid;
     }
 
     private static JsonSchema LoadSchema(String resourceName)
