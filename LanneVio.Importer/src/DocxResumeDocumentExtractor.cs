@@ -54,7 +54,6 @@ internal sealed class DocxResumeDocumentExtractor : IResumeDocumentExtractor
             // empty cells are dropped from the joined text below.
             ExtractedResumeCell[] cells = row.Elements<TableCell>().Select((cell, index) =>
             {
-                int columnIndex = index;
                 string cellText = string.Join(
                     " ",
                     cell.Descendants<DocumentFormat.OpenXml.Wordprocessing.Paragraph>()
@@ -63,7 +62,7 @@ internal sealed class DocxResumeDocumentExtractor : IResumeDocumentExtractor
                 List<ExtractedResumeLink> cellLinks = new();
                 cellLinks.AddRange(cell.Descendants<DocumentFormat.OpenXml.Wordprocessing.Paragraph>()
                     .SelectMany(paragraph => GetLinks(paragraph, mainPart)));
-                return new ExtractedResumeCell(columnIndex, cellText, cellLinks);
+                return new ExtractedResumeCell(index, cellText, cellLinks);
             }).ToArray();
             ExtractedResumeCell[] contentCells = cells
                 .Where(cell => !string.IsNullOrWhiteSpace(cell.Text))
