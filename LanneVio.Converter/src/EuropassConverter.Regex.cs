@@ -4,5 +4,5 @@ namespace LanneVio.Converter;
 
 public partial class EuropassConverter
 {
-    private static partial Regex MyRegex() => GeneratedRegexAttribute.Get(typeof(EuropassConverter), nameof(MyRegex));
+    private static partial Regex IsoDateRegex() => GeneratedRegexAttribute.Get(typeof(EuropassConverter), nameof(IsoDateRegex));
 }

@@ -178,7 +178,7 @@ public partial class EuropassConverter
         if (string.IsNullOrWhiteSpace(s)) return null;
         // Only the shape is checked, so an out-of-range value such as "2020-13" is still returned
         // unchanged.
-        if (MyRegex().IsMatch(s)) return s; // "YYYY", "YYYY-MM", "YYYY-MM-DD"
+        if (IsoDateRegex().IsMatch(s)) return s; // "YYYY", "YYYY-MM", "YYYY-MM-DD"
         return null;
     }
 
@@ -204,7 +204,7 @@ public partial class EuropassConverter
 
     // Detecta YYYY, YYYY-MM, YYYY-MM-DD
     [GeneratedRegex("^\\d{4}(-\\d{2}(-\\d{2})?)?$")]
-    private static partial Regex MyRegex();
+    private static partial Regex IsoDateRegex();
 
     private static readonly char[] _separator = [';', ',', '\n'];
 }

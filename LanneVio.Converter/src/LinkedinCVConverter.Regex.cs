@@ -4,7 +4,7 @@ namespace LanneVio.Converter;
 
 public static partial class LinkedinCVConverter
 {
-    private static partial Regex MyRegex() => GeneratedRegexAttribute.Get(typeof(LinkedinCVConverter), nameof(MyRegex));
+    private static partial Regex NonAlphanumericRegex() => GeneratedRegexAttribute.Get(typeof(LinkedinCVConverter), nameof(NonAlphanumericRegex));
 
-    private static partial Regex MyRegex1() => GeneratedRegexAttribute.Get(typeof(LinkedinCVConverter), nameof(MyRegex1));
+    private static partial Regex YearOnlyRegex() => GeneratedRegexAttribute.Get(typeof(LinkedinCVConverter), nameof(YearOnlyRegex));
 }

@@ -716,7 +716,7 @@ namespace LanneVio.Converter
             // Only ASCII letters and digits survive, so letters with no decomposition, such as "ø"
             // or "æ", vanish entirely. "Field of Study" and "Field_Of-Study" both end up as
             // "fieldofstudy".
-            var letters = MyRegex().Replace(noDiacritics, string.Empty); // fjern ikke-alfanumerisk
+            var letters = NonAlphanumericRegex().Replace(noDiacritics, string.Empty); // fjern ikke-alfanumerisk
             return letters.ToLowerInvariant();
         }
 
@@ -831,7 +831,7 @@ namespace LanneVio.Converter
         private static bool TryParseDate(string s, out DateTime dt)
         {
             // Godta "2018" som januar 2018, og håndter ISO variants også
-            if (MyRegex1().Match(s ?? string.Empty) is { Success: true } m &&
+            if (YearOnlyRegex().Match(s ?? string.Empty) is { Success: true } m &&
                 int.TryParse(m.Groups[1].Value, out var year) && year >= 1 && year <= 9999)
             {
                 // A bare four-digit year becomes 1 January of that year. "2018" is written as
@@ -946,13 +946,13 @@ namespace LanneVio.Converter
         }
 
         [GeneratedRegex("[^0-9A-Za-z]")]
-        private static partial Regex MyRegex();
+        private static partial Regex NonAlphanumericRegex();
         /// <summary>
         /// Matches exactly four digits with optional surrounding whitespace. "18" or "02018" fall
         /// through to the culture-based parsing.
         /// </summary>
         [GeneratedRegex(@"^\s*(\d{4})\s*$")]
-        private static partial Regex MyRegex1();
+        private static partial Regex YearOnlyRegex();
 
         // ------------------------
         // DTOer for JSON Resume basics
