@@ -213,11 +213,10 @@ namespace LanneVio.Converter
 
             if (CvConfig.SocialCfg != null)
             {
-                var profiles = CvConfig.SocialCfg.Profiles;
                 // Profiles come out in configuration order. Every definition that allows the
                 // public-URL fallback and has no direct field gets the same public URL, so one URL
                 // can appear under several networks.
-                foreach (var def in profiles ?? Enumerable.Empty<CvConfig.Profile>())
+                foreach (var def in CvConfig.SocialCfg.Profiles ?? Enumerable.Empty<CvConfig.Profile>())
                 {
                     // 1) Prøv direkte felt
                     var url = prof != null ? GetFromAliases(prof, def.Aliases) : null;
@@ -241,8 +240,7 @@ namespace LanneVio.Converter
         private static List<object> BuildWork(Cv cv)
         {
             var list = new List<object>();
-            var positions = cv.Positions;
-            foreach (var pos in positions ?? Enumerable.Empty<Position>())
+            foreach (var pos in cv.Positions ?? Enumerable.Empty<Position>())
             {
                 var company = GetCfg(_sectionWork, "Company", pos);
                 var position = GetCfg(_sectionWork, "Position", pos);
@@ -274,8 +272,7 @@ namespace LanneVio.Converter
             var list = new List<object>();
             // Vanlig kolonneformat i LinkedIn_Volunteering.csv:
             // "Company Name","Role","Description","Started On","Finished On"
-            var vol = cv.Volunteering;
-            foreach (var v in vol ?? Enumerable.Empty<Volunteering>())
+            foreach (var v in cv.Volunteering ?? Enumerable.Empty<Volunteering>())
             {
                 // Volunteering, education and certificates use fixed alias lists, so changing the
                 // alias configuration does not affect these sections.
@@ -304,9 +301,7 @@ namespace LanneVio.Converter
             var list = new List<object>();
             // LinkedIn_Education.csv inkluderer ofte:
             // "School Name","Start Date","End Date","Notes","Field of Study","Degree" (varierer)
-            var ed = cv.Education;
-
-            foreach (var e in ed ?? Enumerable.Empty<Education>())
+            foreach (var e in cv.Education ?? Enumerable.Empty<Education>())
             {
                 var institution = GetString(e, "School Name", "Institution", "University", "School");
                 var area = GetString(e, "Field Of Study", "FieldOfStudy", "Area");
@@ -337,9 +332,7 @@ namespace LanneVio.Converter
             var list = new List<object>();
             // LinkedIn_Certifications.csv:
             // "Name","Authority","Started On","Finished On"
-            var cert = cv.Certifications;
-
-            foreach (var c in cert ?? Enumerable.Empty<Certification>())
+            foreach (var c in cv.Certifications ?? Enumerable.Empty<Certification>())
             {
                 var name = GetString(c, "Name", "Certification Name", "Title");
                 var issuer = GetString(c, "Authority", "Issuer", "Company");
@@ -361,9 +354,8 @@ namespace LanneVio.Converter
         private static List<object> BuildSkills(Cv cv)
         {
             var list = new List<object>();
-            var skills = cv.Skills;
 
-            foreach (var s in skills ?? Enumerable.Empty<Skill>())
+            foreach (var s in cv.Skills ?? Enumerable.Empty<Skill>())
             {
                 var name = GetCfg("Skills", "Name", s);
 
@@ -387,9 +379,7 @@ namespace LanneVio.Converter
             var list = new List<object>();
             // LinkedIn_Languages.csv:
             // "Name","Proficiency" (språk og nivå)
-            var langs = cv.Languages;
-
-            foreach (var l in langs ?? Enumerable.Empty<Language>())
+            foreach (var l in cv.Languages ?? Enumerable.Empty<Language>())
             {
                 var name = GetCfg("Languages", "Name", l);
                 var level = GetCfg("Languages", "Fluency", l);
@@ -409,10 +399,9 @@ namespace LanneVio.Converter
 
         private static List<object> BuildProjects(Cv cv)
         {
-            var items = cv.Projects;
             const string section = "Projects";
 
-            return (items ?? Enumerable.Empty<Project>())
+            return (cv.Projects ?? Enumerable.Empty<Project>())
                 .Select(p =>
                 {
                     var name = GetCfg(section, "Name", p);
