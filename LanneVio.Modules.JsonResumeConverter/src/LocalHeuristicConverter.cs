@@ -645,8 +645,8 @@ internal static partial class LocalHeuristicConverter
             // Data AS" qualifies, while "konsulent" does not.
             return parts.Length >= 2 && upperTokens >= 2; // minst to ord med stor forbokstav
         }
-        var byLastInLine = segsWithoutTitles.FirstOrDefault(LooksLikeOrg);
-        if (!string.IsNullOrEmpty(byLastInLine)) return byLastInLine;
+        var byOrgLikeSegment = segsWithoutTitles.FirstOrDefault(LooksLikeOrg);
+        if (!string.IsNullOrEmpty(byOrgLikeSegment)) return byOrgLikeSegment;
 
         if (!string.IsNullOrWhiteSpace(nextLine))
         {
@@ -1450,13 +1450,13 @@ internal static partial class LocalHeuristicConverter
         if (Regex.IsMatch(x, @"^\d{1,2}[./-]\d{1,2}[./-]\d{4}$"))
         {
             var p = Regex.Split(x, @"[./-]");
-            var ymd = $"{p[2]}-{int.Parse(p[1]):00}";
+            var yearMonth = $"{p[2]}-{int.Parse(p[1]):00}";
             if (!norm.AllowMonth)
             {
                 // Kun år
                 return p[2];
             }
-            return ymd;
+            return yearMonth;
         }
         // Any other shape is returned trimmed but otherwise as given.
         return x;

@@ -11,7 +11,7 @@ public sealed class ParserRules
     public string[] TitlePatterns { get; init; } = [];
     public string[] OrgHints { get; init; } = [];
     public LanguageRule[] LanguageMap { get; init; } = [];
-    public DateNormalizeRule DateNormalize { get; init; } = new(EnableCompactYear: false, NormalizeMonthYear: true);
+    public DateNormalizeRule DateNormalize { get; init; } = new(AllowDay: false, AllowMonth: true);
 
     public LanguageRuleCompiled[] LanguageRx { get; private set; } = [];
 
