@@ -213,11 +213,10 @@ namespace LanneVio.Converter
 
             if (CvConfig.SocialCfg != null)
             {
-                var profiles = CvConfig.SocialCfg.Profiles;
                 // Profiles come out in configuration order. Every definition that allows the
                 // public-URL fallback and has no direct field gets the same public URL, so one URL
                 // can appear under several networks.
-                foreach (var def in profiles ?? Enumerable.Empty<CvConfig.Profile>())
+                foreach (var def in CvConfig.SocialCfg.Profiles ?? Enumerable.Empty<CvConfig.Profile>())
                 {
                     // 1) Prøv direkte felt
                     var url = prof != null ? GetFromAliases(prof, def.Aliases) : null;
@@ -241,8 +240,7 @@ namespace LanneVio.Converter
         private static List<object> BuildWork(Cv cv)
         {
             var list = new List<object>();
-            var positions = cv.Positions;
-            foreach (var pos in positions ?? Enumerable.Empty<Position>())
+            foreach (var pos in cv.Positions ?? Enumerable.Empty<Position>())
             {
                 var company = GetCfg(_sectionWork, "Company", pos);
                 var position = GetCfg(_sectionWork, "Position", pos);
@@ -274,8 +272,7 @@ namespace LanneVio.Converter
             var list = new List<object>();
             // Vanlig kolonneformat i LinkedIn_Volunteering.csv:
             // "Company Name","Role","Description","Started On","Finished On"
-            var vol = cv.Volunteering;
-            foreach (var v in vol ?? Enumerable.Empty<Volunteering>())
+            foreach (var v in cv.Volunteering ?? Enumerable.Empty<Volunteering>())
             {
                 // Volunteering, education and certificates use fixed alias lists, so changing the
                 // alias configuration does not affect these sections.
@@ -304,9 +301,7 @@ namespace LanneVio.Converter
             var list = new List<object>();
             // LinkedIn_Education.csv inkluderer ofte:
             // "School Name","Start Date","End Date","Notes","Field of Study","Degree" (varierer)
-            var ed = cv.Education;
-
-            foreach (var e in ed ?? Enumerable.Empty<Education>())
+            foreach (var e in cv.Education ?? Enumerable.Empty<Education>())
             {
                 var institution = GetString(e, "School Name", "Institution", "University", "School");
                 var area = GetString(e, "Field Of Study", "FieldOfStudy", "Area");
@@ -337,9 +332,7 @@ namespace LanneVio.Converter
             var list = new List<object>();
             // LinkedIn_Certifications.csv:
             // "Name","Authority","Started On","Finished On"
-            var cert = cv.Certifications;
-
-            foreach (var c in cert ?? Enumerable.Empty<Certification>())
+            foreach (var c in cv.Certifications ?? Enumerable.Empty<Certification>())
             {
                 var name = GetString(c, "Name", "Certification Name", "Title");
                 var issuer = GetString(c, "Authority", "Issuer", "Company");
@@ -361,9 +354,8 @@ namespace LanneVio.Converter
         private static List<object> BuildSkills(Cv cv)
         {
             var list = new List<object>();
-            var skills = cv.Skills;
 
-            foreach (var s in skills ?? Enumerable.Empty<Skill>())
+            foreach (var s in cv.Skills ?? Enumerable.Empty<Skill>())
             {
                 var name = GetCfg("Skills", "Name", s);
 
@@ -387,9 +379,7 @@ namespace LanneVio.Converter
             var list = new List<object>();
             // LinkedIn_Languages.csv:
             // "Name","Proficiency" (språk og nivå)
-            var langs = cv.Languages;
-
-            foreach (var l in langs ?? Enumerable.Empty<Language>())
+            foreach (var l in cv.Languages ?? Enumerable.Empty<Language>())
             {
                 var name = GetCfg("Languages", "Name", l);
                 var level = GetCfg("Languages", "Fluency", l);
@@ -409,10 +399,9 @@ namespace LanneVio.Converter
 
         private static List<object> BuildProjects(Cv cv)
         {
-            var items = cv.Projects;
             const string section = "Projects";
 
-            return (items ?? Enumerable.Empty<Project>())
+            return (cv.Projects ?? Enumerable.Empty<Project>())
                 .Select(p =>
                 {
                     var name = GetCfg(section, "Name", p);
@@ -716,7 +705,7 @@ namespace LanneVio.Converter
             // Only ASCII letters and digits survive, so letters with no decomposition, such as "ø"
             // or "æ", vanish entirely. "Field of Study" and "Field_Of-Study" both end up as
             // "fieldofstudy".
-            var letters = MyRegex().Replace(noDiacritics, string.Empty); // fjern ikke-alfanumerisk
+            var letters = NonAlphanumericRegex().Replace(noDiacritics, string.Empty); // fjern ikke-alfanumerisk
             return letters.ToLowerInvariant();
         }
 
@@ -831,7 +820,7 @@ namespace LanneVio.Converter
         private static bool TryParseDate(string s, out DateTime dt)
         {
             // Godta "2018" som januar 2018, og håndter ISO variants også
-            if (MyRegex1().Match(s ?? string.Empty) is { Success: true } m &&
+            if (YearOnlyRegex().Match(s ?? string.Empty) is { Success: true } m &&
                 int.TryParse(m.Groups[1].Value, out var year) && year >= 1 && year <= 9999)
             {
                 // A bare four-digit year becomes 1 January of that year. "2018" is written as
@@ -946,13 +935,13 @@ namespace LanneVio.Converter
         }
 
         [GeneratedRegex("[^0-9A-Za-z]")]
-        private static partial Regex MyRegex();
+        private static partial Regex NonAlphanumericRegex();
         /// <summary>
         /// Matches exactly four digits with optional surrounding whitespace. "18" or "02018" fall
         /// through to the culture-based parsing.
         /// </summary>
         [GeneratedRegex(@"^\s*(\d{4})\s*$")]
-        private static partial Regex MyRegex1();
+        private static partial Regex YearOnlyRegex();
 
         // ------------------------
         // DTOer for JSON Resume basics
