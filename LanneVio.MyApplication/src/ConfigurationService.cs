@@ -74,8 +74,7 @@ public class ConfigurationService
         var lang = config?.Settings?.Language ?? "en";
         try
         {
-            var ci = new CultureInfo(lang);
-            Thread.CurrentThread.CurrentUICulture = ci;
+            Thread.CurrentThread.CurrentUICulture = new CultureInfo(lang);
             // UI culture may be neutral (e.g. "nb"), but formatting culture needs a specific one,
             // so CreateSpecificCulture maps "nb" to a region such as "nb-NO".
             Thread.CurrentThread.CurrentCulture = CultureInfo.CreateSpecificCulture(lang);

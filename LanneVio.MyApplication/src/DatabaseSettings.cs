@@ -113,8 +113,7 @@ public class DatabaseSettings
                 // Safe to use First: the name came from Profiles, so a case-insensitive match
                 // always exists. The returned profile is the stored instance, so changes to it
                 // alter the configuration.
-                var profile = Profiles!.First(x => string.Equals(x.Key, profileName, StringComparison.OrdinalIgnoreCase)).Value;
-                return profile;
+                return Profiles!.First(x => string.Equals(x.Key, profileName, StringComparison.OrdinalIgnoreCase)).Value;
             }
         }
 

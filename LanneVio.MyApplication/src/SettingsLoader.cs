@@ -31,7 +31,7 @@ public class SettingsLoader
         var projectHelios = configuration.GetSection(SentinelCoreSectionName).Get<ProjectHeliosSettings>()
             ?? configuration.GetSection(LegacyProjectHeliosSectionName).Get<ProjectHeliosSettings>();
 
-        var appConfig = new AppConfig
+        return new AppConfig
         {
             Settings = settings,
             AiProviderModels = aiProviderModels,
@@ -39,6 +39,5 @@ public class SettingsLoader
             Database = database,
             ProjectHelios = projectHelios,
         };
-        return appConfig;
     }
 }
