@@ -101,7 +101,7 @@ internal sealed class SqliteDatabaseInitializer
                && TableExists(connection, "Roles")
                && TableExists(connection, "UserRoles")
                && TableExists(connection, "AuditLogs")
-               && LegacySchemaVersionExists(connection, 3);
+               && LegacySchemaVersionExists(connection, DatabaseSchemaCatalog.AuditLogVersion);
     }
 
     private static bool HasEfMigrationHistory(PersistenceDbContext dbContext)
