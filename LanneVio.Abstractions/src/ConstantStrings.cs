@@ -282,14 +282,14 @@ public static class ConstantStrings
     /// <summary>
     /// LinkedIn export is read from a .zip archive rather than a single JSON or XML file.
     /// </summary>
-    public const string constLinedinCVFilter = "LinkedinCV (*.zip)|*.zip";
+    public const string constLinkedinCVFilter = "LinkedinCV (*.zip)|*.zip";
     #endregion
 
     #region File dialog configuration
     /// <summary>
     /// JSON file filter for LanneVio-specific JSON files (setup wizards, skill configurations).
     /// </summary>
-    public const string Vfilter = "JSON filer (*.json)|*.json| Alle filer (*.*)|*.*";
+    public const string JsonFileDialogFilter = "JSON filer (*.json)|*.json| Alle filer (*.*)|*.*";
 
     /// <summary>
     /// General text file filter for LanneVio file selection dialogs.

@@ -626,7 +626,7 @@ public partial class MainForm : Form
 				ConstantStrings.constEuropassCVFilter,
 				Localizer.Get("Import_Filter_PdfResume"),
 				Localizer.Get("Import_Filter_WordResume"),
-				ConstantStrings.constLinedinCVFilter);
+				ConstantStrings.constLinkedinCVFilter);
 		}
 
 		return string.Join("|", ConstantStrings.constJsonResumeFilter, ConstantStrings.constTeamtailorFilter);
