@@ -431,9 +431,9 @@ public class JsonValidationHelper
         {
             using var stream = File.OpenRead(file);
             using var reader = new StreamReader(stream);
-            var head = reader.ReadToEnd();
-            return head.Contains("\"$schema\"", StringComparison.OrdinalIgnoreCase) ||
-                   head.Contains("\"$id\"", StringComparison.OrdinalIgnoreCase);
+            var content = reader.ReadToEnd();
+            return content.Contains("\"$schema\"", StringComparison.OrdinalIgnoreCase) ||
+                   content.Contains("\"$id\"", StringComparison.OrdinalIgnoreCase);
         }
         catch
         {

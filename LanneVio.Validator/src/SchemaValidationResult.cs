@@ -23,14 +23,12 @@ public class SchemaValidationResult
 
         // Trims first, then drops blanks and exact duplicates, keeping first-seen order. Example:
         // [" Fix A", "Fix A", "", "Fix B"] with max 3 gives ["Fix A", "Fix B"].
-        IReadOnlyList<string> suggestions = [.. Errors
+        return [.. Errors
             .Select(error => error?.Suggestion?.Trim())
             .Where(suggestion => !string.IsNullOrWhiteSpace(suggestion))
             .Distinct(StringComparer.Ordinal)
             .Take(maxSuggestions)
             .Cast<string>()];
-
-        return suggestions;
     }
 
     /// <summary>
