@@ -174,10 +174,10 @@ public sealed class ValidatorPanel : UserControl
         var snippet = string.Join(Environment.NewLine,
             items.Select(item =>
             {
-                var line = item.SubItems.Count > 0 ? item.SubItems[0].Text : string.Empty;
-                var path = item.SubItems.Count > 1 ? item.SubItems[1].Text : string.Empty;
-                var msg = item.SubItems.Count > 2 ? item.SubItems[2].Text : string.Empty;
-                var suggestion = item.SubItems.Count > 3 ? item.SubItems[3].Text : string.Empty;
+                var line = item.SubItems.Count > _lineColumnIndex ? item.SubItems[_lineColumnIndex].Text : string.Empty;
+                var path = item.SubItems.Count > _pathColumnIndex ? item.SubItems[_pathColumnIndex].Text : string.Empty;
+                var msg = item.SubItems.Count > _messageColumnIndex ? item.SubItems[_messageColumnIndex].Text : string.Empty;
+                var suggestion = item.SubItems.Count > _suggestionColumnIndex ? item.SubItems[_suggestionColumnIndex].Text : string.Empty;
                 // The line prefix is left out for rows with no resolved line.
                 var linePrefix = string.IsNullOrWhiteSpace(line) ? string.Empty : string.Format(Localizer.Get("Validation_CopyLinePrefix"), line);
                 if (!string.IsNullOrWhiteSpace(suggestion))
