@@ -500,7 +500,7 @@ namespace LanneVio.Modules.Customizer
             _table.RowStyles.Clear();
             _table.RowStyles.Add(new RowStyle(SizeType.AutoSize));
             _table.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
-            _table.RowStyles.Add(new RowStyle(SizeType.Absolute, 180));
+            _table.RowStyles.Add(new RowStyle(SizeType.Absolute, _jobAdRowHeight));
             _table.Controls.Add(jobAdPanel, 0, 2);
             _table.SetColumnSpan(jobAdPanel, 2);
         }
@@ -707,7 +707,7 @@ namespace LanneVio.Modules.Customizer
             {
                 if (e.Node is not null)
                 {
-                    CollapseSiblingsOnExpandLocal(e.Node);
+                    CollapseSiblingsOnExpand(e.Node);
                 }
             };
 
@@ -715,7 +715,7 @@ namespace LanneVio.Modules.Customizer
             {
                 if (e.Node is not null)
                 {
-                    CollapseSiblingsOnExpandLocal(e.Node);
+                    CollapseSiblingsOnExpand(e.Node);
                 }
             };
 
@@ -731,11 +731,11 @@ namespace LanneVio.Modules.Customizer
             _rightTree.DragOver += TreeView2_DragOver;
             _rightTree.DragLeave += TreeView2_DragLeave;
 
-            _leftTree.KeyDown += TreeViewLeft_KeyDown_CtrlRightToAddLocal;
-            _rightTree.KeyDown += TreeViewRight_KeyDown_DeleteLocal;
+            _leftTree.KeyDown += TreeViewLeft_KeyDown_CtrlRightToAdd;
+            _rightTree.KeyDown += TreeViewRight_KeyDown_Delete;
 
-            _leftTree.MouseUp += ToggleExpandOnLabelClickLocal;
-            _rightTree.MouseUp += ToggleExpandOnLabelClickLocal;
+            _leftTree.MouseUp += ToggleExpandOnLabelClick;
+            _rightTree.MouseUp += ToggleExpandOnLabelClick;
 
             _leftTree.NodeMouseClick += (_, e) =>
             {
@@ -908,7 +908,7 @@ namespace LanneVio.Modules.Customizer
         /// Accordion behaviour applies only at level 1: expanding one heading collapses its sibling
         /// headings.
         /// </summary>
-        private static void CollapseSiblingsOnExpandLocal(TreeNode node)
+        private static void CollapseSiblingsOnExpand(TreeNode node)
         {
             if (node.Level != 1 || node.Parent is null)
             {
@@ -924,7 +924,7 @@ namespace LanneVio.Modules.Customizer
             }
         }
 
-        private void TreeViewLeft_KeyDown_CtrlRightToAddLocal(object? sender, KeyEventArgs e)
+        private void TreeViewLeft_KeyDown_CtrlRightToAdd(object? sender, KeyEventArgs e)
         {
             if (!e.Control || e.KeyCode != Keys.Right)
             {
@@ -944,7 +944,7 @@ namespace LanneVio.Modules.Customizer
             AddToRightTree(node);
         }
 
-        private void TreeViewRight_KeyDown_DeleteLocal(object? sender, KeyEventArgs e)
+        private void TreeViewRight_KeyDown_Delete(object? sender, KeyEventArgs e)
         {
             if (e.KeyCode != Keys.Delete)
             {
@@ -1050,7 +1050,7 @@ namespace LanneVio.Modules.Customizer
             return false;
         }
 
-        private void ToggleExpandOnLabelClickLocal(object? sender, MouseEventArgs e)
+        private void ToggleExpandOnLabelClick(object? sender, MouseEventArgs e)
         {
             if (e.Button != MouseButtons.Left || sender is not TreeView tree)
             {
