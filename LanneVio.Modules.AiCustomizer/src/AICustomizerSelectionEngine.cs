@@ -333,8 +333,8 @@ public static class AICustomizerSelectionEngine
 
         // Accepts "$.a[0].b" style only: dotted names with optional numeric indexes. Other text is
         // ignored.
-        var regex = Regex.Matches(aiResponseText, @"\$\.[A-Za-z0-9_]+(?:\[\d+\])?(?:\.[A-Za-z0-9_]+(?:\[\d+\])?)*");
-        return regex.Cast<Match>()
+        var matches = Regex.Matches(aiResponseText, @"\$\.[A-Za-z0-9_]+(?:\[\d+\])?(?:\.[A-Za-z0-9_]+(?:\[\d+\])?)*");
+        return matches.Cast<Match>()
             .Select(match => match.Value)
             .Where(path => !string.IsNullOrWhiteSpace(path))
             .Distinct(StringComparer.OrdinalIgnoreCase)
@@ -452,11 +452,10 @@ public static class AICustomizerSelectionEngine
         {
             // An index outside the section's children makes the whole path unresolved rather than
             // clamping.
-            var section0 = int.TryParse(firstMatch.Groups["idx"].Value, out var idx) && idx >= 0 && idx < section.Nodes.Count
+            current = int.TryParse(firstMatch.Groups["idx"].Value, out var idx) && idx >= 0 && idx < section.Nodes.Count
                 ? section.Nodes[idx]
                 : null;
 
-            current = section0;
             if (current is null)
             {
                 return null;
@@ -563,8 +562,8 @@ public static class AICustomizerSelectionEngine
             .Concat(ExtractNodeSelectionsFromLooseText(aiResponseText, 0))
             .Select(selection => selection.Id)
             .ToList();
-        var values2 = Regex.Matches(aiResponseText, @"\b(?:node|id)-\d+\b", RegexOptions.IgnoreCase);
-        return values2.Cast<Match>()
+        var idMatches = Regex.Matches(aiResponseText, @"\b(?:node|id)-\d+\b", RegexOptions.IgnoreCase);
+        return idMatches.Cast<Match>()
             .Select(match => match.Value)
             .Where(id => !string.IsNullOrWhiteSpace(id) && !belowThreshold.Contains(id, StringComparer.OrdinalIgnoreCase))
             .Distinct(StringComparer.OrdinalIgnoreCase)
@@ -1008,12 +1007,12 @@ public static class AICustomizerSelectionEngine
         }
 
         var candidates = new List<NodeSelectionCandidate>();
-        var pairPattern = Regex.Matches(
+        var pairMatches = Regex.Matches(
             text,
             @"(?is)(""id""\s*:\s*""(?<id>(?:node|id)-\d+)""|(?<id2>(?:node|id)-\d+)).{0,120}?(""confidence""|""score"")\s*:\s*(?<conf>-?\d+(?:[.,]\d+)?%?)",
             RegexOptions.IgnoreCase);
 
-        foreach (Match match in pairPattern)
+        foreach (Match match in pairMatches)
         {
             var id = match.Groups["id"].Success ? match.Groups["id"].Value : match.Groups["id2"].Value;
             var confidenceRaw = match.Groups["conf"].Value;
