@@ -128,12 +128,11 @@ public sealed class AICustomizerSelectionCoordinator
             jobAdText,
             maxSelections,
             minConfidencePercent);
-        var aiResult = await _aiAssistant.GenerateRewriteInsightAsync(
+        return await _aiAssistant.GenerateRewriteInsightAsync(
             aiInstruction,
             catalogJson,
             "CustomizerSelection",
             cancellationToken);
-        return aiResult;
     }
 
     private static IReadOnlyList<AICustomizerSelectionEngine.SelectedNodeResult> OrderSelectedNodesLikeManualInsertion(
@@ -145,7 +144,7 @@ public sealed class AICustomizerSelectionCoordinator
             return Array.Empty<AICustomizerSelectionEngine.SelectedNodeResult>();
         }
 
-        var originalOrderByPath = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var seenPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var normalized = new List<AICustomizerSelectionEngine.SelectedNodeResult>();
         foreach (var selected in selectedNodes)
         {
@@ -155,7 +154,7 @@ public sealed class AICustomizerSelectionCoordinator
             // Duplicates are matched by FullPath, ignoring case. The first pick for a path wins
             // and keeps its confidence and source, so later picks under the same heading are
             // dropped.
-            if (originalOrderByPath.Add(level2Anchor.FullPath))
+            if (seenPaths.Add(level2Anchor.FullPath))
             {
                 normalized.Add(new AICustomizerSelectionEngine.SelectedNodeResult(
                     level2Anchor,

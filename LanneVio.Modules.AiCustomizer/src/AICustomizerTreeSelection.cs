@@ -38,8 +38,8 @@ public static class AICustomizerTreeSelection
     {
         var snapshot = AICustomizerNodeCatalog.Build(leftTree);
 
-        // Build treeMap by converting idToNodeMap TreeNodes to Level-2 ancestor keys using reverse lookup
-        var treeMap = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        // Build idAliases by converting idToNodeMap TreeNodes to Level-2 ancestor keys using reverse lookup
+        var idAliases = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         if (idToNodeMap is not null)
         {
             // Create reverse lookup: TreeNode -> Catalog Id
@@ -53,7 +53,7 @@ public static class AICustomizerTreeSelection
                 var level2Ancestor = AICustomizerNodeCatalog.GetLevel2Ancestor(kvp.Value);
                 if (level2Ancestor != null && nodeToId.TryGetValue(level2Ancestor, out var catalogId))
                 {
-                    treeMap[kvp.Key] = catalogId;
+                    idAliases[kvp.Key] = catalogId;
                 }
             }
         }
@@ -65,7 +65,7 @@ public static class AICustomizerTreeSelection
                 aiResponseText,
                 maxSections,
                 minConfidencePercent,
-                idToNodeMap is null ? null : treeMap)
+                idToNodeMap is null ? null : idAliases)
             .Select(item => new SelectedNodeResult(
                 snapshot.NodesById[item.Id],
                 item.Confidence,
