@@ -140,23 +140,23 @@ public static partial class AICustomizerSelectionEngine
         var trimmed = id.Trim();
         yield return trimmed;
 
-        var m = MyRegex().Match(trimmed);
+        var m = NodeIdNumberRegex().Match(trimmed);
         if (!m.Success)
         {
             yield break;
         }
 
         var digits = m.Groups["n"].Value;
-        // Despite the name, this pads to four digits: "7" becomes "0007" and "12345" stays
-        // "12345", so an id like "node-7" is also tried as "node-0007" and "node-007".
-        var withoutLeadingZeros = digits.PadLeft(4, '0');
+        // Pads to four digits: "7" becomes "0007" and "12345" stays "12345", so an id like
+        // "node-7" is also tried as "node-0007" and "node-007".
+        var fourDigits = digits.PadLeft(4, '0');
         var threeDigits = digits.PadLeft(3, '0');
 
-        yield return "node-" + withoutLeadingZeros;
+        yield return "node-" + fourDigits;
         yield return "node-" + threeDigits;
-        yield return "ID-" + withoutLeadingZeros;
+        yield return "ID-" + fourDigits;
         yield return "ID-" + threeDigits;
-        yield return "id-" + withoutLeadingZeros;
+        yield return "id-" + fourDigits;
         yield return "id-" + threeDigits;
     }
 
@@ -193,7 +193,7 @@ public static partial class AICustomizerSelectionEngine
 
         // Reached only when no segment parsed as either JSON shape; any "$.a.b[0]" style text in
         // the response is then used, in order of first appearance.
-        var pathMatches = MyRegex3().Matches(aiResponseText);
+        var pathMatches = JsonPathRegex().Matches(aiResponseText);
 
         List<string> orderedPaths = [];
         orderedPaths.AddRange(pathMatches
@@ -298,7 +298,7 @@ public static partial class AICustomizerSelectionEngine
 
             // A pure path list means the response holds no ids, so the loose id scan below is
             // skipped to avoid reading ids out of path text.
-            if (TryExtractPathsFromJson(segment, out var selectedPaths))
+            if (TryExtractPathsFromJson(segment, out _))
             {
                 return [];
             }
@@ -312,7 +312,7 @@ public static partial class AICustomizerSelectionEngine
             return looseObjects;
         }
 
-        var ids = MyRegex2().Matches(aiResponseText);
+        var ids = NodeIdRegex().Matches(aiResponseText);
 
         List<NodeSelectionCandidate> orderedResults = [];
         orderedResults.AddRange(ids
@@ -468,7 +468,7 @@ public static partial class AICustomizerSelectionEngine
 
     private static string? ExtractFirstJsonCodeFence(string text)
     {
-        var match = MyRegex4().Match(text);
+        var match = JsonCodeFenceRegex().Match(text);
         return match.Success ? match.Groups[1].Value : null;
     }
 
@@ -717,7 +717,7 @@ public static partial class AICustomizerSelectionEngine
             return [];
         }
 
-        var objectMatches = MyRegex7().Matches(text);
+        var objectMatches = IdConfidencePairRegex().Matches(text);
         var candidates = new List<NodeSelectionCandidate>();
 
         foreach (Match match in objectMatches)
@@ -734,7 +734,7 @@ public static partial class AICustomizerSelectionEngine
         // Every bare id also looks for a "confidence" or "score" within the next 500 characters;
         // this can attach a score that belongs to a later id, and ids with no score nearby are not
         // added here.
-        foreach (Match idMatch in MyRegex8().Matches(text))
+        foreach (Match idMatch in NodeIdRegex().Matches(text))
         {
             if (!idMatch.Success || string.IsNullOrWhiteSpace(idMatch.Value))
             {
@@ -751,7 +751,7 @@ public static partial class AICustomizerSelectionEngine
             }
 
             var tail = text.Substring(tailStart, tailLength);
-            var confidenceMatch = MyRegex9().Match(tail);
+            var confidenceMatch = ConfidenceValueRegex().Match(tail);
             if (confidenceMatch.Success && TryParseConfidenceRaw(confidenceMatch.Groups["conf"].Value, out var tailConfidence))
             {
                 candidates.Add(new(id, tailConfidence));
@@ -859,7 +859,7 @@ public static partial class AICustomizerSelectionEngine
             yield break;
         }
 
-        foreach (Match match in MyRegex1().Matches(text))
+        foreach (Match match in KeywordRegex().Matches(text))
         {
             if (match.Success)
             {
@@ -869,40 +869,37 @@ public static partial class AICustomizerSelectionEngine
     }
 
     [GeneratedRegex("^(?:node|id)-(?<n>\\d+)$", RegexOptions.IgnoreCase, "nb-NO")]
-    private static partial Regex MyRegex();
+    private static partial Regex NodeIdNumberRegex();
 
     /// <summary>
     /// Runs of four or more letters, digits or hyphens count as keywords; shorter words are
     /// dropped.
     /// </summary>
     [GeneratedRegex("[\\p{L}\\p{Nd}\\-]{4,}")]
-    private static partial Regex MyRegex1();
+    private static partial Regex KeywordRegex();
 
     [GeneratedRegex("\\b(?:node|id)-\\d+\\b", RegexOptions.IgnoreCase, "nb-NO")]
-    private static partial Regex MyRegex2();
+    private static partial Regex NodeIdRegex();
 
     [GeneratedRegex("\\$\\.[A-Za-z0-9_]+(?:\\[\\d+\\])?(?:\\.[A-Za-z0-9_]+(?:\\[\\d+\\])?)*")]
-    private static partial Regex MyRegex3();
+    private static partial Regex JsonPathRegex();
 
     /// <summary>
     /// The lazy body stops at the first closing bracket followed by a fence, so nested JSON is
     /// captured up to the fence that ends the block.
     /// </summary>
     [GeneratedRegex("```(?:json)?\\s*(\\{[\\s\\S]*?\\}|\\[[\\s\\S]*?\\])\\s*```", RegexOptions.IgnoreCase, "nb-NO")]
-    private static partial Regex MyRegex4();
+    private static partial Regex JsonCodeFenceRegex();
 
     /// <summary>
     /// The id and its confidence must lie within 120 characters of each other; "score" is accepted
     /// in place of "confidence".
     /// </summary>
     [GeneratedRegex("(?is)(\"id\"\\s*:\\s*\"(?<id>(?:node|id)-\\d+)\"|(?<id2>(?:node|id)-\\d+)).{0,120}?(\"confidence\"|\"score\")\\s*:\\s*(?<conf>-?\\d+(?:[.,]\\d+)?%?)", RegexOptions.IgnoreCase, "nb-NO")]
-    private static partial Regex MyRegex7();
-
-    [GeneratedRegex("\\b(?:node|id)-\\d+\\b", RegexOptions.IgnoreCase, "nb-NO")]
-    private static partial Regex MyRegex8();
+    private static partial Regex IdConfidencePairRegex();
 
     [GeneratedRegex("(?is)(?:\"confidence\"|\"score\"|\\bconfidence\\b|\\bscore\\b)\\s*[:=]\\s*(?<conf>-?\\d+(?:[.,]\\d+)?%?)", RegexOptions.IgnoreCase, "nb-NO")]
-    private static partial Regex MyRegex9();
+    private static partial Regex ConfidenceValueRegex();
 
     public sealed record SelectedItemResult(string Id, int? Confidence, AiSelectionSource Source);
 
