@@ -20,7 +20,7 @@ public sealed class CognitivePanel : UserControl
     public event EventHandler<AddToCustomCvEventArgs>? AddToCustomCvRequested;
 
     private readonly TreeView _tvResume;
-    private readonly TextBox _tbJobFull;
+    private readonly TextBox _tbJobDescription;
     private readonly Label _lblScores;
     private readonly TextBox _tbRecommendations;
     private readonly DataGridView _grid;
@@ -53,7 +53,7 @@ public sealed class CognitivePanel : UserControl
     public CognitivePanel(ILicenseContext license)
     {
         _tvResume = new TreeView { Dock = DockStyle.Fill, HideSelection = false };
-        _tbJobFull = new TextBox
+        _tbJobDescription = new TextBox
         {
             Multiline = true,
             ScrollBars = ScrollBars.Both,
@@ -122,7 +122,7 @@ public sealed class CognitivePanel : UserControl
             Text = Resource1.MatchPanel_JobDescription,
             Dock = DockStyle.Fill
         };
-        descriptionBox.Controls.Add(_tbJobFull);
+        descriptionBox.Controls.Add(_tbJobDescription);
         upperGrid.Controls.Add(descriptionBox, 0, 0);
 
         var treeBox = new GroupBox
@@ -148,7 +148,7 @@ public sealed class CognitivePanel : UserControl
 
     public TreeView ResumeTree => _tvResume;
 
-    public bool IsJobDescriptionFocused => _tbJobFull.Focused;
+    public bool IsJobDescriptionFocused => _tbJobDescription.Focused;
 
     public void SetGitHubReadEnabled(bool enabled)
     {
@@ -165,7 +165,7 @@ public sealed class CognitivePanel : UserControl
 
     public void SetJobDescription(string? jobDescription)
     {
-        _tbJobFull.Text = jobDescription ?? string.Empty;
+        _tbJobDescription.Text = jobDescription ?? string.Empty;
         JobDescriptionLoaded?.Invoke(this, EventArgs.Empty);
     }
 
@@ -438,7 +438,7 @@ public sealed class CognitivePanel : UserControl
             return;
         }
 
-        if (string.IsNullOrWhiteSpace(_tbJobFull.Text))
+        if (string.IsNullOrWhiteSpace(_tbJobDescription.Text))
         {
             _lblScores.Text = Resource1.MatchPanel_NoJobDescription;
             _tbRecommendations.Text = string.Empty;
@@ -453,10 +453,10 @@ public sealed class CognitivePanel : UserControl
             // resumes on the UI thread, so the control updates that follow run on the UI thread.
             var resumeModel = await Task.Run(() => ResumeModel.FromJson(_currentResumeJson));
 
-            var postingSecCfg = JobParseConfigLoader.Load(System.IO.Path.Combine(AppContext.BaseDirectory, "job_sections.json"));
+            var jobParseConfig = JobParseConfigLoader.Load(System.IO.Path.Combine(AppContext.BaseDirectory, "job_sections.json"));
             // The posting is read from the text box at run time, so edits made after
             // SetJobDescription are included.
-            var posting = JobParser.Parse(_tbJobFull.Text, postingSecCfg);
+            var posting = JobParser.Parse(_tbJobDescription.Text, jobParseConfig);
             var matcherImpl = Services.Matcher;
             var summary = await Task.Run(() => matcherImpl.Match(resumeModel, posting));
             // Up to 3 hits are linked per requirement. That is the most grid rows one requirement
