@@ -21,10 +21,8 @@ namespace LanneVio.Modules.Cognitive
                 // work unit has a non-null label.
                 var companyName = (string?)job["name"] ?? (string?)job["position"] ?? "Experience";
 
-                var startStr = (string?)job["startDate"];
-                var endStr = (string?)job["endDate"];
-                DateTime? startDate = TryDate(startStr);
-                DateTime? endDate = TryDate(endStr);
+                DateTime? startDate = TryDate((string?)job["startDate"]);
+                DateTime? endDate = TryDate((string?)job["endDate"]);
 
                 // Summary / description
                 foreach (var field in new[] { "summary", "description" })
