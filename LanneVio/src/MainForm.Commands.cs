@@ -544,13 +544,13 @@ public partial class MainForm : Form
             string? htmlPath = null;
 
             var ui = System.Globalization.CultureInfo.CurrentUICulture.TwoLetterISOLanguageName.ToLowerInvariant();
-            // The candidate order puts the UI language first, then _helpfilename, then the other
+            // The candidate order puts the UI language first, then _helpFileName, then the other
             // language. Both "nb" and "no" select the Norwegian file.
             var candidates = ui switch
             {
-                "nb" or "no" => new[] { "usage.nb.html", _helpfilename, "usage.en.html" },
-                "en" => new[] { "usage.en.html", _helpfilename, "usage.nb.html" },
-                _ => new[] { _helpfilename, "usage.en.html", "usage.nb.html" },
+                "nb" or "no" => new[] { "usage.nb.html", _helpFileName, "usage.en.html" },
+                "en" => new[] { "usage.en.html", _helpFileName, "usage.nb.html" },
+                _ => new[] { _helpFileName, "usage.en.html", "usage.nb.html" },
             };
 
             var baseDirs = new[]
@@ -896,13 +896,13 @@ public partial class MainForm : Form
     /// <summary>Exports through the export handler of the chosen modules.json format; null when none serves it.</summary>
     private async Task<string?> TryExportWithPluginAsync(string json, ModuleFormatInfo format, CancellationToken cancellationToken)
     {
-        var handler = _availableReadFormats.FindExportHandler(format.Format.Id);
+        var handler = _resumeFormatHandlers.FindExportHandler(format.Format.Id);
         return handler is null ? null : await ResumeFileWorkflow.ExportAsync(handler, json, cancellationToken);
     }
 
     private bool TryValidateJsonResumeExport(string json)
     {
-        var validation = _jHelper.ValidateSchema(json);
+        var validation = _jsonValidationHelper.ValidateSchema(json);
         if (validation.IsValid)
         {
             return true;

@@ -24,7 +24,7 @@ public partial class MainForm
     /// Validation tab and kept as pending left data. Both paths record sourcePath as the left
     /// source.
     /// </summary>
-    private bool TryApplyResumeJsonToCustomize(string readFile, string? sourcePath)
+    private bool TryApplyResumeJsonToCustomize(string resumeJson, string? sourcePath)
     {
         // The snapshot is taken before the JSON is checked, so a source sent to validation also
         // has a baseline for the later save-conflict check.
@@ -37,11 +37,11 @@ public partial class MainForm
             SetActiveResumeContextToCurrentUser(Path.GetFileNameWithoutExtension(sourcePath));
         }
 
-        if (!_jHelper.ValidateAndReportJson(readFile, out _))
+        if (!_jsonValidationHelper.ValidateAndReportJson(resumeJson, out _))
         {
             // Invalid JSON is kept as pending left data so the validator can work on it. Customize
             // is not populated.
-            _pendingLeftJson = readFile;
+            _pendingLeftJson = resumeJson;
             _pendingLeftPath = sourcePath;
             _pendingLeftIsValid = false;
             _pendingLeftSource = PendingLeftSource.Customize;
@@ -55,7 +55,7 @@ public partial class MainForm
             return false;
         }
 
-        _customizePanel?.PopulateLeftFromJson(readFile);
+        _customizePanel?.PopulateLeftFromJson(resumeJson);
         TryAutoAddBasics();
         // After a successful load nothing is pending. _pendingLeftIsValid is false because it only
         // describes pending data.
@@ -200,7 +200,7 @@ public partial class MainForm
 
         await RunFileOperationAsync(async cancellationToken =>
         {
-            var handler = _availableReadFormats.GetImportHandler(format);
+            var handler = _resumeFormatHandlers.GetImportHandler(format);
             if (!ImportedResumeReviewPolicy.RequiresReview(handler.FormatId))
             {
                 var json = await TryReadResumeAsync(fileName, format, cancellationToken);
@@ -255,7 +255,7 @@ public partial class MainForm
         try
         {
             // A handler that gives no CV fails like an unreadable file.
-            return await _availableReadFormats.ReadResumeAsync(fileName, format, cancellationToken)
+            return await _resumeFormatHandlers.ReadResumeAsync(fileName, format, cancellationToken)
                 ?? throw new InvalidDataException("The import handler gave no CV.");
         }
         catch (OperationCanceledException)
@@ -879,10 +879,10 @@ public partial class MainForm
 
         try
         {
-            var repositoryWrite = new LocalResumeDocumentRepository(profile);
+            var documentRepository = new LocalResumeDocumentRepository(profile);
             // The new document starts as empty JSON with status Draft. It is owned by the selected
             // user and records the current user as the second id.
-            var document = repositoryWrite.CreateDocument(
+            var document = documentRepository.CreateDocument(
                 selectedUser.Id,
                 currentUser.UserId,
                 title,

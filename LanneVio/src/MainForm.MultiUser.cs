@@ -739,7 +739,7 @@ namespace LanneVio
             // there.
             var startupRoots = new[] { AppDomain.CurrentDomain.BaseDirectory, Application.StartupPath, Environment.CurrentDirectory };
             var viewerDir = ResolveViewerDirectory(startupRoots);
-            return viewerDir ?? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, _path2);
+            return viewerDir ?? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, _webRootFolderName);
         }
 
         private static string? ResolveViewerDirectory(params string[] roots)
@@ -749,11 +749,11 @@ namespace LanneVio
             {
                 // The candidates for each root are checked in the order EnumerateCandidatePaths
                 // yields them.
-                foreach (var ancestor in EnumerateCandidatePaths(root))
+                foreach (var candidate in EnumerateCandidatePaths(root))
                 {
-                    if (File.Exists(Path.Combine(ancestor, _viewerFileName)))
+                    if (File.Exists(Path.Combine(candidate, _viewerFileName)))
                     {
-                        return ancestor;
+                        return candidate;
                     }
                 }
             }

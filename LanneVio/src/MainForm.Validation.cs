@@ -128,7 +128,7 @@ public partial class MainForm
             }
 
             var normalized = JsonValidationHelper.NormalizeJson(payload);
-            var result = _jHelper.ValidateSchema(normalized);
+            var result = _jsonValidationHelper.ValidateSchema(normalized);
             TryRemapMissingPaths(result, normalized);
             DisplayValidationResultWithOptionalAi(normalized, result);
             UpdateValidationStatus(result);
@@ -346,10 +346,10 @@ public partial class MainForm
             // file holds the latest text even when it fails the schema.
             if (target == ValidatorTarget.MasterData)
             {
-                var lsPath = _pendingLeftPath ?? _leftSourcePath;
-                if (!string.IsNullOrWhiteSpace(lsPath))
+                var leftSourcePath = _pendingLeftPath ?? _leftSourcePath;
+                if (!string.IsNullOrWhiteSpace(leftSourcePath))
                 {
-                    TryWritePendingLeftJson(lsPath, normalized);
+                    TryWritePendingLeftJson(leftSourcePath, normalized);
                 }
             }
 
@@ -383,8 +383,8 @@ public partial class MainForm
             // Without one, the text goes straight to the existing left source file.
             if (target == ValidatorTarget.MasterData)
             {
-                var lsPath = _pendingLeftPath ?? _leftSourcePath;
-                if (!string.IsNullOrWhiteSpace(lsPath))
+                var leftSourcePath = _pendingLeftPath ?? _leftSourcePath;
+                if (!string.IsNullOrWhiteSpace(leftSourcePath))
                 {
                     if (!string.IsNullOrWhiteSpace(_pendingLeftPath))
                     {
@@ -392,7 +392,7 @@ public partial class MainForm
                     }
                     else
                     {
-                        TryWritePendingLeftJson(lsPath, normalized);
+                        TryWritePendingLeftJson(leftSourcePath, normalized);
                     }
                 }
             }
@@ -482,7 +482,7 @@ public partial class MainForm
         try
         {
             var normalized = JsonValidationHelper.NormalizeJson(json);
-            var result = _jHelper.ValidateSchema(normalized);
+            var result = _jsonValidationHelper.ValidateSchema(normalized);
             TryRemapMissingPaths(result, normalized);
             return result;
         }
@@ -490,7 +490,7 @@ public partial class MainForm
         {
             // If normalization throws, the raw text is validated so the user still gets schema
             // errors.
-            var result = _jHelper.ValidateSchema(json);
+            var result = _jsonValidationHelper.ValidateSchema(json);
             TryRemapMissingPaths(result, json);
             return result;
         }

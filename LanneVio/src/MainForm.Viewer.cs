@@ -58,7 +58,7 @@ partial class MainForm
         for (var directory = new DirectoryInfo(root); directory != null; directory = directory.Parent)
         {
             yield return directory.FullName;
-            yield return Path.Combine(directory.FullName, _path2);
+            yield return Path.Combine(directory.FullName, _webRootFolderName);
         }
     }
 

@@ -24,7 +24,7 @@ public partial class MainForm : Form
     public readonly IAppLogger _logger;
     private readonly ILogger<MainForm>? _msLogger;
     private readonly IServiceProvider _services;
-    private readonly JsonValidationHelper _jHelper;
+    private readonly JsonValidationHelper _jsonValidationHelper;
     private readonly ModuleCatalog _moduleCatalog;
     private readonly GitHubBrowserService _gitHubBrowserService;
     private readonly GitHubCredentialStore _gitHubCredentialStore;
@@ -34,8 +34,8 @@ public partial class MainForm : Form
     private string _defaultDocumentsPath;
     private const int _licenseTrialDays = 14;
     private const string _viewerFileName = "viewer.html";
-    private const string _helpfilename = "usage.html";
-    private const string _path2 = "wwwroot";
+    private const string _helpFileName = "usage.html";
+    private const string _webRootFolderName = "wwwroot";
     private const string _sampledataFolderName = "sampledata";
     private bool _updateSearchManuallyTriggered = false;
     private bool _customizePanelWired = false;
@@ -114,7 +114,7 @@ public partial class MainForm : Form
     private LanneVio.Modules.Validator.ValidatorTarget _lastValidationTarget = LanneVio.Modules.Validator.ValidatorTarget.Right;
     private EventHandler? _validationTabChangeHandler;
     private readonly ResumeFileWorkflow _resumeFileWorkflow = new();
-    private readonly ResumeFormatHandlers _availableReadFormats = new();
+    private readonly ResumeFormatHandlers _resumeFormatHandlers = new();
     private static readonly System.Text.Json.JsonSerializerOptions _jsonEditorSerializerOptions = new() { WriteIndented = true, Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
     private System.Threading.CancellationTokenSource? _fileOperationCancellation;
 
@@ -188,7 +188,7 @@ public partial class MainForm : Form
 
         _logger = legacyLogger ?? throw new ArgumentNullException(nameof(legacyLogger));
         _msLogger = logger;
-        _jHelper = _services.GetRequiredService<JsonValidationHelper>();
+        _jsonValidationHelper = _services.GetRequiredService<JsonValidationHelper>();
         _gitHubBrowserService = _services.GetRequiredService<GitHubBrowserService>();
         _gitHubCredentialStore = _services.GetRequiredService<GitHubCredentialStore>();
         _currentUserContextHolder = _services.GetRequiredService<CurrentUserContextHolder>();

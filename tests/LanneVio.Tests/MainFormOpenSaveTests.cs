@@ -53,7 +53,7 @@ public partial class MainFormTests
         {
             var format = (ModuleFormatInfo)Call(form, "TryGetSelectedFormat", "import", 4);
             var importFormat = Member(typeof(MainForm).Assembly.GetType("LanneVio.ResumeFormatHandlers")!, null, "ToImportFormat", format.Format.Id, path)!;
-            var handlers = typeof(MainForm).GetField("_availableReadFormats", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form)!;
+            var handlers = typeof(MainForm).GetField("_resumeFormatHandlers", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form)!;
             var handler = (IResumeImportHandler)Member(handlers.GetType(), handlers, "GetImportHandler", importFormat)!;
             var imported = OffContext(() => ResumeFileWorkflow.ImportAsync(handler, path, CancellationToken.None))!;
 
