@@ -861,8 +861,7 @@ public partial class MainForm : Form
                     return;
                 }
 
-                var fileName = sfd.FileName;
-                var saveSucceeded = await WriteToFileAsync(convertedContent, fileName, cancellationToken);
+                var saveSucceeded = await WriteToFileAsync(convertedContent, sfd.FileName, cancellationToken);
 
                 // The form or tree can be disposed while the write is awaited, so IsDisposed is
                 // checked before the tree is read again.

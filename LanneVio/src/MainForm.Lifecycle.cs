@@ -148,10 +148,9 @@ public partial class MainForm
             return;
         }
 
-        var cfg = _config;
         // Comparing with true treats a missing config or missing settings as the feature being
         // off.
-        if (cfg?.Settings?.AutoBasics != true)
+        if (_config?.Settings?.AutoBasics != true)
         {
             return;
         }

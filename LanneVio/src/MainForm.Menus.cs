@@ -411,8 +411,7 @@ public partial class MainForm
         {
             // Any read failure is shown in a message box, and the panel's source text stays as it
             // was.
-            var text = File.ReadAllText(dialog.FileName);
-            _aiAssistedCvManipulatorPanel.SourceText = text;
+            _aiAssistedCvManipulatorPanel.SourceText = File.ReadAllText(dialog.FileName);
             SetGeneralStatus(WorkflowGuidance.AfterAiCvManipulatorSourceLoaded(), 0);
         }
         catch (Exception exception)

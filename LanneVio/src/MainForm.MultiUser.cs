@@ -744,7 +744,6 @@ namespace LanneVio
 
         private static string? ResolveViewerDirectory(params string[] roots)
         {
-            var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (var root in roots)
             {
                 // The candidates for each root are checked in the order EnumerateCandidatePaths

@@ -546,8 +546,7 @@ public partial class MainForm
             if (error == null || string.IsNullOrWhiteSpace(error.Message))
                 continue;
 
-            var isDateFormatError = IsDateFormatMessage(error.Message);
-            if (!isDateFormatError)
+            if (!IsDateFormatMessage(error.Message))
                 continue;
 
             if (IsMissingOrRootPath(error.Path))

@@ -73,7 +73,7 @@ public partial class MainForm : Form
 
         using var dialog = new System.Windows.Forms.SaveFileDialog
         {
-            Filter = "JSONResume (*.json)|*.json",
+            Filter = ConstantStrings.constJsonResumeFilter,
             Title = Localizer.Get("Validation_SaveAsTitle"),
             FileName = string.IsNullOrWhiteSpace(_pendingLeftPath)
                 ? "masterdata.json"
