@@ -30,14 +30,14 @@ internal static class ImportedResumeReviewAnalyzer
         // Counts non-blank blocks that are not listed as unused. For example, 10 non-blank blocks
         // with 3 unused ids gives 7. Unused ids that match only blank or unknown blocks are left
         // out of both counts.
-        var unavailableBlockCount = sourceBlocks.Length - missedBlocks.Length;
+        var usedBlockCount = sourceBlocks.Length - missedBlocks.Length;
 
         var differences = Compare(draftJson, baselineJson);
         return new ImportedResumeReviewAnalysis(
             lowConfidenceTraces,
             missedBlocks,
             differences,
-            unavailableBlockCount,
+            usedBlockCount,
             sourceBlocks.Length,
             !string.IsNullOrWhiteSpace(baselineJson));
     }

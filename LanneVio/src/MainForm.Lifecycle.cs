@@ -732,7 +732,7 @@ public partial class MainForm
                         request.DisplayName,
                         request.IsActive,
                         request.RoleNames,
-                        request.ExpectedVersionRowVersion,
+                        request.ExpectedRevision,
                         _currentUserContextHolder.Context?.UserId);
                 }
                 catch (LocalConcurrencyConflictException)
@@ -760,7 +760,7 @@ public partial class MainForm
             },
             request =>
             {
-                repository.DeleteUser(request.UserId, request.ExpectedVersionRowVersion);
+                repository.DeleteUser(request.UserId, request.ExpectedRevision);
             });
 
         dialog.ShowDialog(this);

@@ -308,7 +308,7 @@ internal sealed class MultiUserManagementDialog : Form
         string DisplayName,
         bool IsActive,
         IReadOnlyList<string> RoleNames,
-        int ExpectedVersionRowVersion);
+        int ExpectedRevision);
 
-    public sealed record MultiUserManagementDeleteUserRequest(int UserId, int ExpectedVersionRowVersion);
+    public sealed record MultiUserManagementDeleteUserRequest(int UserId, int ExpectedRevision);
 }
