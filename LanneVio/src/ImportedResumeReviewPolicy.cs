@@ -11,11 +11,8 @@ internal static class ImportedResumeReviewPolicy
     /// </summary>
     public static bool RequiresReview(string formatId)
     {
-        var importerRequiresReviewForThisFormat =
-            string.Equals(formatId, "pdf-resume", StringComparison.OrdinalIgnoreCase) ||
+        return string.Equals(formatId, "pdf-resume", StringComparison.OrdinalIgnoreCase) ||
             string.Equals(formatId, "word-resume", StringComparison.OrdinalIgnoreCase);
-
-        return importerRequiresReviewForThisFormat;
     }
 
     /// <summary>

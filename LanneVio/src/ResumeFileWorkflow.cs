@@ -28,7 +28,7 @@ public sealed class ResumeFileWorkflow
             var json = await handler.ImportAsync(path, cancellationToken).ConfigureAwait(false);
             return string.IsNullOrWhiteSpace(json)
                 ? null
-                : new ImportedResume(json, (ResumeImportDiagnostics?)null, (IConfirmableResumeImportHandler?)null);
+                : new ImportedResume(json, null, null);
         }, cancellationToken);
 
     public static Task<string?> ExportAsync(
