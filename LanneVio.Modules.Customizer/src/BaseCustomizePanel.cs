@@ -368,8 +368,8 @@ namespace LanneVio.Modules.Customizer
         {
             // The border toggles only when the right tree is a DropHighlightTreeView; other tree
             // types are left alone.
-            if (RightTree is DropHighlightTreeView dhtv)
-                dhtv.ShowDropBorder = show;
+            if (RightTree is DropHighlightTreeView dropHighlightTree)
+                dropHighlightTree.ShowDropBorder = show;
         }
 
         protected static void InvalidateRow(TreeView tv, TreeNode node)
@@ -612,8 +612,8 @@ namespace LanneVio.Modules.Customizer
             int count = 0;
             // This counts the children of every top-level node. With the single root this panel
             // keeps, it equals the number of sections under that root.
-            foreach (TreeNode l0 in rightTree.Nodes)
-                count += l0.Nodes.Count;
+            foreach (TreeNode root in rightTree.Nodes)
+                count += root.Nodes.Count;
             return count;
         }
 
@@ -792,8 +792,8 @@ namespace LanneVio.Modules.Customizer
             string[] keys = ["name", "title", "language", "institution", "organization", "network", "position"];
             foreach (var k in keys)
             {
-                if (item.TryGetProperty(k, out var v) && v.ValueKind == JsonValueKind.String)
-                    return (v.GetString() ?? "[" + k + "]");
+                if (item.TryGetProperty(k, out var value) && value.ValueKind == JsonValueKind.String)
+                    return (value.GetString() ?? "[" + k + "]");
             }
 
             // This label is used when none of the keys holds a string value.

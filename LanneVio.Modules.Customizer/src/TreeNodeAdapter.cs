@@ -8,10 +8,10 @@ internal static class TreeNodeAdapter
     {
         // Tag holds the effective text when set; a non-string Tag becomes null and is lost in the
         // text tree.
-        var text = new TextTreeNode(node.Text, node.Tag as string);
+        var textNode = new TextTreeNode(node.Text, node.Tag as string);
         foreach (TreeNode child in node.Nodes)
-            text.Children.Add(ToText(child));
-        return text;
+            textNode.Children.Add(ToText(child));
+        return textNode;
     }
 
     public static void AppendChildren(TreeNode parent, TextTreeNode source)
