@@ -352,7 +352,7 @@ namespace LanneVio.Modules.Customizer
                 IReadOnlyDictionary<string, TreeNode> firstPassNodeById =
                     AICustomizerNodeCatalog.BuildIdMap(nodeCatalog);
 
-                IReadOnlyList<AICustomizerSelectionEngine.SelectedNodeResult> selectedSections =
+                IReadOnlyList<AICustomizerSelectionEngine.SelectedNodeResult> selectedNodes =
                     AICustomizerSelectionEngine.SelectTopNodesWithMetadata(
                         _leftTree,
                         jdText,
@@ -363,10 +363,10 @@ namespace LanneVio.Modules.Customizer
 
                 // A rerank is only worth a second call when the first pass over-delivered. With a
                 // count at or below the target, the first pass is used as is.
-                if (selectedSections.Count > _maxAiSelections)
+                if (selectedNodes.Count > _maxAiSelections)
                 {
                     // Bruk topp-treffene som kandidater i en andre, mer målrettet runde.
-                    TreeNode[] rerankCandidates = selectedSections
+                    TreeNode[] rerankCandidates = selectedNodes
                         .Select(x => x.Node)
                         .Take(firstPassMaxSelections)
                         .ToArray();
@@ -399,7 +399,7 @@ namespace LanneVio.Modules.Customizer
                             // first-pass list.
                             if (reranked.Count > 0)
                             {
-                                selectedSections = reranked;
+                                selectedNodes = reranked;
                             }
                         }
                     }
@@ -407,7 +407,7 @@ namespace LanneVio.Modules.Customizer
 
                 // This cap is applied in every path. It is what limits the first-pass list when no
                 // rerank happened or the rerank was discarded.
-                selectedSections = selectedSections
+                selectedNodes = selectedNodes
                     .Take(_maxAiSelections)
                     .ToArray();
 
@@ -415,7 +415,7 @@ namespace LanneVio.Modules.Customizer
                 // what manual adding in source order would produce.
                 int addedCount = 0;
                 foreach (AICustomizerSelectionEngine.SelectedNodeResult selectedNode in
-                         OrderSelectedNodesLikeManualInsertion(selectedSections))
+                         OrderSelectedNodesLikeManualInsertion(selectedNodes))
                 {
                     TreeNode? addedRightNode = AddSelectedNodeToRightTree(selectedNode.Node);
                     if (addedRightNode is not null)
@@ -437,8 +437,8 @@ namespace LanneVio.Modules.Customizer
 
                 // Confidence is optional per pick; picks without a score are counted separately
                 // and are drawn without a tint.
-                int nodesWithScore = selectedSections.Count(item => item.Confidence.HasValue);
-                int nodesWithoutScore = selectedSections.Count - nodesWithScore;
+                int nodesWithScore = selectedNodes.Count(item => item.Confidence.HasValue);
+                int nodesWithoutScore = selectedNodes.Count - nodesWithScore;
                 MessageBox.Show(
                     this,
                     string.Format(Resource1.AICustomizer_Info_ConfidenceSummary, nodesWithScore, nodesWithoutScore),
@@ -588,9 +588,9 @@ namespace LanneVio.Modules.Customizer
             }
 
             List<TreeNode> snapshot = [];
-            foreach (TreeNode section in _rightTree.Nodes)
+            foreach (TreeNode root in _rightTree.Nodes)
             {
-                foreach (TreeNode heading in section.Nodes)
+                foreach (TreeNode heading in root.Nodes)
                 {
                     foreach (TreeNode entry in heading.Nodes)
                     {

@@ -56,7 +56,7 @@ public sealed class AICustomizerSelectionCoordinator
         }
 
         var idMap = AICustomizerNodeCatalog.BuildIdMap(nodeCatalog);
-        var selectedSections = AICustomizerSelectionEngine.SelectTopNodesWithMetadata(
+        var selectedNodes = AICustomizerSelectionEngine.SelectTopNodesWithMetadata(
             leftTree,
             jobAdText,
             aiResult.Content!,
@@ -64,11 +64,11 @@ public sealed class AICustomizerSelectionCoordinator
             minConfidencePercent,
             idMap);
 
-        // The rerank runs only when the first pass found more sections than wanted.
-        if (selectedSections.Count > normalizedMaxSelections)
+        // The rerank runs only when the first pass found more nodes than wanted.
+        if (selectedNodes.Count > normalizedMaxSelections)
         {
             var level2Candidates = new List<TreeNode>();
-            level2Candidates.AddRange(selectedSections
+            level2Candidates.AddRange(selectedNodes
                 .Select(x => x.Node)
                 .Take(firstPassMaxSelections));
 
@@ -97,14 +97,14 @@ public sealed class AICustomizerSelectionCoordinator
                     {
                         // A rerank that fails, returns nothing usable, or matches no nodes leaves
                         // the first-pass selection in place.
-                        selectedSections = rerankedSelection;
+                        selectedNodes = rerankedSelection;
                     }
                 }
             }
         }
 
         // This trim applies on every path, including when the rerank was skipped or failed.
-        var boundedSelection = selectedSections
+        var boundedSelection = selectedNodes
             .Take(normalizedMaxSelections)
             .ToList();
         var orderedSelection = OrderSelectedNodesLikeManualInsertion(boundedSelection);

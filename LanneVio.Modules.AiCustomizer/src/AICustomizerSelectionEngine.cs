@@ -674,7 +674,7 @@ public static class AICustomizerSelectionEngine
                 continue;
             }
 
-            int? confidence = TryGetConfidenceProperty(item, "confidence", out var c) ? c : null;
+            int? confidence = TryGetConfidenceProperty(item, "confidence", out var parsedConfidence) ? parsedConfidence : null;
             if (confidence.HasValue && confidence.Value < minConfidencePercent)
             {
                 continue;
