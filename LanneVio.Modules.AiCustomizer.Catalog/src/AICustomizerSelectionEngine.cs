@@ -140,13 +140,13 @@ public static partial class AICustomizerSelectionEngine
         var trimmed = id.Trim();
         yield return trimmed;
 
-        var m = NodeIdNumberRegex().Match(trimmed);
-        if (!m.Success)
+        var match = NodeIdNumberRegex().Match(trimmed);
+        if (!match.Success)
         {
             yield break;
         }
 
-        var digits = m.Groups["n"].Value;
+        var digits = match.Groups["n"].Value;
         // Pads to four digits: "7" becomes "0007" and "12345" stays "12345", so an id like
         // "node-7" is also tried as "node-0007" and "node-007".
         var fourDigits = digits.PadLeft(4, '0');
