@@ -482,7 +482,7 @@ public sealed class CognitivePanel : UserControl
                 {
                     // A requirement with no hits still gets one row, with score 0 written like the
                     // hit scores, so every requirement is listed and sorts by number.
-                    int r = _grid.Rows.Add(
+                    int rowIndex = _grid.Rows.Add(
                         item.Section,
                         item.Requirement,
                         "",
@@ -491,20 +491,20 @@ public sealed class CognitivePanel : UserControl
                         "");
                     // The placeholder CvHit keeps the tuple shape, so the double-click dialog
                     // still opens for this row. Its empty Text makes the context menu refuse it.
-                    _grid.Rows[r].Tag = (item.Section, item.Requirement, new CvHit("", "", "", 0.0, Array.Empty<string>(), "", ""));
+                    _grid.Rows[rowIndex].Tag = (item.Section, item.Requirement, new CvHit("", "", "", 0.0, Array.Empty<string>(), "", ""));
                 }
                 else
                 {
                     foreach (var hit in item.Hits)
                     {
-                        int r = _grid.Rows.Add(
+                        int rowIndex = _grid.Rows.Add(
                             item.Section,
                             item.Requirement,
                             hit.Source,
                             hit.Text,
                             hit.Score.ToString("F3"),
                             string.Join(", ", hit.OverlapTokens ?? Array.Empty<string>()));
-                        _grid.Rows[r].Tag = (item.Section, item.Requirement, hit);
+                        _grid.Rows[rowIndex].Tag = (item.Section, item.Requirement, hit);
                     }
                 }
             }
@@ -613,11 +613,11 @@ public sealed class CognitivePanel : UserControl
         switch (element.ValueKind)
         {
             case JsonValueKind.Object:
-                foreach (var p in element.EnumerateObject())
+                foreach (var property in element.EnumerateObject())
                 {
-                    var n = new TreeNode(p.Name);
-                    parentNode.Nodes.Add(n);
-                    BuildTreeFromJson(n, p.Value);
+                    var propertyNode = new TreeNode(property.Name);
+                    parentNode.Nodes.Add(propertyNode);
+                    BuildTreeFromJson(propertyNode, property.Value);
                 }
                 break;
             case JsonValueKind.Array:
@@ -625,9 +625,9 @@ public sealed class CognitivePanel : UserControl
                 int index = 0;
                 foreach (var item in element.EnumerateArray())
                 {
-                    var n = new TreeNode($"[{index}]");
-                    parentNode.Nodes.Add(n);
-                    BuildTreeFromJson(n, item);
+                    var itemNode = new TreeNode($"[{index}]");
+                    parentNode.Nodes.Add(itemNode);
+                    BuildTreeFromJson(itemNode, item);
                     index++;
                 }
                 break;

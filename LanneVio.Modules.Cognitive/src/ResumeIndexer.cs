@@ -146,9 +146,9 @@ namespace LanneVio.Modules.Cognitive
         /// Uses the current culture and also accepts non-ISO forms; null, empty or unparsable input
         /// gives null rather than an exception.
         /// </summary>
-        private static DateTime? TryDate(string? iso)
+        private static DateTime? TryDate(string? text)
         {
-            if (DateTime.TryParse(iso, out var d)) return d;
+            if (DateTime.TryParse(text, out var date)) return date;
             return null;
         }
 
