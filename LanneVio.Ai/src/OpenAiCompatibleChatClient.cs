@@ -84,17 +84,17 @@ public static class OpenAiCompatibleChatClient
         return $"{trimmed}/openai/deployments/{deployment.Trim()}/chat/completions?api-version={apiVersion}";
     }
 
-    private static void ApplyAuthentication(HttpRequestMessage request, OpenAiCompatibleChatRequest options)
+    private static void ApplyAuthentication(HttpRequestMessage httpRequest, OpenAiCompatibleChatRequest request)
     {
         // Only the exact name "api-key", compared case-insensitively, switches to the raw key
         // header; any other value, including null, falls back to a Bearer Authorization header.
-        if (string.Equals(options.ApiKeyHeaderName, AzureApiKeyHeaderName, StringComparison.OrdinalIgnoreCase))
+        if (string.Equals(request.ApiKeyHeaderName, AzureApiKeyHeaderName, StringComparison.OrdinalIgnoreCase))
         {
-            request.Headers.Add(AzureApiKeyHeaderName, options.ApiKey);
+            httpRequest.Headers.Add(AzureApiKeyHeaderName, request.ApiKey);
             return;
         }
 
-        request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", options.ApiKey);
+        httpRequest.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", request.ApiKey);
     }
 
     private static JsonObject BuildPayload(OpenAiCompatibleChatRequest request)
