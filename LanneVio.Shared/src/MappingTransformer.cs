@@ -50,16 +50,16 @@ public sealed class MappingTransformer : ITransformer
         var result = new JsonArray();
         foreach (var item in items)
         {
-            var obj = new JsonObject();
+            var mapped = new JsonObject();
             foreach (var pair in map.Item)
             {
                 var value = pair.Value is JsonValue v && v.TryGetValue<string>(out var expr)
                     ? Evaluate(expr, root, item)
                     : pair.Value?.DeepClone();
                 if (value is not null)
-                    obj[pair.Key] = value;
+                    mapped[pair.Key] = value;
             }
-            result.Add(obj);
+            result.Add(mapped);
         }
         return result;
     }

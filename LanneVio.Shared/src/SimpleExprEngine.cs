@@ -47,10 +47,10 @@ public sealed class SimpleExprEngine : IExprEngine
 
         if (expr.StartsWith("coalesce(", StringComparison.Ordinal))
         {
-            var (a, d) = ParseCoalesce(expr, root, ctx);
+            var (value, fallback) = ParseCoalesce(expr, root, ctx);
             // A null node, or a string that is empty or whitespace, counts as missing. Numbers,
             // booleans and objects never do.
-            return IsNullish(a) ? d : a;
+            return IsNullish(value) ? fallback : value;
         }
 
         if (expr.StartsWith("formatDate(", StringComparison.Ordinal))
@@ -95,16 +95,16 @@ public sealed class SimpleExprEngine : IExprEngine
         return JsonValue.Create(TrimQuotes(expr));
     }
 
-    private static (string a, string sep, int idx) ParseSplit(string expr, JsonNode root, JsonNode? ctx)
+    private static (string text, string sep, int idx) ParseSplit(string expr, JsonNode root, JsonNode? ctx)
     {
         var inside = Inside(expr);
         var args = SplitTopLevelArgs(inside, 3);
-        var a = ResolveArg(args[0], root, ctx)?.ToString() ?? string.Empty;
+        var text = ResolveArg(args[0], root, ctx)?.ToString() ?? string.Empty;
         var sep = TrimQuotes(args[1]);
         // int.Parse throws when the index argument is missing or not an integer, because missing
         // arguments are padded as empty strings.
         var idx = int.Parse(args[2], CultureInfo.InvariantCulture);
-        return (a, sep, idx);
+        return (text, sep, idx);
     }
 
     private static (IEnumerable<JsonNode?> seq, string glue) ParseJoin(string expr, JsonNode root, JsonNode? ctx)
@@ -115,13 +115,13 @@ public sealed class SimpleExprEngine : IExprEngine
         return (ExpandToSequence(args[0], root, ctx), glue);
     }
 
-    private static (JsonNode? a, JsonNode? def) ParseCoalesce(string expr, JsonNode root, JsonNode? ctx)
+    private static (JsonNode? value, JsonNode? fallback) ParseCoalesce(string expr, JsonNode root, JsonNode? ctx)
     {
         var inside = Inside(expr);
         var args = SplitTopLevelArgs(inside, 2);
-        var a = ResolveArg(args[0], root, ctx);
-        var d = ResolveArg(args[1], root, ctx);
-        return (a, d);
+        var value = ResolveArg(args[0], root, ctx);
+        var fallback = ResolveArg(args[1], root, ctx);
+        return (value, fallback);
     }
 
     private static (JsonNode? node, string fmt) ParseFormatDate(string expr, JsonNode root, JsonNode? ctx)
@@ -180,15 +180,15 @@ public sealed class SimpleExprEngine : IExprEngine
         var rightRaw = TrimQuotes(bits[1].Trim());
 
         var leftNode = SelectNode(it, leftPath);
-        var l = AsString(leftNode);
+        var leftText = AsString(leftNode);
 
         if (op == "~=")
         {
             // A missing left path reads as the empty string, so "~= ''" matches every element.
-            return l.Contains(rightRaw, StringComparison.OrdinalIgnoreCase);
+            return leftText.Contains(rightRaw, StringComparison.OrdinalIgnoreCase);
         }
 
-        return string.Equals(l, rightRaw, StringComparison.OrdinalIgnoreCase);
+        return string.Equals(leftText, rightRaw, StringComparison.OrdinalIgnoreCase);
     }
 
     private static IEnumerable<JsonNode?> ExpandToSequence(string arg, JsonNode root, JsonNode? ctx)
@@ -206,11 +206,11 @@ public sealed class SimpleExprEngine : IExprEngine
                 var arr = Walk(ctx ?? root, basePath) as JsonArray ?? Walk(root, basePath) as JsonArray;
                 return arr ?? Enumerable.Empty<JsonNode?>();
             }
-            var lsIdx = a.IndexOf("[*].", StringComparison.Ordinal);
-            if (lsIdx >= 0)
+            var wildcardIndex = a.IndexOf("[*].", StringComparison.Ordinal);
+            if (wildcardIndex >= 0)
             {
-                var basePath = a[..lsIdx];
-                var rest = a[(lsIdx + 4)..];  // strip "[*]."
+                var basePath = a[..wildcardIndex];
+                var rest = a[(wildcardIndex + 4)..];  // strip "[*]."
                 var arr = (Walk(ctx ?? root, basePath) as JsonArray) ?? (Walk(root, basePath) as JsonArray);
                 // Elements where the rest of the path does not resolve are kept as null entries.
                 // The join step turns them into empty strings.
@@ -290,12 +290,12 @@ public sealed class SimpleExprEngine : IExprEngine
 
     private static string Inside(string fnCall)
     {
-        var o = fnCall.IndexOf('(');
-        var c = fnCall.LastIndexOf(')');
+        var openIndex = fnCall.IndexOf('(');
+        var closeIndex = fnCall.LastIndexOf(')');
         // The call body runs from the first '(' to the last ')', so nested calls and the
         // firstWhere trailing path stay inside or outside it as expected.
-        if (o < 0 || c <= o) return string.Empty;
-        return fnCall.Substring(o + 1, c - o - 1);
+        if (openIndex < 0 || closeIndex <= openIndex) return string.Empty;
+        return fnCall.Substring(openIndex + 1, closeIndex - openIndex - 1);
     }
 
     private static string TrimQuotes(string s)
@@ -310,13 +310,13 @@ public sealed class SimpleExprEngine : IExprEngine
 
     private static (string core, string trailing) SplitTrailingAccessor(string expr)
     {
-        var cIdx = expr.LastIndexOf(')');
+        var closeIndex = expr.LastIndexOf(')');
         // Only a '.' right after the last ')' starts a trailing path. Any other text there leaves
         // the expression unchanged.
-        if (cIdx < 0 || cIdx + 1 >= expr.Length) return (expr, string.Empty);
-        if (expr[cIdx + 1] != '.') return (expr, string.Empty);
-        var trailing = expr[(cIdx + 2)..].Trim();
-        return (expr[..(cIdx + 1)], trailing);
+        if (closeIndex < 0 || closeIndex + 1 >= expr.Length) return (expr, string.Empty);
+        if (expr[closeIndex + 1] != '.') return (expr, string.Empty);
+        var trailing = expr[(closeIndex + 2)..].Trim();
+        return (expr[..(closeIndex + 1)], trailing);
     }
 
     private static string[] SplitTopLevelArgs(string s, int expectedMin)
@@ -363,20 +363,20 @@ public sealed class SimpleExprEngine : IExprEngine
     private static int FindCommaOutsideQuotes(string s)
     {
         var depth = 0;
-        var inQ = false;
-        var q = '\0';
+        var inQuote = false;
+        var quote = '\0';
         for (var i = 0; i < s.Length; i++)
         {
             var ch = s[i];
-            if (inQ)
+            if (inQuote)
             {
-                if (ch == q) inQ = false;
+                if (ch == quote) inQuote = false;
                 continue;
             }
             if (ch == '\'' || ch == '"')
             {
-                inQ = true;
-                q = ch;
+                inQuote = true;
+                quote = ch;
                 continue;
             }
             if (ch == '(') { depth++; continue; }
