@@ -13,10 +13,10 @@ public static class ResumeFlatten
 	/// Walks a JSON Resume-style tree in a fixed order: summary, skills, work, projects, education.
 	/// Each item keeps its path, node and parent object; a non-object root yields an empty list.
 	/// </summary>
-	public static List<CvItem> EnumerateItems(ResumeModel m)
+	public static List<CvItem> EnumerateItems(ResumeModel resume)
 	{
 		var list = new List<CvItem>();
-		if (m.Root is not JsonObject root) return list;
+		if (resume.Root is not JsonObject root) return list;
 
 		// basics.summary
 		if (root["basics"] is JsonObject basics && basics["summary"] is JsonNode summaryNode)
