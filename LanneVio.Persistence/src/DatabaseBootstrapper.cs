@@ -41,7 +41,6 @@ public static class DatabaseBootstrapper
             throw new InvalidOperationException($"Unsupported database provider '{effectiveProfile.Provider}'.");
         }
 
-        var initializer = new SqliteDatabaseInitializer(logger);
-        initializer.EnsureDatabase(effectiveProfile);
+        new SqliteDatabaseInitializer(logger).EnsureDatabase(effectiveProfile);
     }
 }

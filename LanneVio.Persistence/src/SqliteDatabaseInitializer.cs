@@ -154,8 +154,7 @@ internal sealed class SqliteDatabaseInitializer
                              ? dbContext.Roles.Max(x => x.Id) + 1
                              : 1;
 
-        IReadOnlyList<string> requiredRoles = AccessRoleNames.GetDefaultRoles();
-        foreach (string roleName in requiredRoles)
+        foreach (string roleName in AccessRoleNames.GetDefaultRoles())
         {
             // Names are compared ordinally, so a role that differs only in letter case counts as
             // missing and is added.
