@@ -66,13 +66,13 @@ namespace LanneVio.Converter
 
         // Reads one CSV record, joining physical lines that are inside quotes
 
-        static string ReadLogicalCsvLine(TextReader r)
+        static string ReadLogicalCsvLine(TextReader reader)
         {
             var sb = new System.Text.StringBuilder();
             string physical;
             bool quotesOpen = false;
 
-            while ((physical = r.ReadLine()) != null)
+            while ((physical = reader.ReadLine()) != null)
             {
                 // ReadLine strips line endings, so a line break inside a quoted field comes back
                 // as a single newline.

@@ -86,7 +86,7 @@ public partial class EuropassConverter
                 endDate = NormalizeDateOrNull(w.Period?.To),
                 summary = w.MainActivities,
             })
-            .Where(x => !IsAll(x.name, x.position, x.startDate, x.endDate, x.summary))
+            .Where(x => !IsAllBlank(x.name, x.position, x.startDate, x.endDate, x.summary))
             .ToArray();
 
         // ---- Education items
@@ -99,7 +99,7 @@ public partial class EuropassConverter
                 startDate = NormalizeDateOrNull(e.Period?.From),
                 endDate = NormalizeDateOrNull(e.Period?.To),
             })
-            .Where(x => !IsAll(x.institution, x.area, x.studyType, x.startDate, x.endDate))
+            .Where(x => !IsAllBlank(x.institution, x.area, x.studyType, x.startDate, x.endDate))
             .ToArray();
 
         // ---- Languages items
@@ -185,12 +185,12 @@ public partial class EuropassConverter
     /// <summary>
     /// This also returns true when no values are passed.
     /// </summary>
-    internal static bool IsAll(params string?[] xs)
-             => xs.All(string.IsNullOrWhiteSpace);
+    internal static bool IsAllBlank(params string?[] values)
+             => values.All(string.IsNullOrWhiteSpace);
 
-    internal static string GuessFluency(ForeignLanguage l)
+    internal static string GuessFluency(ForeignLanguage language)
     {
-        var levels = new[] { l.Listening, l.Reading, l.SpokenInteraction, l.SpokenProduction, l.Writing }
+        var levels = new[] { language.Listening, language.Reading, language.SpokenInteraction, language.SpokenProduction, language.Writing }
                       .Where(v => !string.IsNullOrWhiteSpace(v))
                       .Select(v => v.Trim().ToUpperInvariant())
                       .ToArray();

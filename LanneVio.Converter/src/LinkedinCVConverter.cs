@@ -144,7 +144,7 @@ namespace LanneVio.Converter
         private static BasicsDto? BuildBasics(Cv cv)
         {
             var prof = cv.Profile;
-            var pSum = cv.ProfileSummary;
+            var profileSummary = cv.ProfileSummary;
 
             var firstName = GetCfg(_sectionBasics, "FirstName", prof);
             var lastName = GetCfg(_sectionBasics, "LastName", prof);
@@ -171,7 +171,7 @@ namespace LanneVio.Converter
             } else {
                 // ProfileSummary is tried before Profile with the same alias list, so a summary in
                 // the dedicated file takes precedence.
-                summary = GetCfg(_sectionBasics, "Summary", pSum)
+                summary = GetCfg(_sectionBasics, "Summary", profileSummary)
                           ?? GetCfg(_sectionBasics, "Summary", prof)
                           ?? string.Empty;
             }
@@ -594,27 +594,27 @@ namespace LanneVio.Converter
             catch { /* ignore */ }
         }
 
-        private static Encoding? DetectEncoding(Stream s)
+        private static Encoding? DetectEncoding(Stream stream)
         {
             // Forsøk BOM -> UTF8, UTF16, eller null (da bruker vi UTF8 no BOM)
-            long pos = s.Position;
+            long pos = stream.Position;
             Span<byte> buf = stackalloc byte[4];
-            // n guards each check, so a file of one or two bytes cannot match a longer BOM.
-            int n = s.Read(buf);
+            // bytesRead guards each check, so a file of one or two bytes cannot match a longer BOM.
+            int bytesRead = stream.Read(buf);
             // Rewinding relies on a seekable stream, which the FileStream from File.OpenRead is.
-            s.Position = pos;
+            stream.Position = pos;
 
-            if (n >= 2 && buf[0] == 0xFF && buf[1] == 0xFE)
+            if (bytesRead >= 2 && buf[0] == 0xFF && buf[1] == 0xFE)
             {
                 return Encoding.Unicode; // UTF-16 LE
             }
 
-            if (n >= 2 && buf[0] == 0xFE && buf[1] == 0xFF)
+            if (bytesRead >= 2 && buf[0] == 0xFE && buf[1] == 0xFF)
             {
                 return Encoding.BigEndianUnicode; // UTF-16 BE
             }
 
-            if (n >= 3 && buf[0] == 0xEF && buf[1] == 0xBB && buf[2] == 0xBF)
+            if (bytesRead >= 3 && buf[0] == 0xEF && buf[1] == 0xBB && buf[2] == 0xBF)
             {
                 return new UTF8Encoding(true);
             }
@@ -694,8 +694,8 @@ namespace LanneVio.Converter
             var sb = new StringBuilder(formD.Length);
             foreach (var ch in formD)
             {
-                var uc = CharUnicodeInfo.GetUnicodeCategory(ch);
-                if (uc != UnicodeCategory.NonSpacingMark)
+                var category = CharUnicodeInfo.GetUnicodeCategory(ch);
+                if (category != UnicodeCategory.NonSpacingMark)
                 {
                     sb.Append(ch);
                 }
