@@ -445,9 +445,9 @@ public class JsonValidationHelper
     /// Seeded from the root path, so the result is never earlier than the root's own write time. A
     /// file whose timestamp cannot be read is ignored.
     /// </summary>
-    private static DateTime GetLatestWriteTimeUtc(IEnumerable<string> files, string fallbackPath)
+    private static DateTime GetLatestWriteTimeUtc(IEnumerable<string> files, string rootSchemaPath)
     {
-        var latest = File.GetLastWriteTimeUtc(fallbackPath);
+        var latest = File.GetLastWriteTimeUtc(rootSchemaPath);
         foreach (var file in files)
         {
             try
@@ -483,16 +483,16 @@ public class JsonValidationHelper
                    || message.Contains("Input string was not in a correct format", StringComparison.OrdinalIgnoreCase);
         }
 
-        void Traverse(EvaluationResults r)
+        void Traverse(EvaluationResults node)
         {
             // Current-level errors
-            if (r.Errors != null)
+            if (node.Errors != null)
             {
-                foreach (var kv in r.Errors)
+                foreach (var kv in node.Errors)
                 {
                     // kv.Key = keyword, kv.Value = human message
                     var message = string.IsNullOrWhiteSpace(kv.Key) ? kv.Value : kv.Key + ": " + kv.Value;
-                    var path = GetBestInstancePath(r);
+                    var path = GetBestInstancePath(node);
 
                     // Some builders report date-format failures at schema root ("#").
                     // Try to remap these to the first invalid date field in the document.
@@ -531,9 +531,9 @@ public class JsonValidationHelper
             }
 
             // Nested results (details of e.g. anyOf/allOf)
-            if (r.Details != null)
+            if (node.Details != null)
             {
-                foreach (var d in r.Details)
+                foreach (var d in node.Details)
                     Traverse(d);
             }
         }
