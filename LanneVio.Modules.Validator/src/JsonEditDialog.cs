@@ -135,8 +135,7 @@ public sealed class JsonEditDialog : Form
                 return;
             }
 
-            var pos = _textBox.GetPositionFromCharIndex(firstCharIndex);
-            int y = pos.Y;
+            int y = _textBox.GetPositionFromCharIndex(firstCharIndex).Y;
 
             // Lines wholly above or below the client area are skipped rather than drawn off the
             // panel.
