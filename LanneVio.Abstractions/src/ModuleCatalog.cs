@@ -34,7 +34,7 @@ public sealed class ModuleCatalog
     public static ModuleCatalog LoadFromAppBase(string fileName = null)
     {
         // A blank name falls back to modules.json beside the application.
-        string targetFile = string.IsNullOrWhiteSpace(fileName) ? "modules.json" : fileName;
+        string targetFile = string.IsNullOrWhiteSpace(fileName) ? Filenames.ModulesManifestFileName : fileName;
         string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, targetFile);
         return LoadFromFile(path);
     }
