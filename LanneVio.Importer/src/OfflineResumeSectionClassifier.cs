@@ -98,11 +98,10 @@ internal sealed class OfflineResumeSectionClassifier
             if (_sectionNames.TryGetValue(normalized, out SectionRuleChoice? sectionRule) &&
                 (rawLine.IsHeading || text.Length <= 40))
             {
-                ResumeSection nextSection = sectionRule.Section;
-                currentSection = nextSection;
+                currentSection = sectionRule.Section;
                 headingSourceIds.Add(sourceId);
                 // A negative order falls back to the line index.
-                headings.Add(new ClassifiedResumeHeading(nextSection, normalized, sourceId, rawLine.Order >= 0 ? rawLine.Order : index));
+                headings.Add(new ClassifiedResumeHeading(currentSection, normalized, sourceId, rawLine.Order >= 0 ? rawLine.Order : index));
                 continue;
             }
 
