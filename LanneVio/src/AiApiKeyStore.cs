@@ -19,7 +19,7 @@ internal sealed class AiApiKeyStore
         _logger = logger ?? throw new ArgumentNullException(nameof(logger));
         _filePath = Path.Combine(
             AppDataPaths.GetPlatformDefaultBaseDirectory(),
-            "Cynomex Consulting",
+            ConstantStrings.CompanyName,
             "LanneVio",
             Filenames.AiApiKeyFileName);
     }

@@ -505,13 +505,13 @@ public partial class MainForm : Form
     {
         var platformBase = AppDataPaths.GetPlatformDefaultBaseDirectory();
         // These paths are built only for the log line and are not passed to the stores.
-        var localAppDataFolder = Path.Combine(platformBase, "Cynomex Consulting", "LanneVio");
+        var localAppDataFolder = Path.Combine(platformBase, ConstantStrings.CompanyName, "LanneVio");
         // Falls back to Environment.UserName when no Windows identity name is available.
         using var currentIdentity = WindowsIdentity.GetCurrent();
         var windowsIdentity = currentIdentity?.Name ?? Environment.UserName;
-        var settingsPath = Path.Combine(localAppDataFolder, "settings.json");
-        var githubSecretsPath = Path.Combine(localAppDataFolder, "github-credentials.dat");
-        var aiApiKeyPath = Path.Combine(localAppDataFolder, "ai-api-key.dat");
+        var settingsPath = Path.Combine(localAppDataFolder, Filenames.SettingsFileName);
+        var githubSecretsPath = Path.Combine(localAppDataFolder, Filenames.GitHubCredentialsFileName);
+        var aiApiKeyPath = Path.Combine(localAppDataFolder, Filenames.AiApiKeyFileName);
 
         // Only presence flags are logged for credentials, keys and the endpoint, never their
         // values.

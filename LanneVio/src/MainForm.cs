@@ -489,8 +489,8 @@ public partial class MainForm : Form
             culture.Equals("nb", StringComparison.OrdinalIgnoreCase) ||
             culture.Equals("nn", StringComparison.OrdinalIgnoreCase) ||
             culture.Equals("no", StringComparison.OrdinalIgnoreCase)
-                ? "sampleresume_nb_NO.json"
-                : "sampleresume_en.json";
+                ? Filenames.SampleResumeFileName_nb_NO
+                : Filenames.SampleResumeFileName_en;
 
         var samplePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, _sampledataFolderName, sampleFileName);
         var destPath = Path.Combine(_defaultDocumentsPath, sampleFileName);
