@@ -543,10 +543,10 @@ public partial class MainForm : Form
         {
             string? htmlPath = null;
 
-            var ui = System.Globalization.CultureInfo.CurrentUICulture.TwoLetterISOLanguageName.ToLowerInvariant();
+            var uiLanguage = System.Globalization.CultureInfo.CurrentUICulture.TwoLetterISOLanguageName.ToLowerInvariant();
             // The candidate order puts the UI language first, then _helpFileName, then the other
             // language. Both "nb" and "no" select the Norwegian file.
-            var candidates = ui switch
+            var candidates = uiLanguage switch
             {
                 "nb" or "no" => new[] { "usage.nb.html", _helpFileName, "usage.en.html" },
                 "en" => new[] { "usage.en.html", _helpFileName, "usage.nb.html" },
@@ -617,8 +617,8 @@ public partial class MainForm : Form
 
     private void omToolStripMenuItem_Click(object sender, EventArgs e)
     {
-        using var frm = new AboutBox1(_license);
-        frm.ShowDialog();
+        using var aboutBox = new AboutBox1(_license);
+        aboutBox.ShowDialog();
     }
 
     private void rapportereFeilToolStripMenuItem_Click(object sender, EventArgs e)

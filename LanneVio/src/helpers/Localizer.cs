@@ -22,11 +22,11 @@ namespace LanneVio.helpers
             try
             {
                 // A null culture means CurrentUICulture is read at each call.
-                var s = _rm.GetString(key, culture ?? CultureInfo.CurrentUICulture);
+                var value = _rm.GetString(key, culture ?? CultureInfo.CurrentUICulture);
                 // An empty translation is treated the same as a missing key.
-                if (!string.IsNullOrEmpty(s))
+                if (!string.IsNullOrEmpty(value))
                 {
-                    return s!;
+                    return value!;
                 }
             }
             catch
