@@ -91,7 +91,7 @@ namespace LanneVio
             }
             catch (Exception exception) when (!cancellationToken.IsCancellationRequested)
             {
-                // Every exception, including cancellation, is turned into a failure result, so
+                // Every exception but the caller's cancellation is turned into a failure result, so
                 // callers get a result instead of an exception.
                 return AiProviderExecution.CreateExceptionResult("OpenAI", exception, _logger);
             }

@@ -10,7 +10,7 @@ namespace LanneVio;
 /// <param name="Differences">Structured differences from the expected tailored baseline.</param>
 /// <param name="UsedBlockCount">Number of PDF source blocks consumed into profile fields.</param>
 /// <param name="TotalBlockCount">Total number of extracted PDF source blocks.</param>
-/// <param name="HasBaseline">Whether PDF source coverage was available for this review.</param>
+/// <param name="HasBaseline">Whether a baseline JSON was given to compare the import against.</param>
 internal sealed record ImportedResumeReviewAnalysis(
     IReadOnlyList<ResumeImportFieldTrace> LowConfidenceFields,
     IReadOnlyList<ResumeImportSourceBlock> UnusedBlocks,
