@@ -505,13 +505,13 @@ public partial class MainForm : Form
     {
         var platformBase = AppDataPaths.GetPlatformDefaultBaseDirectory();
         // These paths are built only for the log line and are not passed to the stores.
-        var localAppDataFolder = Path.Combine(platformBase, "Cynomex Consulting", "LanneVio");
+        var localAppDataFolder = Path.Combine(platformBase, ConstantStrings.CompanyName, "LanneVio");
         // Falls back to Environment.UserName when no Windows identity name is available.
         using var currentIdentity = WindowsIdentity.GetCurrent();
         var windowsIdentity = currentIdentity?.Name ?? Environment.UserName;
-        var settingsPath = Path.Combine(localAppDataFolder, "settings.json");
-        var githubSecretsPath = Path.Combine(localAppDataFolder, "github-credentials.dat");
-        var aiApiKeyPath = Path.Combine(localAppDataFolder, "ai-api-key.dat");
+        var settingsPath = Path.Combine(localAppDataFolder, Filenames.SettingsFileName);
+        var githubSecretsPath = Path.Combine(localAppDataFolder, Filenames.GitHubCredentialsFileName);
+        var aiApiKeyPath = Path.Combine(localAppDataFolder, Filenames.AiApiKeyFileName);
 
         // Only presence flags are logged for credentials, keys and the endpoint, never their
         // values.
@@ -543,10 +543,10 @@ public partial class MainForm : Form
         {
             string? htmlPath = null;
 
-            var ui = System.Globalization.CultureInfo.CurrentUICulture.TwoLetterISOLanguageName.ToLowerInvariant();
+            var uiLanguage = System.Globalization.CultureInfo.CurrentUICulture.TwoLetterISOLanguageName.ToLowerInvariant();
             // The candidate order puts the UI language first, then _helpFileName, then the other
             // language. Both "nb" and "no" select the Norwegian file.
-            var candidates = ui switch
+            var candidates = uiLanguage switch
             {
                 "nb" or "no" => new[] { "usage.nb.html", _helpFileName, "usage.en.html" },
                 "en" => new[] { "usage.en.html", _helpFileName, "usage.nb.html" },
@@ -617,8 +617,8 @@ public partial class MainForm : Form
 
     private void omToolStripMenuItem_Click(object sender, EventArgs e)
     {
-        using var frm = new AboutBox1(_license);
-        frm.ShowDialog();
+        using var aboutBox = new AboutBox1(_license);
+        aboutBox.ShowDialog();
     }
 
     private void rapportereFeilToolStripMenuItem_Click(object sender, EventArgs e)
